@@ -73,6 +73,6 @@ namespace Ellavex.Beastferry {
       }
     }
     void Update() { RefreshSession(); if (!world || !ZNetScene.instance) return; if (world.IsServer()) Ready = true; if (!world.IsDedicated() && Player.m_localPlayer) LocalPreferences.Select(Player.m_localPlayer.GetPlayerID()); Network.Tick(); Food.Tick(); Transport.Tick(); if (!world.IsDedicated()) PassengerPanel.Tick(); }
-    void OnDestroy() { Ending = true; Transport.End(); PassengerPanel.Close(); harmony?.UnpatchSelf(); Config.SettingChanged -= SettingsChanged; SynchronizationManager.OnConfigurationSynchronized -= Synchronized; PrefabManager.OnVanillaPrefabsAvailable -= Food.Register; }
+    void OnDestroy() { Ending = true; Transport.End(); PassengerPanel.Close(); harmony?.UnpatchAll(Id); Config.SettingChanged -= SettingsChanged; SynchronizationManager.OnConfigurationSynchronized -= Synchronized; PrefabManager.OnVanillaPrefabsAvailable -= Food.Register; }
   }
 }

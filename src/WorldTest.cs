@@ -344,8 +344,8 @@ internal static class WorldTest {
         ship + " rescue button belongs only to the boat passenger panel");
     PassengerPanel.Open(vessel);
     PassengerPanel.Tick();
-    Text[] rescueLabels = GUIManager.CustomGUIFront.GetComponentsInChildren<Button>(true)
-        .SelectMany(b => b.GetComponentsInChildren<Text>(true))
+    UnityEngine.UI.Text[] rescueLabels = GUIManager.CustomGUIFront.GetComponentsInChildren<Button>(true)
+        .SelectMany(b => b.GetComponentsInChildren<UnityEngine.UI.Text>(true))
         .Where(t => t.text.StartsWith("Secours", StringComparison.Ordinal)
             || t.text.StartsWith("Rescue", StringComparison.Ordinal)).ToArray();
     Check(rescueLabels.Length >= 2 && rescueLabels.All(t => t.color == Color.red),

@@ -88,7 +88,7 @@ namespace Ellavex.Beastferry
   {
     private static readonly System.Func<BaseAI, float, bool> Housekeeping =
       AccessTools.MethodDelegate<System.Func<BaseAI, float, bool>>(
-        AccessTools.Method(typeof(BaseAI), "UpdateAI"));
+        AccessTools.Method(typeof(BaseAI), "UpdateAI"), virtualCall: false, delegateArgs: new[] { typeof(BaseAI), typeof(float) });
 
     [HarmonyTargetMethods]
     static IEnumerable<System.Reflection.MethodBase> Targets()

@@ -1,0 +1,126 @@
+// The host's part: BepInEx loads Beastferry inside Valheim, the player starts a world, and each typed line is either
+// one of the few things a player does (spawn, tame, use, click, key, wait, screen) or a line for the game's console.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using Jotunn.Managers;
+using UnityEngine;
+
+namespace Beastferry.Host;
+
+public sealed class Session {
+  public Player Player => global::Player.m_localPlayer;
+  int shown;
+
+  /// Loads the plug-ins, opens the main menu, then starts a new single-player world where this player is the server.
+  public void Start(string root, string profile = "Viking") {
+    Engine.Reset();
+    Paths.BepInExRootPath = Path.Combine(root, "BepInEx");
+    Utils.SetSaveDataPath(Path.Combine(root, "saves"));
+    Chainloader.Load(typeof(Ellavex.Beastferry.Plugin).Assembly);
+    new GameObject("Menu").AddComponent<FejdStartup>();
+    Game.SetProfile(profile, FileHelpers.FileSource.Local);
+    ZNet.SetServer(true, false, false, "Beastferry", "", new World("Beastferry", "seed"));
+    typeof(FejdStartup).GetMethod("LoadMainScene", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(FejdStartup.instance, null);
+    while (!Player) Engine.Step();
+    shown = global::Console.instance.m_chatBuffer.Count;
+  }
+
+  public string Do(string line) {
+    var words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    if (words.Length == 0) return "";
+    var rest = string.Join(" ", words.Skip(1));
+    string said = words[0] switch {
+      "spawn" => Spawn(words[1]).name,
+      "tame" => "Tamed: " + string.Join(", ", Near(10).Where(c => !c.IsTamed()).Select(c => { c.SetTamed(true); return c.GetHoverName(); })),
+      "use" => Use(rest),
+      "click" => Click(rest),
+      "key" => Key(rest),
+      "wait" => Wait(float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture)),
+      "screen" => Screen(),
+      _ => Typed(line)
+    };
+    Engine.Step();
+    return said + Console();
+  }
+
+  /// A boat goes on the water in front of the shore; anything else stands beside the player.
+  public GameObject Spawn(string prefab) {
+    var source = PrefabManager.Instance.GetPrefab(prefab) ?? throw new ArgumentException("No prefab " + prefab);
+    bool boat = source.GetComponent<Ship>();
+    int placed = UnityEngine.Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Length;
+    var at = boat ? new Vector3(Player.transform.position.x, 30, source.name == "VikingShip" ? 7 : 10) : Player.transform.position + new Vector3(placed % 5 * 2.5f - 5, 0, -3);
+    var go = UnityEngine.Object.Instantiate(source, at, Quaternion.identity);
+    if (go.GetComponent<Piece>()) go.GetComponent<Piece>().SetCreator(Player.GetPlayerID());
+    Engine.Step();
+    return go;
+  }
+
+  public IEnumerable<Character> Near(float range) => Character.GetAllCharacters().Where(c => c && !c.IsPlayer() && Vector3.Distance(c.transform.position, Player.transform.position) <= range).ToArray();
+
+  /// Turns the player toward the nearest thing of that name and uses what the player then looks at.
+  public string Use(string name) {
+    var target = UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.name.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0 && t.GetComponentInParent<Interactable>() != null)
+      .OrderBy(t => Vector3.Distance(t.position, Player.transform.position)).FirstOrDefault();
+    if (!target) return "Nothing called " + name + " here.";
+    var upright = Player.transform.rotation;
+    Player.transform.rotation = Quaternion.LookRotation(target.position - Player.GetEyePoint());
+    var hover = Player.GetHoverObject(); Player.transform.rotation = upright;
+    var use = hover ? hover.GetComponentInParent<Interactable>() : null;
+    if (use == null) return "Nothing to use there." + (hover ? " (" + hover.name + ")" : "");
+    use.Interact(Player, false, false);
+    return "Used " + ((Component)use).name;
+  }
+
+  /// Clicks the visible button whose label starts with the given text.
+  public string Click(string label) {
+    var button = Buttons().FirstOrDefault(b => Label(b).StartsWith(label, StringComparison.OrdinalIgnoreCase));
+    if (!button) return "No button " + label + ". Buttons: " + string.Join(" | ", Buttons().Select(Label));
+    if (!button.interactable) return Label(button) + " is disabled.";
+    button.onClick.Invoke();
+    return "Clicked " + Label(button);
+  }
+
+  string Key(string name) { Input.Press(Enum.Parse<KeyCode>(name, true)); return "Pressed " + name; }
+
+  string Wait(float seconds) { Engine.Run(seconds); return "Waited " + seconds + " s"; }
+
+  string Typed(string line) { global::Console.instance.TryRunCommand(line); return ""; }
+
+  string Console() {
+    var buffer = global::Console.instance ? global::Console.instance.m_chatBuffer : new List<string>();
+    var lines = buffer.Skip(shown).Where(l => l.Length > 0).ToArray(); shown = buffer.Count;
+    return lines.Length == 0 ? "" : "\n" + string.Join("\n", lines);
+  }
+
+  static IEnumerable<GameObject> Windows() => new[] { GUIManager.CustomGUIFront }.Where(g => g && g.activeInHierarchy);
+  public IEnumerable<UnityEngine.UI.Button> Buttons() => Windows().SelectMany(w => w.GetComponentsInChildren<UnityEngine.UI.Button>());
+  static string Label(UnityEngine.UI.Button b) => b.GetComponentInChildren<UnityEngine.UI.Text>()?.text ?? "";
+
+  /// What the player sees: the open windows' texts and buttons, the open container and the last message in the middle of the screen.
+  public string Screen() {
+    var lines = new List<string>();
+    foreach (var window in Windows())
+      foreach (var t in window.GetComponentsInChildren<Transform>()) {
+        var button = t.GetComponent<UnityEngine.UI.Button>();
+        if (button) lines.Add("[" + Label(button) + "]" + (button.interactable ? "" : " (disabled)"));
+        else if (t.GetComponent<TMPro.TMP_Text>() is { } text && text.text.Length > 0) lines.Add(text.text.Replace("\n", " · "));
+      }
+    if (InventoryGui.IsVisible()) lines.Add("Inventory open: " + InventoryGui.instance.m_containerName.text);
+    var center = MessageHud.instance ? MessageHud.instance.m_messageCenterText.text : "";
+    if (center.Length > 0) lines.Add("Message: " + center);
+    return string.Join("\n", lines);
+  }
+
+  public static void Main(string[] args) {
+    var session = new Session();
+    session.Start(args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "beastferry-host"));
+    System.Console.WriteLine("World started. Type a console command (bf_status, help, ...) or: spawn <prefab>, tame, use <name>, click <label>, key <key>, wait <seconds>, screen, quit.");
+    for (string line; (line = System.Console.ReadLine()) != null && line.Trim() != "quit";) {
+      try { System.Console.WriteLine(session.Do(line)); } catch (Exception e) { System.Console.WriteLine(e.Message); }
+    }
+  }
+}
