@@ -133,7 +133,11 @@ namespace UnityEngine {
       } else o.destroyed = true;
     }
 
-    internal static IEnumerable<T> Live<T>() => objects.Where(g => g.InScene).SelectMany(g => g.components).Where(c => c).OfType<T>();
+    internal static List<T> Live<T>() {
+      var list = new List<T>();
+      foreach (var g in objects) if (g.InScene) foreach (var c in g.components) if (c is T t && c) list.Add(t);
+      return list;
+    }
 
     // Instantiate: copies the hierarchy and its components, points references into the original at the copies, then wakes the copy.
     internal static T Clone<T>(T original, Transform parent, Vector3? position, Quaternion? rotation, bool stays) where T : Object {

@@ -60,7 +60,7 @@ namespace UnityEngine {
     public bool activeSelf => self;
     public bool activeInHierarchy => self && (transform.parentT == null || transform.parentT.go.activeInHierarchy);
     internal bool IsAsset { get { var t = transform; while (t.parentT != null) t = t.parentT; return t.go.asset; } }
-    internal bool InScene => !destroyed && !IsAsset && activeInHierarchy;
+    internal bool InScene { get { if (destroyed) return false; for (var t = transform; ; t = t.parentT) { if (!t.go.self) return false; if (t.parentT == null) return !t.go.asset; } } }
     public void SetActive(bool value) { if (self == value) return; var before = Engine.Snapshot(this); self = value; Engine.Activation(before); }
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
     public Component AddComponent(Type type) {
@@ -158,7 +158,14 @@ namespace UnityEngine {
     public int childCount => children.Count;
     public Transform GetChild(int index) => children[index];
     public Matrix4x4 localToWorldMatrix => parentT ? parentT.localToWorldMatrix * Matrix4x4.TRS(lp, lr, ls) : Matrix4x4.TRS(lp, lr, ls);
-    public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+    public Matrix4x4 worldToLocalMatrix {
+      get {
+        var q = Quaternion.Inverse(lr); var inv = new Vector3(1 / ls.x, 1 / ls.y, 1 / ls.z);
+        var m = Matrix4x4.Basis(Vector3.Scale(q * Vector3.right, inv), Vector3.Scale(q * Vector3.up, inv), Vector3.Scale(q * Vector3.forward, inv));
+        var t = -m.MultiplyVector(lp); m.m03 = t.x; m.m13 = t.y; m.m23 = t.z;
+        return parentT ? m * parentT.worldToLocalMatrix : m;
+      }
+    }
     public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
     public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
     public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);

@@ -33,6 +33,7 @@ sealed class World : IDisposable {
   /// The request as the panel sends it, then frames until the reply has come back.
   public string Send(Ship ship, Character animal, ActionKind action) {
     PassengerPanel.Status = "";
+    Engine.Run(.1f);
     var token = Network.Send(ship, animal, action);
     for (int i = 0; i < 500 && Network.Pending(token); i++) Engine.Step();
     return PassengerPanel.Status;
