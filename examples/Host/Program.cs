@@ -15,11 +15,12 @@ public sealed class Session {
   public Player Player => global::Player.m_localPlayer;
   int shown;
 
-  /// Loads the plug-ins, opens the main menu, then starts a new single-player world where this player is the server.
-  public void Start(string root, string profile = "Viking") {
+  /// Loads the plug-ins (companions first), opens the main menu, then starts a new single-player world where this player is the server.
+  public void Start(string root, string profile = "Viking", Type[] companions = null) {
     Engine.Reset();
     Paths.BepInExRootPath = Path.Combine(root, "BepInEx");
     Utils.SetSaveDataPath(Path.Combine(root, "saves"));
+    foreach (var companion in companions ?? Type.EmptyTypes) Chainloader.Load(companion);
     Chainloader.Load(typeof(Ellavex.Beastferry.Plugin).Assembly);
     new GameObject("Menu").AddComponent<FejdStartup>();
     Game.SetProfile(profile, FileHelpers.FileSource.Local);

@@ -16,11 +16,11 @@ sealed class World : IDisposable {
   public readonly string Root;
   readonly StringWriter log = new();
   readonly TextWriter console = System.Console.Out;
-  public World([CallerMemberName] string name = "", string root = null) {
+  public World([CallerMemberName] string name = "", string root = null, Type[] companions = null) {
     Root = root ?? Path.Combine(Path.GetTempPath(), "beastferry-tests", name + "-" + Guid.NewGuid().ToString("N")[..8]);
     Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
     System.Console.SetOut(log);
-    Host.Start(Root, name);
+    Host.Start(Root, name, companions);
   }
   public Player Player => Host.Player;
   public string Log => log.ToString();
