@@ -54,7 +54,7 @@ public class Character : MonoBehaviour, Hoverable {
     transform.position = p;
   }
   [MethodImpl(MethodImplOptions.NoInlining)]
-  void UpdateGroundTilt(float dt) { var e = transform.eulerAngles; if (Math.Abs(e.x) > .01f && Math.Abs(e.x - 360) > .01f || Math.Abs(e.z) > .01f && Math.Abs(e.z - 360) > .01f) transform.rotation = Quaternion.Euler(0, e.y, 0); }
+  void UpdateGroundTilt(float dt) { if (IsPlayer()) return; var e = transform.eulerAngles; if (Math.Abs(e.x) > .01f && Math.Abs(e.x - 360) > .01f || Math.Abs(e.z) > .01f && Math.Abs(e.z - 360) > .01f) transform.rotation = Quaternion.Euler(0, e.y, 0); }
   float GroundBelow(Vector3 p) {
     float best = float.NegativeInfinity;
     foreach (var hit in Physics.RaycastAll(p + Vector3.up * 1.5f, Vector3.down, 200, LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle"), QueryTriggerInteraction.Ignore))

@@ -135,7 +135,7 @@ public class Inventory {
   }
 }
 
-public class Container : MonoBehaviour {
+public class Container : MonoBehaviour, Hoverable, Interactable {
   public string m_name = "Container";
   public int m_width = 3, m_height = 2;
   public bool m_checkGuardStone, m_autoDestroyEmpty;
@@ -152,7 +152,9 @@ public class Container : MonoBehaviour {
   public Inventory GetInventory() => m_inventory;
   public bool IsInUse() => m_inUse;
   internal void SetInUse(bool inUse) { m_inUse = inUse; if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0, false); }
-  public string GetHoverName() => m_name;
+  public string GetHoverName() => Localization.instance.Localize(m_name);
+  public string GetHoverText() => GetHoverName() + "\n[$KEY_Use] Open";
+  public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
   /// Asks the container's owner to open it for this player; the answer opens it in the inventory screen.
   public bool Interact(Humanoid character, bool hold, bool alt) {
     if (hold || character is not Player p) return false;

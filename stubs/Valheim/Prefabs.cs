@@ -87,7 +87,7 @@ static class Prefabs {
       Box("Gunwale", new Vector3(0, (deck.y + gunwale) * .5f, side * (deck.z * .5f - .05f)), new Vector3(deck.x, gunwale - deck.y, .1f));
     }
     var chest = new GameObject("piece_chest") { layer = LayerMask.NameToLayer("piece") }; chest.transform.SetParent(g.transform, false);
-    chest.transform.localPosition = new Vector3(0, deck.y, deck.z * .5f - .8f);
+    chest.transform.localPosition = new Vector3(-deck.x * .5f + .6f, deck.y, -deck.z * .5f + .6f);
     var storage = chest.AddComponent<Container>(); storage.m_name = "$msg_cart_storage"; storage.m_width = 4; storage.m_height = 2;
     var lid = chest.AddComponent<BoxCollider>(); lid.size = new Vector3(1, .6f, .6f); lid.center = Vector3.up * .3f;
     Shape(chest.transform, "chest", new Vector3(1, .6f, .6f), Vector3.up * .3f, Mat("wood"));

@@ -18,7 +18,7 @@ sealed class World : IDisposable {
   readonly TextWriter console = System.Console.Out;
   public World([CallerMemberName] string name = "", string root = null, Type[] companions = null) {
     Root = root ?? Path.Combine(Path.GetTempPath(), "beastferry-tests", name + "-" + Guid.NewGuid().ToString("N")[..8]);
-    Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+    Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
     System.Console.SetOut(log);
     Host.Start(Root, name, companions);
   }
