@@ -137,15 +137,18 @@ public class BaseAI : MonoBehaviour {
 public class MonsterAI : BaseAI {
   public List<ItemDrop> m_consumeItems = new();
   public bool m_sleeping;
-  GameObject m_follow;
+  GameObject m_follow; Character m_targetCreature;
   protected override void Awake() { base.Awake(); m_nview.Register("RPC_Wakeup", sender => { m_sleeping = false; if (m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_sleeping, false); }); }
   public GameObject GetFollowTarget() => m_follow;
   public void SetFollowTarget(GameObject target) => m_follow = target;
+  /// Only the stand-in has this: the creature it fights (the game picks it from what it sees or what hit it).
+  public void SetTarget(Character target) => m_targetCreature = target;
   public override bool IsSleeping() => m_sleeping;
-  /// Walks toward the follow target until it is within three metres.
+  /// Attacks its target within two metres, else walks toward the follow target until it is within three metres.
   [MethodImpl(MethodImplOptions.NoInlining)]
   public override bool UpdateAI(float dt) {
     base.UpdateAI(dt);
+    if (m_targetCreature && !m_targetCreature.IsDead() && m_character is Humanoid h && Vector3.Distance(m_targetCreature.transform.position, transform.position) <= 2) { h.StartAttack(m_targetCreature, false); return true; }
     if (m_sleeping || !m_follow) return true;
     var d = m_follow.transform.position - transform.position; d.y = 0;
     if (d.magnitude > 3) { m_character.SetMoveDir(d.normalized); transform.rotation = Quaternion.LookRotation(d); }
@@ -189,7 +192,7 @@ public class Procreation : MonoBehaviour {
   ZNetView m_nview; Character m_character;
   void Awake() { m_nview = GetComponent<ZNetView>(); m_character = GetComponent<Character>(); }
   void Start() => InvokeRepeating("Procreate", m_updateInterval, m_updateInterval);
-  /// A due mother gives birth beside her; a ready animal with a partner of its kind nearby becomes pregnant.
+  /// A due mother gives birth beside her; a ready animal with a ready partner of its kind nearby becomes pregnant.
   [MethodImpl(MethodImplOptions.NoInlining)]
   void Procreate() {
     if (!m_nview.IsValid() || !m_nview.IsOwner() || !m_character.IsTamed()) return;
@@ -202,7 +205,7 @@ public class Procreation : MonoBehaviour {
     }
     if (!ReadyForProcreation()) return;
     string kind = Utils.GetPrefabName(gameObject);
-    if (Character.GetAllCharacters().Any(c => c && c != m_character && Utils.GetPrefabName(c.gameObject) == kind && Vector3.Distance(c.transform.position, transform.position) <= m_partnerCheckRange)) MakePregnant();
+    if (Character.GetAllCharacters().Any(c => c && c != m_character && Utils.GetPrefabName(c.gameObject) == kind && Vector3.Distance(c.transform.position, transform.position) <= m_partnerCheckRange && c.GetComponent<Procreation>() is { } mate && mate.ReadyForProcreation())) MakePregnant();
   }
   [MethodImpl(MethodImplOptions.NoInlining)]
   void MakePregnant() => m_nview.GetZDO().Set(ZDOVars.s_pregnant, ZNet.instance.GetTime().Ticks);
