@@ -15,14 +15,19 @@ public sealed class Session {
   public Player Player => global::Player.m_localPlayer;
   int shown;
 
-  /// Loads the plug-ins (companions first), opens the main menu, then starts a new single-player world where this player is the server.
-  public void Start(string root, string profile = "Viking", Type[] companions = null) {
+  /// Loads the plug-ins (companions first) and opens the main menu.
+  public static void Boot(string root, Type[] companions = null) {
     Engine.Reset();
     Paths.BepInExRootPath = Path.Combine(root, "BepInEx");
     Utils.SetSaveDataPath(Path.Combine(root, "saves"));
     foreach (var companion in companions ?? Type.EmptyTypes) Chainloader.Load(companion);
     Chainloader.Load(typeof(Ellavex.Beastferry.Plugin).Assembly);
     new GameObject("Menu").AddComponent<FejdStartup>();
+  }
+
+  /// Boots, then starts a new single-player world where this player is the server.
+  public void Start(string root, string profile = "Viking", Type[] companions = null) {
+    Boot(root, companions);
     Game.SetProfile(profile, FileHelpers.FileSource.Local);
     ZNet.SetServer(true, false, false, "Beastferry", "", new World("Beastferry", "seed"));
     typeof(FejdStartup).GetMethod("LoadMainScene", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(FejdStartup.instance, null);
@@ -116,12 +121,20 @@ public sealed class Session {
     return string.Join("\n", lines);
   }
 
-  public static void Main(string[] args) {
+  /// In batch mode the game takes no input: frames run until something quits it (at most ten simulated minutes).
+  public static int Main(string[] args) {
+    var root = args.SkipWhile(a => a != "-root").Skip(1).FirstOrDefault() ?? Path.Combine(Path.GetTempPath(), "beastferry-host");
+    if (Application.isBatchMode) {
+      Boot(root);
+      for (int frame = 0; Engine.ExitCode == null && frame < 30000; frame++) Engine.Step();
+      return Engine.ExitCode ?? 1;
+    }
     var session = new Session();
-    session.Start(args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "beastferry-host"));
+    session.Start(root);
     System.Console.WriteLine("World started. Type a console command (bf_status, help, ...) or: spawn <prefab>, tame, use <name>, click <label>, key <key>, wait <seconds>, screen, quit.");
     for (string line; (line = System.Console.ReadLine()) != null && line.Trim() != "quit";) {
       try { System.Console.WriteLine(session.Do(line)); } catch (Exception e) { System.Console.WriteLine(e.Message); }
     }
+    return 0;
   }
 }

@@ -130,7 +130,26 @@ namespace UnityEngine {
     }
     public void Apply() { }
     public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-    public byte[] EncodeToPNG() => throw new NotSupportedException("The stand-in renderer encodes no images");
+    /// A PNG of the pixels: 8-bit RGBA rows, kept in uncompressed deflate blocks.
+    public byte[] EncodeToPNG() {
+      var raw = new List<byte>();
+      for (int y = height - 1; y >= 0; y--) { raw.Add(0); for (int x = 0; x < width; x++) { var c = pixels[y * width + x]; raw.AddRange(new[] { c.r, c.g, c.b, c.a }.Select(v => (byte)Mathf.Clamp(v * 255 + .5f, 0, 255))); } }
+      var z = new List<byte> { 0x78, 1 }; uint a = 1, b = 0;
+      for (int i = 0; i < raw.Count || i == 0; i += 65535) {
+        int n = Math.Min(65535, raw.Count - i); z.Add((byte)(i + n >= raw.Count ? 1 : 0)); z.AddRange(new[] { (byte)n, (byte)(n >> 8), (byte)~n, (byte)(~n >> 8) }); z.AddRange(raw.GetRange(i, n));
+      }
+      foreach (var v in raw) { a = (a + v) % 65521; b = (b + a) % 65521; }
+      z.AddRange(Big((b << 16) | a));
+      var png = new List<byte> { 137, 80, 78, 71, 13, 10, 26, 10 };
+      void Chunk(string type, List<byte> data) {
+        var body = System.Text.Encoding.ASCII.GetBytes(type).Concat(data).ToArray(); uint crc = 0xffffffff;
+        foreach (var v in body) { crc ^= v; for (int k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xedb88320 & (uint)-(int)(crc & 1)); }
+        png.AddRange(Big((uint)data.Count)); png.AddRange(body); png.AddRange(Big(~crc));
+      }
+      Chunk("IHDR", Big((uint)width).Concat(Big((uint)height)).Concat(new byte[] { 8, 6, 0, 0, 0 }).ToList()); Chunk("IDAT", z); Chunk("IEND", new List<byte>());
+      return png.ToArray();
+    }
+    static byte[] Big(uint v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
   }
   public sealed class RenderTexture : Texture {
     internal Color[] pixels;

@@ -37,10 +37,10 @@ static class Prefabs {
       var grow = g.AddComponent<Growup>(); grow.m_grownPrefab = Catalog.First(p => p.name == adult);
       Catalog.First(p => p.name == adult).GetComponent<Procreation>().m_offspring = g;
     }
-    var chest = Piece("piece_chest_wood", new Vector3(1.2f, .8f, .7f), false);
+    var chest = Piece("piece_chest_wood", new Vector3(1.5f, .8f, .8f), false);
     chest.AddComponent<Container>().m_name = "$piece_chest_wood";
-    Shape(chest.GetComponent<WearNTear>().m_new.transform, "woodchest", new Vector3(1.2f, .6f, .7f), Vector3.up * .3f, Mat("wood"));
-    Shape(chest.GetComponent<WearNTear>().m_new.transform, "woodchesttop", new Vector3(1.2f, .2f, .7f), Vector3.up * .7f, Mat("wood"));
+    Shape(chest.GetComponent<WearNTear>().m_new.transform, "woodchest", new Vector3(1.5f, .6f, .8f), Vector3.up * .3f, Mat("wood"));
+    Shape(chest.GetComponent<WearNTear>().m_new.transform, "woodchesttop", new Vector3(1.5f, .2f, .8f), Vector3.up * .7f, Mat("wood"));
     Shape(Piece("wood_pole", new Vector3(.2f, 2, .2f), true).GetComponent<WearNTear>().m_new.transform, "pole", new Vector3(.2f, 2, .2f), Vector3.up, Mat("wood"));
     Shape(Piece("wood_floor", new Vector3(2, .1f, 2), false).GetComponent<WearNTear>().m_new.transform, "floor", new Vector3(2, .1f, 2), Vector3.zero, Mat("wood"));
     Shape(Piece("iron_wall_1x1", new Vector3(1, 1, .1f), true).GetComponent<WearNTear>().m_new.transform, "wall", new Vector3(1, 1, .1f), Vector3.up * .5f, Mat("metalwall"));
@@ -61,7 +61,7 @@ static class Prefabs {
     g.GetComponent<Character>().m_name = name; g.layer = LayerMask.NameToLayer("character_net");
     Capsule(g, Mathf.Min(size.x, size.z) * .5f, size.y);
     var visual = new GameObject("Visual"); visual.transform.SetParent(g.transform, false);
-    var animator = visual.AddComponent<Animator>();
+    var animator = visual.AddComponent<Animator>(); animator.runtimeAnimatorController = new RuntimeAnimatorController { name = name };
     foreach (var f in new[] { "forward_speed", "sideway_speed", "turn_speed" }) animator.Declare(f, AnimatorControllerParameterType.Float);
     foreach (var b in new[] { "inWater", "onGround", "falling", "flying" }) animator.Declare(b, AnimatorControllerParameterType.Bool);
     Shape(visual.transform, "Body", size, Vector3.up * size.y * .5f, Mat(name.ToLowerInvariant(), "Standard"));
