@@ -135,7 +135,7 @@ public class Inventory {
   }
 }
 
-public class Container : MonoBehaviour {
+public class Container : MonoBehaviour, Interactable {
   public string m_name = "Container";
   public int m_width = 3, m_height = 2;
   public bool m_checkGuardStone, m_autoDestroyEmpty;
@@ -159,6 +159,7 @@ public class Container : MonoBehaviour {
     if (m_checkGuardStone && !PrivateArea.CheckAccess(transform.position, p.GetPlayerID())) return false;
     m_nview.InvokeRPC("RequestOpen", p.GetPlayerID()); return true;
   }
+  public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
   [MethodImpl(MethodImplOptions.NoInlining)]
   void RPC_RequestOpen(long uid, long playerID) { if (!m_nview.IsOwner()) return; m_nview.InvokeRPC(uid, "RPC_OpenResponse", !IsInUse()); }
   void RPC_OpenResponse(long uid, bool granted) { if (granted && InventoryGui.instance && Player.m_localPlayer) InventoryGui.instance.Show(this); }
