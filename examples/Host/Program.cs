@@ -29,7 +29,7 @@ public sealed class Session {
   public void Start(string root, string profile = "Viking", Type[] companions = null) {
     Boot(root, companions);
     Game.SetProfile(profile, FileHelpers.FileSource.Local);
-    ZNet.SetServer(true, false, false, "Beastferry", "", new World("Beastferry", "seed"));
+    ZNet.SetServer(true, false, false, "Beastferry", "", World.GetCreateWorld("Beastferry", FileHelpers.FileSource.Local));
     typeof(FejdStartup).GetMethod("LoadMainScene", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(FejdStartup.instance, null);
     while (!Player) Engine.Step();
     shown = global::Console.instance.m_chatBuffer.Count;
@@ -131,10 +131,11 @@ public sealed class Session {
     }
     var session = new Session();
     session.Start(root);
-    System.Console.WriteLine("World started. Type a console command (bf_status, help, ...) or: spawn <prefab>, tame, use <name>, click <label>, key <key>, wait <seconds>, screen, quit.");
+    System.Console.WriteLine("World started. Type a console command (bf_status, help, ...) or: spawn <prefab>, tame, use <name>, click <label>, key <key>, wait <seconds>, screen, quit (saves the world).");
     for (string line; (line = System.Console.ReadLine()) != null && line.Trim() != "quit";) {
       try { System.Console.WriteLine(session.Do(line)); } catch (Exception e) { System.Console.WriteLine(e.Message); }
     }
+    Application.Quit();
     return 0;
   }
 }

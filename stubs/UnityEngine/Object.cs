@@ -210,7 +210,7 @@ namespace UnityEngine {
     public static bool isBatchMode => Environment.GetCommandLineArgs().Contains("-batchmode");
     public static bool isPlaying => true;
     public static void Quit() => Quit(0);
-    public static void Quit(int exitCode) { Engine.ExitCode = exitCode; }
+    public static void Quit(int exitCode) { if (Engine.ExitCode != null) return; Engine.ExitCode = exitCode; foreach (var b in Engine.Live<MonoBehaviour>()) Engine.Call(b, "OnApplicationQuit"); }
   }
 
   public static class Resources {

@@ -33,11 +33,12 @@ public class World {
   public World(string name, string seed) { m_name = name; m_seedName = seed; m_uid = new System.Random().Next(1, int.MaxValue) * 4096L + new System.Random().Next(4096); }
   /// The world of that name from the save folder, or a new one that is saved there.
   public static World GetCreateWorld(string name, FileHelpers.FileSource source) {
-    var file = Path.Combine(Utils.GetSaveDataPath(source), "worlds_local", name + ".fwl");
-    if (File.Exists(file)) return new World(name, name) { m_uid = long.Parse(File.ReadAllText(file)), m_fileSource = source };
-    var world = new World(name, name) { m_fileSource = source };
-    Directory.CreateDirectory(Path.GetDirectoryName(file)); File.WriteAllText(file, world.m_uid.ToString()); return world;
+    var world = new World(name, name) { m_fileSource = source }; var file = world.MetaFile;
+    if (File.Exists(file)) world.m_uid = long.Parse(File.ReadAllText(file)); else world.SaveMeta();
+    return world;
   }
+  string MetaFile => Path.Combine(Utils.GetSaveDataPath(m_fileSource), "worlds_local", m_name + ".fwl");
+  internal void SaveMeta() { Directory.CreateDirectory(Path.GetDirectoryName(MetaFile)); File.WriteAllText(MetaFile, m_uid.ToString()); }
 }
 
 public class Localization {

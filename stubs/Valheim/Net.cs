@@ -228,6 +228,14 @@ public class ZNet : MonoBehaviour {
   void Awake() {
     instance = this; m_world ??= new World("World", "seed");
     new ZDOMan(DateTime.Now.Ticks & 0x7fffffffffff | 1); new ZRoutedRpc(m_isServer);
+    if (m_isServer && File.Exists(WorldFile)) using (var reader = new BinaryReader(File.OpenRead(WorldFile))) ZDOMan.instance.Load(reader, reader.ReadInt32());
+  }
+  string WorldFile => Path.Combine(Utils.GetSaveDataPath(m_world.m_fileSource), "worlds_local", m_world.m_name + ".db");
+  /// The server writes its world's objects to the save folder when the game quits.
+  void OnApplicationQuit() {
+    if (!m_isServer || ZDOMan.instance == null) return;
+    m_world.SaveMeta();
+    using var writer = new BinaryWriter(File.Create(WorldFile)); writer.Write(1); ZDOMan.instance.Save(writer);
   }
   void Start() => Jotunn.Managers.SynchronizationManager.Synchronize();
   void OnDestroy() { if (instance == this) { instance = null; ZDOMan.instance = null; ZRoutedRpc.instance = null; } }
