@@ -70,7 +70,6 @@ namespace BepInEx.Logging {
     public void LogInfo(object data) => Log("Info", data);
     public void LogWarning(object data) => Log("Warning", data);
     public void LogError(object data) => Log("Error", data);
-    public void LogDebug(object data) => Log("Debug", data);
   }
 }
 

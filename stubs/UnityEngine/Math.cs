@@ -55,16 +55,10 @@ namespace UnityEngine {
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
     public static Vector3 Min(Vector3 a, Vector3 b) => new(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
-    public static Vector3 MoveTowards(Vector3 from, Vector3 to, float step) { var d = to - from; float m = d.magnitude; return m <= step || m == 0 ? to : from + d / m * step; }
     public static float Angle(Vector3 a, Vector3 b) {
       float d = (float)Math.Sqrt(a.sqrMagnitude * b.sqrMagnitude); if (d < 1e-15f) return 0;
       return (float)(Math.Acos(Mathf.Clamp(Dot(a, b) / d, -1, 1)) * Mathf.Rad2Deg);
     }
-  }
-
-  public struct Vector4 {
-    public float x, y, z, w;
-    public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
   }
 
   public struct Quaternion {
@@ -72,7 +66,6 @@ namespace UnityEngine {
     public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     public static Quaternion identity => new(0, 0, 0, 1);
     static Quaternion Axis(Vector3 axis, float degrees) { float h = degrees * Mathf.Deg2Rad * .5f, s = (float)Math.Sin(h); return new(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(h)); }
-    public static Quaternion AngleAxis(float angle, Vector3 axis) => Axis(axis.normalized, angle);
     public static Quaternion Euler(float x, float y, float z) => Axis(Vector3.up, y) * Axis(Vector3.right, x) * Axis(Vector3.forward, z);
     public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
     public static Quaternion operator *(Quaternion a, Quaternion b) => new(
@@ -132,7 +125,6 @@ namespace UnityEngine {
       return m;
     }
     public Vector3 MultiplyPoint3x4(Vector3 p) => new(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
-    public Vector3 MultiplyPoint(Vector3 p) { var v = MultiplyPoint3x4(p); float w = m30 * p.x + m31 * p.y + m32 * p.z + m33; return w == 0 || w == 1 ? v : v / w; }
     public Vector3 MultiplyVector(Vector3 v) => new(m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
     public Quaternion rotation {
       get {
@@ -173,8 +165,6 @@ namespace UnityEngine {
     public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
     public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
     public void Expand(float amount) => e += Vector3.one * amount * .5f;
-    public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
-    public bool Intersects(Bounds b) => min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
     public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
     public bool IntersectRay(Ray ray, out float distance) => Slab(ray.origin, ray.direction, min, max, out distance, out _);
     internal static bool Slab(Vector3 o, Vector3 d, Vector3 lo, Vector3 hi, out float distance, out int axis) {
@@ -234,8 +224,5 @@ namespace UnityEngine {
     public static float Sqrt(float v) => (float)Math.Sqrt(v);
     public static int CeilToInt(float v) => (int)Math.Ceiling(v);
     public static int FloorToInt(float v) => (int)Math.Floor(v);
-    public static int RoundToInt(float v) => (int)Math.Round(v);
-    public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float Sign(float v) => v >= 0 ? 1 : -1;
   }
 }

@@ -22,7 +22,6 @@ namespace UnityEngine {
     string objectName = "";
     public virtual string name { get => objectName; set => objectName = value ?? ""; }
     public HideFlags hideFlags;
-    public int GetInstanceID() => id;
     public static implicit operator bool(Object o) => o is not null && !o.destroyed;
     public static bool operator ==(Object a, Object b) { bool x = a, y = b; return !x && !y || x && y && ReferenceEquals(a, b); }
     public static bool operator !=(Object a, Object b) => !(a == b);
@@ -31,8 +30,6 @@ namespace UnityEngine {
     public override string ToString() => name + " (" + GetType().Name + ")";
     public static void Destroy(Object o) => Engine.Destroy(o);
     public static void Destroy(Object o, float delay) => Engine.Destroy(o);
-    public static void DestroyImmediate(Object o) => Engine.DestroyNow(o);
-    public static void DontDestroyOnLoad(Object o) { }
     public static T Instantiate<T>(T original) where T : Object => Engine.Clone(original, null, null, null, true);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Engine.Clone(original, null, position, rotation, true);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => Engine.Clone(original, parent, null, null, false);
@@ -59,14 +56,12 @@ namespace UnityEngine {
     public GameObject gameObject => this;
     public bool activeSelf => self;
     public bool activeInHierarchy => self && (transform.parentT == null || transform.parentT.go.activeInHierarchy);
-    internal bool IsAsset { get { var t = transform; while (t.parentT != null) t = t.parentT; return t.go.asset; } }
     internal bool InScene { get { if (destroyed) return false; for (var t = transform; ; t = t.parentT) { if (!t.go.self) return false; if (t.parentT == null) return !t.go.asset; } } }
     public void SetActive(bool value) { if (self == value) return; var before = Engine.Snapshot(this); self = value; Engine.Activation(before); }
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
     public Component AddComponent(Type type) {
       if (type == typeof(Transform) || type == typeof(RectTransform)) return transform;
       var c = (Component)Activator.CreateInstance(type, true); c.go = this; components.Add(c);
-      foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true)) if (!GetComponent(r.type)) AddComponent(r.type);
       Engine.Added(c); return c;
     }
     public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
@@ -112,9 +107,6 @@ namespace UnityEngine {
     public T[] GetComponentsInParent<T>(bool includeInactive = false) => go.GetComponentsInParent<T>(includeInactive);
   }
 
-  [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-  public sealed class RequireComponent : Attribute { public Type type; public RequireComponent(Type type) { this.type = type; } }
-
   public class Behaviour : Component {
     bool on = true;
     public bool enabled { get => on; set { if (on == value) return; on = value; Engine.Toggled(this); } }
@@ -128,13 +120,10 @@ namespace UnityEngine {
 
   public class MonoBehaviour : Behaviour {
     public Coroutine StartCoroutine(IEnumerator routine) => Engine.Start(this, routine);
-    public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-    public void StopAllCoroutines() { foreach (var c in Engine.routines.Where(c => c.owner == this)) c.done = true; }
     public void Invoke(string method, float time) => Engine.invokes.Add(new Engine.Timed { Owner = this, Method = method, At = Time.timeAsDouble + time });
     public void InvokeRepeating(string method, float time, float repeatRate) => Engine.invokes.Add(new Engine.Timed { Owner = this, Method = method, At = Time.timeAsDouble + time, Every = repeatRate });
     public void CancelInvoke() => Engine.invokes.RemoveAll(c => c.Owner == this);
     public void CancelInvoke(string method) => Engine.invokes.RemoveAll(c => c.Owner == this && c.Method == method);
-    public bool IsInvoking(string method) => Engine.invokes.Any(c => c.Owner == this && c.Method == method);
   }
 
   public class Transform : Component, IEnumerable {
@@ -145,7 +134,6 @@ namespace UnityEngine {
     public Vector3 localPosition { get => lp; set => lp = value; }
     public Quaternion localRotation { get => lr; set => lr = value; }
     public Vector3 localScale { get => ls; set => ls = value; }
-    public Vector3 localEulerAngles { get => lr.eulerAngles; set => lr = Quaternion.Euler(value); }
     public Vector3 position { get => parentT ? parentT.localToWorldMatrix.MultiplyPoint3x4(lp) : lp; set => lp = parentT ? parentT.InverseTransformPoint(value) : value; }
     public Quaternion rotation { get => parentT ? parentT.rotation * lr : lr; set => lr = parentT ? Quaternion.Inverse(parentT.rotation) * value : value; }
     public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
@@ -155,8 +143,6 @@ namespace UnityEngine {
     public Vector3 up => rotation * Vector3.up;
     public Transform parent { get => parentT; set => SetParent(value); }
     public Transform root => parentT ? parentT.root : this;
-    public int childCount => children.Count;
-    public Transform GetChild(int index) => children[index];
     public Matrix4x4 localToWorldMatrix => parentT ? parentT.localToWorldMatrix * Matrix4x4.TRS(lp, lr, ls) : Matrix4x4.TRS(lp, lr, ls);
     public Matrix4x4 worldToLocalMatrix {
       get {
@@ -168,10 +154,8 @@ namespace UnityEngine {
     }
     public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
     public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-    public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
     public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
     public Vector3 TransformDirection(Vector3 v) => rotation * v;
-    public Vector3 InverseTransformDirection(Vector3 v) => Quaternion.Inverse(rotation) * v;
     public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
     public void LookAt(Vector3 target) { var d = target - position; if (d.sqrMagnitude > 0) rotation = Quaternion.LookRotation(d); }
     public void LookAt(Transform target) => LookAt(target.position);
@@ -196,7 +180,6 @@ namespace UnityEngine {
 
   public static class Time {
     internal static double now;
-    public static float deltaTime => Engine.FrameStep;
     public static float fixedDeltaTime => Engine.FrameStep;
     public static float time => (float)now;
     public static double timeAsDouble => now;
@@ -208,18 +191,11 @@ namespace UnityEngine {
 
   public static class Application {
     public static bool isBatchMode => Environment.GetCommandLineArgs().Contains("-batchmode");
-    public static bool isPlaying => true;
     public static void Quit() => Quit(0);
     public static void Quit(int exitCode) { if (Engine.ExitCode != null) return; Engine.ExitCode = exitCode; foreach (var b in Engine.Live<MonoBehaviour>()) Engine.Call(b, "OnApplicationQuit"); }
   }
 
   public static class Resources {
     public static T[] FindObjectsOfTypeAll<T>() where T : Object => Engine.objects.Where(g => g).SelectMany(g => g.components).OfType<T>().Where(c => c).ToArray();
-  }
-
-  public static class Debug {
-    public static void Log(object message) => System.Console.WriteLine(message);
-    public static void LogWarning(object message) => System.Console.WriteLine(message);
-    public static void LogError(object message) => System.Console.Error.WriteLine(message);
   }
 }

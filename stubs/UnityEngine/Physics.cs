@@ -143,7 +143,6 @@ namespace UnityEngine {
   public static class LayerMask {
     static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "effect", "character", "piece", "terrain", "item", "ghost", "character_net", "static_solid", "Default_small", "vehicle", "piece_nonsolid", "character_noenv", "viewblock", "character_ghost", "hitbox", "skybox", "WaterVolume", "smoke", "weapon", "blocker", "pathblocker", "", "", "" };
     public static int NameToLayer(string name) => Array.IndexOf(names, name);
-    public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] : "";
     public static int GetMask(params string[] layers) => layers.Select(NameToLayer).Where(i => i >= 0).Aggregate(0, (m, i) => m | 1 << i);
   }
 

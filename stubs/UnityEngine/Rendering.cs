@@ -40,7 +40,6 @@ namespace UnityEngine {
     public void SetVertices(List<Vector3> list) => vertices = list.ToArray();
     public void GetVertices(List<Vector3> list) { list.Clear(); list.AddRange(v); }
     public void SetTriangles(List<int> list, int submesh) { while (subs.Count <= submesh) subs.Add(Array.Empty<int>()); subs[submesh] = list.ToArray(); RecalculateBounds(); }
-    public int[] GetTriangles(int submesh) => (int[])subs[submesh].Clone();
     public void SetUVs(int channel, List<Vector2> list) => uvs = list.ToArray();
     public void RecalculateBounds() { if (v.Length == 0) { bounds = default; return; } var b = new Bounds(v[0], Vector3.zero); foreach (var p in v) b.Encapsulate(p); bounds = b; }
     public void RecalculateNormals() {
@@ -106,7 +105,6 @@ namespace UnityEngine {
     public void SetInt(string property, int value) => values[property] = (float)value;
     public int GetInt(string property) => (int)GetFloat(property);
     public void SetColor(string property, Color value) => values[property] = value;
-    public void SetTexture(string property, Texture value) => values[property] = value;
     public Texture GetTexture(string property) => values.TryGetValue(property, out var v) ? v as Texture : null;
     public string[] GetTexturePropertyNames() => values.Where(x => x.Value is Texture).Select(x => x.Key).ToArray();
     public void EnableKeyword(string keyword) => keywords.Add(keyword);

@@ -55,7 +55,6 @@ namespace UnityEngine.Events {
   public class UnityEvent {
     readonly List<UnityAction> listeners = new();
     public void AddListener(UnityAction call) => listeners.Add(call);
-    public void RemoveListener(UnityAction call) => listeners.Remove(call);
     public void Invoke() { foreach (var l in listeners.ToArray()) l(); }
   }
 }
@@ -109,7 +108,7 @@ namespace UnityEngine.UI {
   public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
   public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
   public class LayoutElement : Behaviour { public float preferredWidth = -1, preferredHeight = -1, flexibleWidth = -1, flexibleHeight = -1; }
-  public class ContentSizeFitter : Behaviour { public enum FitMode { Unconstrained, MinSize, PreferredSize } public FitMode verticalFit, horizontalFit; }
+  public class ContentSizeFitter : Behaviour { public enum FitMode { Unconstrained, MinSize, PreferredSize } public FitMode verticalFit; }
 }
 
 namespace TMPro {

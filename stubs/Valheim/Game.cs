@@ -47,7 +47,6 @@ public class Localization {
   string m_language = "English";
   internal readonly Dictionary<string, Dictionary<string, string>> words = new();
   public string GetSelectedLanguage() => m_language;
-  public void SetLanguage(string language) => m_language = language;
   /// Replaces each $token by its translation in the selected language, else in English.
   public string Localize(string text) =>
     System.Text.RegularExpressions.Regex.Replace(text ?? "", @"\$(\w+)", m => Word(m_language, m.Groups[1].Value) ?? Word("English", m.Groups[1].Value) ?? m.Value);

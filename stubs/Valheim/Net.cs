@@ -28,30 +28,21 @@ public class ZPackage {
   public ZPackage() { writer = new BinaryWriter(stream, Encoding.UTF8); reader = new BinaryReader(stream, Encoding.UTF8); }
   public ZPackage(byte[] data) : this() { writer.Write(data); stream.Position = 0; }
   public void Write(int v) => writer.Write(v);
-  public void Write(uint v) => writer.Write(v);
   public void Write(long v) => writer.Write(v);
   public void Write(float v) => writer.Write(v);
   public void Write(bool v) => writer.Write(v);
   public void Write(string v) => writer.Write(v ?? "");
-  public void Write(byte[] v) { writer.Write(v.Length); writer.Write(v); }
   public void Write(ZDOID v) { writer.Write(v.UserID); writer.Write(v.ID); }
   public void Write(Vector3 v) { writer.Write(v.x); writer.Write(v.y); writer.Write(v.z); }
-  public void Write(Quaternion v) { writer.Write(v.x); writer.Write(v.y); writer.Write(v.z); writer.Write(v.w); }
-  public void Write(ZPackage v) => Write(v.GetArray());
   public int ReadInt() => reader.ReadInt32();
-  public uint ReadUInt() => reader.ReadUInt32();
   public long ReadLong() => reader.ReadInt64();
   public float ReadSingle() => reader.ReadSingle();
   public bool ReadBool() => reader.ReadBoolean();
   public string ReadString() => reader.ReadString();
-  public byte[] ReadByteArray() => reader.ReadBytes(reader.ReadInt32());
   public ZDOID ReadZDOID() => new(reader.ReadInt64(), reader.ReadUInt32());
   public Vector3 ReadVector3() => new(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
-  public Quaternion ReadQuaternion() => new(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
-  public ZPackage ReadPackage() => new(ReadByteArray());
   public byte[] GetArray() => stream.ToArray();
   public int GetPos() => (int)stream.Position;
-  public void SetPos(int position) => stream.Position = position;
   public int Size() => (int)stream.Length;
 }
 
@@ -59,7 +50,6 @@ public struct ZDOID : IEquatable<ZDOID> {
   public long UserID; public uint ID;
   public static readonly ZDOID None = default;
   public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-  public bool IsNone() => UserID == 0 && ID == 0;
   public static bool operator ==(ZDOID a, ZDOID b) => a.UserID == b.UserID && a.ID == b.ID;
   public static bool operator !=(ZDOID a, ZDOID b) => !(a == b);
   public bool Equals(ZDOID other) => this == other;
@@ -129,7 +119,6 @@ public class ZDO {
   public long GetOwner() => owner;
   public void SetOwner(long uid) => owner = uid;
   public bool IsOwner() => owner == ZDOMan.GetSessionID();
-  public bool HasOwner() => owner != 0;
 
   internal void Save(BinaryWriter w) {
     w.Write(prefab); w.Write(position.x); w.Write(position.y); w.Write(position.z); w.Write(rotation.x); w.Write(rotation.y); w.Write(rotation.z); w.Write(rotation.w);
@@ -247,7 +236,6 @@ public class ZNet : MonoBehaviour {
   public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
   public List<ZNetPeer> GetPeers() => m_peers;
   public void SetReferencePosition(Vector3 position) => reference = position;
-  public Vector3 GetReferencePosition() => reference;
 }
 
 public class ZRoutedRpc {
@@ -260,7 +248,6 @@ public class ZRoutedRpc {
   public ZRoutedRpc(bool server) { instance = this; }
   public void Register(string name, Action<long> f) => Add(name, (s, a) => f(s));
   public void Register<T>(string name, Action<long, T> f) => Add(name, (s, a) => f(s, (T)a[0]));
-  public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, (s, a) => f(s, (T)a[0], (U)a[1]));
   void Add(string name, Action<long, object[]> f) { m_functions[name.GetStableHashCode()] = f; names[name.GetStableHashCode()] = name; }
   public void InvokeRoutedRPC(string method, params object[] parameters) => InvokeRoutedRPC(Everybody, method, parameters);
   public void InvokeRoutedRPC(long targetPeerID, string method, params object[] parameters) {
@@ -294,10 +281,8 @@ public class ZNetView : MonoBehaviour {
   public bool IsValid() => m_zdo != null && m_zdo.IsValid();
   public bool IsOwner() => IsValid() && m_zdo.IsOwner();
   public void ResetZDO() => m_zdo = null;
-  public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
   public void Register(string name, Action<long> f) => functions[name] = (s, a) => f(s);
   public void Register<T>(string name, Action<long, T> f) => functions[name] = (s, a) => f(s, (T)a[0]);
-  public void Register<T, U>(string name, Action<long, T, U> f) => functions[name] = (s, a) => f(s, (T)a[0], (U)a[1]);
   public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(m_zdo?.GetOwner() ?? Everybody, method, parameters);
   /// Runs the view's handler when addressed to this session or to everybody; a call for another peer waits in ZRoutedRpc.Outbox.
   public void InvokeRPC(long targetID, string method, params object[] parameters) {
