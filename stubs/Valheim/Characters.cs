@@ -41,7 +41,7 @@ public class Character : MonoBehaviour, Hoverable {
   }
   [MethodImpl(MethodImplOptions.NoInlining)]
   void UpdateLayer() { int layer = LayerMask.NameToLayer(IsPlayer() ? "character" : "character_net"); if (gameObject.layer != layer) gameObject.layer = layer; }
-  /// Walks along the move direction and lets an unheld body fall onto ground, or float at the water surface.
+  /// Walks along the move direction, stepping up onto ground below its head, and lets an unheld body fall onto ground or float at the water surface.
   [MethodImpl(MethodImplOptions.NoInlining)]
   void UpdateMotion(float dt) {
     if (m_body && m_body.isKinematic) return;
@@ -57,7 +57,7 @@ public class Character : MonoBehaviour, Hoverable {
   void UpdateGroundTilt(float dt) { if (IsPlayer()) return; var e = transform.eulerAngles; if (Math.Abs(e.x) > .01f && Math.Abs(e.x - 360) > .01f || Math.Abs(e.z) > .01f && Math.Abs(e.z - 360) > .01f) transform.rotation = Quaternion.Euler(0, e.y, 0); }
   float GroundBelow(Vector3 p) {
     float best = float.NegativeInfinity;
-    foreach (var hit in Physics.RaycastAll(p + Vector3.up * 1.5f, Vector3.down, 200, LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle"), QueryTriggerInteraction.Ignore))
+    foreach (var hit in Physics.RaycastAll(p + Vector3.up * (GetHeight() + .5f), Vector3.down, 200, LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle"), QueryTriggerInteraction.Ignore))
       if (!hit.collider.transform.IsChildOf(transform)) best = Math.Max(best, hit.point.y);
     return best;
   }
