@@ -53,9 +53,10 @@ public sealed class Session {
     return said + Console();
   }
 
-  /// A boat goes on the water in front of the shore; anything else stands beside the player.
+  /// A boat goes on the water in front of the shore, an item into the player's inventory; anything else stands beside the player.
   public GameObject Spawn(string prefab) {
     var source = PrefabManager.Instance.GetPrefab(prefab) ?? throw new ArgumentException("No prefab " + prefab);
+    if (source.GetComponent<ItemDrop>()) { Player.GetInventory().AddItem(prefab, 1, 1, 0, 0L, ""); return source; }
     bool boat = source.GetComponent<Ship>();
     int placed = UnityEngine.Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Length;
     var at = boat ? new Vector3(Player.transform.position.x, 30, source.name == "VikingShip" ? 7 : 10) : Player.transform.position + new Vector3(placed % 5 * 2.5f - 5, 0, -3);
