@@ -1,6 +1,6 @@
-// Only the stand-in has this class: the frame loop that Unity runs without a public name. Each Step advances the
-// simulated clock by one fixed step and calls Start, FixedUpdate, Update, coroutines, Invoke, LateUpdate, then
-// ends the frame by destroying what was destroyed during it.
+// Stand-in for Unity's frame loop (UnityEngine), which Unity runs without a public name: only the stand-in has this
+// class. Each Step advances the simulated clock by one fixed step and calls Start, FixedUpdate, Update, coroutines,
+// Invoke, LateUpdate, then ends the frame by destroying what was destroyed during it.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -105,6 +105,7 @@ namespace UnityEngine {
     public void SetInt(string property, int value) => values[property] = (float)value;
     public int GetInt(string property) => (int)GetFloat(property);
     public void SetColor(string property, Color value) => values[property] = value;
+    public void SetTexture(string property, Texture value) => values[property] = value;
     public Texture GetTexture(string property) => values.TryGetValue(property, out var v) ? v as Texture : null;
     public string[] GetTexturePropertyNames() => values.Where(x => x.Value is Texture).Select(x => x.Key).ToArray();
     public void EnableKeyword(string keyword) => keywords.Add(keyword);

@@ -8,7 +8,10 @@ static class Prefabs {
   internal static readonly List<GameObject> Catalog = new();
   internal static GameObject Find(string name) => Jotunn.Managers.PrefabManager.Instance.Custom.FirstOrDefault(p => p && p.name == name) ?? Catalog.FirstOrDefault(p => p && p.name == name);
   static readonly Dictionary<string, Material> materials = new();
-  static Material Mat(string name, string shader = "Custom/Piece") { if (!materials.TryGetValue(name, out var m) || !m) materials[name] = m = new Material(Shader.Find(shader)) { name = name }; return m; }
+  static Material Mat(string name, string shader = "Custom/Piece") {
+    if (materials.TryGetValue(name, out var m) && m) return m;
+    materials[name] = m = new Material(Shader.Find(shader)) { name = name }; m.SetTexture("_MainTex", new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name }); return m;
+  }
 
   internal static void Build() {
     if (Catalog.Any(p => p)) return;
