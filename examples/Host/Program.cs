@@ -1,5 +1,5 @@
 // The host's part: BepInEx loads Beastferry inside Valheim, the player starts a world, and each typed line is either
-// one of the few things a player does (spawn, tame, use, click, key, wait, screen) or a line for the game's console.
+// one of the few things a player does (spawn, tame, use, go, click, key, wait, screen) or a line for the game's console.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -43,6 +43,7 @@ public sealed class Session {
       "spawn" => Spawn(words[1]).name,
       "tame" => "Tamed: " + string.Join(", ", Near(10).Where(c => !c.IsTamed()).Select(c => { c.SetTamed(true); return c.GetHoverName(); })),
       "use" => Use(rest),
+      "go" => Go(rest),
       "click" => Click(rest),
       "key" => Key(rest),
       "wait" => Wait(float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture)),
@@ -68,10 +69,20 @@ public sealed class Session {
 
   public IEnumerable<Character> Near(float range) => Character.GetAllCharacters().Where(c => c && !c.IsPlayer() && Vector3.Distance(c.transform.position, Player.transform.position) <= range).ToArray();
 
+  Transform Nearest(string name) => UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.name.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0 && t.GetComponentInParent<Interactable>() != null)
+    .OrderBy(t => Vector3.Distance(t.position, Player.transform.position)).FirstOrDefault();
+
+  /// Walks the player to a metre and a half from the nearest thing of that name, onto whatever it stands on.
+  string Go(string name) {
+    var target = Nearest(name); if (!target) return "Nothing called " + name + " here.";
+    var away = Player.transform.position - target.position; away.y = 0;
+    Player.transform.position = target.position + away.normalized * 1.5f + Vector3.up * .5f;
+    return "Went to " + target.name;
+  }
+
   /// Turns the player toward the nearest thing of that name and uses what the player then looks at.
   public string Use(string name) {
-    var target = UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.name.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0 && t.GetComponentInParent<Interactable>() != null)
-      .OrderBy(t => Vector3.Distance(t.position, Player.transform.position)).FirstOrDefault();
+    var target = Nearest(name);
     if (!target) return "Nothing called " + name + " here.";
     var upright = Player.transform.rotation;
     Player.transform.rotation = Quaternion.LookRotation(target.position - Player.GetEyePoint());
@@ -103,7 +114,7 @@ public sealed class Session {
     return lines.Length == 0 ? "" : "\n" + string.Join("\n", lines);
   }
 
-  static IEnumerable<GameObject> Windows() => new[] { GUIManager.CustomGUIFront }.Where(g => g && g.activeInHierarchy);
+  static IEnumerable<GameObject> Windows() => new[] { GUIManager.CustomGUIFront, InventoryGui.IsVisible() ? InventoryGui.instance.gameObject : null }.Where(g => g && g.activeInHierarchy);
   public IEnumerable<UnityEngine.UI.Button> Buttons() => Windows().SelectMany(w => w.GetComponentsInChildren<UnityEngine.UI.Button>());
   static string Label(UnityEngine.UI.Button b) => b.GetComponentInChildren<UnityEngine.UI.Text>()?.text ?? "";
 
@@ -132,7 +143,7 @@ public sealed class Session {
     }
     var session = new Session();
     session.Start(root);
-    System.Console.WriteLine("World started. Type a console command (bf_status, help, ...) or: spawn <prefab>, tame, use <name>, click <label>, key <key>, wait <seconds>, screen, quit (saves the world).");
+    System.Console.WriteLine("World started. Type a console command (bf_status, help, ...) or: spawn <prefab>, tame, use <name>, go <name>, click <label>, key <key>, wait <seconds>, screen, quit (saves the world).");
     for (string line; (line = System.Console.ReadLine()) != null && line.Trim() != "quit";) {
       try { System.Console.WriteLine(session.Do(line)); } catch (Exception e) { System.Console.WriteLine(e.Message); }
     }

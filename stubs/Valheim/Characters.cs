@@ -78,7 +78,7 @@ public class Character : MonoBehaviour, Hoverable {
   public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
   public float GetRadius() { var c = GetComponent<CapsuleCollider>(); return c ? c.radius : .5f; }
   public float GetHeight() { var c = GetComponent<CapsuleCollider>(); return c ? c.height : 2; }
-  public Vector3 GetEyePoint() => transform.position + transform.up * GetHeight() * .9f;
+  public Vector3 GetEyePoint() => transform.position + Vector3.up * GetHeight() * .9f;
   [MethodImpl(MethodImplOptions.NoInlining)]
   public void SetLevel(int level) { if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_level, level); }
   public int GetLevel() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, 1) : 1;

@@ -159,7 +159,24 @@ public class InventoryGui : MonoBehaviour {
   public TMPro.TMP_Text m_containerName;
   Container m_currentContainer;
   bool m_visible;
+  readonly List<GameObject> items = new();
+  string shown = "";
   void Awake() => instance = this;
+  void Start() { Button("Take all", OnTakeAll); Button("Place stacks", OnStackAll); }
+  GameObject Button(string label, UnityEngine.Events.UnityAction click) {
+    var button = new GameObject(label, typeof(RectTransform), typeof(Image), typeof(Button)); button.transform.SetParent(m_container, false);
+    var text = new GameObject("Text", typeof(RectTransform), typeof(Text)); text.transform.SetParent(button.transform, false); text.GetComponent<Text>().text = label;
+    button.GetComponent<Button>().onClick.AddListener(click); return button;
+  }
+  /// One button per stack, the player's and the open container's: a click moves that stack across.
+  void ShowItems() {
+    var player = Player.m_localPlayer;
+    var stacks = (player ? player.GetInventory().GetAllItems().Select(i => (i, "yours")) : Enumerable.Empty<(ItemDrop.ItemData, string)>())
+      .Concat(m_currentContainer ? m_currentContainer.GetInventory().GetAllItems().Select(i => (i, "stored")) : Enumerable.Empty<(ItemDrop.ItemData, string)>()).ToArray();
+    var key = string.Join("|", stacks.Select(s => s.Item1.GetHashCode() + ":" + s.Item1.m_stack + s.Item2)); if (key == shown) return; shown = key;
+    foreach (var b in items) Destroy(b); items.Clear();
+    foreach (var (item, where) in stacks) items.Add(Button(Utils.GetPrefabName(item.m_dropPrefab) + " ×" + item.m_stack + " · " + where, () => OnSelectedItem(item)));
+  }
   void OnDestroy() { if (instance == this) instance = null; }
   public static bool IsVisible() => instance && instance.m_visible;
   public void Show(Container container, int activeGroup = 1) {
@@ -173,6 +190,7 @@ public class InventoryGui : MonoBehaviour {
     if (!m_visible) return;
     if (ZInput.GetKeyDown(KeyCode.Escape) || ZInput.GetKeyDown(KeyCode.Tab)) { Hide(); return; }
     if (Player.m_localPlayer) UpdateContainer(Player.m_localPlayer);
+    ShowItems();
   }
   /// Keeps the open container while the player stays within reach of it.
   [MethodImpl(MethodImplOptions.NoInlining)]
