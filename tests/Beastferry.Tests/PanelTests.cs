@@ -42,7 +42,7 @@ public class PanelTests {
     world.Player.transform.rotation = Quaternion.LookRotation(ship.transform.TransformPoint(new Vector3(1.5f, .75f, -5)) - world.Player.GetEyePoint());
     world.Do("key F6");
     Assert.True(GUIManager.InputBlocked && GUIManager.CustomGUIFront.transform.Find("Beastferry passengers").gameObject.activeSelf);
-    world.Do("click ×"); world.Player.transform.position = ship.transform.TransformPoint(new Vector3(1, .5f, -2)); world.Do("use piece_chest");
+    world.Do("click ×"); world.Player.transform.position = ship.transform.TransformPoint(new Vector3(-1.4f, .5f, -2)); world.Do("use piece_chest");
     Assert.True(InventoryGui.IsVisible() && GUIManager.CustomGUIFront.transform.Find("Beastferry passengers").gameObject.activeSelf);
     world.Do("key Escape");
     Assert.False(InventoryGui.IsVisible() || GUIManager.CustomGUIFront.transform.Find("Beastferry passengers"));
