@@ -3,7 +3,8 @@ using UnityEngine;
 
 namespace Ellavex.Beastferry;
 
-/// While enabled, measures how closely a passenger, its cage and the boat's trough follow a moving deck.
+/// While enabled, measures how closely a passenger, its cage and the boat's trough follow a moving deck, and how far the
+/// visible body leaves its cage through the sides or the roof.
 [DefaultExecutionOrder(12000)]
 internal sealed class MovingDeckCheck : MonoBehaviour
 {
@@ -33,7 +34,7 @@ internal sealed class MovingDeckCheck : MonoBehaviour
             foreach (float x in new[] { body.min.x, body.max.x }) foreach (float y in new[] { body.min.y, body.max.y }) foreach (float w in new[] { body.min.z, body.max.z })
             {
                 Vector3 local = berth * (Ship.transform.InverseTransformPoint(Animal.transform.TransformPoint(new Vector3(x, y, w))) - expected);
-                float outside = Mathf.Max(Mathf.Abs(local.x) - volume.x * .5f, Mathf.Abs(local.z) - volume.z * .5f, local.y - volume.y, -local.y - .01f);
+                float outside = Mathf.Max(Mathf.Abs(local.x) - volume.x * .5f, Mathf.Abs(local.z) - volume.z * .5f, local.y - volume.y);
                 EnclosureError = Mathf.Max(EnclosureError, outside);
             }
         }

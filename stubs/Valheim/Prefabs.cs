@@ -67,7 +67,13 @@ static class Prefabs {
     var animator = visual.AddComponent<Animator>(); animator.runtimeAnimatorController = new RuntimeAnimatorController { name = name };
     foreach (var f in new[] { "forward_speed", "sideway_speed", "turn_speed" }) animator.Declare(f, AnimatorControllerParameterType.Float);
     foreach (var b in new[] { "inWater", "onGround", "falling", "flying" }) animator.Declare(b, AnimatorControllerParameterType.Bool);
-    Shape(visual.transform, "Body", size, Vector3.up * size.y * .5f, Mat(name.ToLowerInvariant(), "Standard"));
+    var spine = new GameObject("Spine").transform; spine.SetParent(visual.transform, false);
+    var foot = new GameObject("Foot").transform; foot.SetParent(visual.transform, false);
+    var body = new GameObject("Body").AddComponent<SkinnedMeshRenderer>(); body.transform.SetParent(visual.transform, false);
+    var mesh = Mesh.Cube(size, Vector3.up * size.y * .5f); mesh.name = name;
+    mesh.boneWeights = mesh.vertices.Select(v => new BoneWeight { boneIndex0 = v.y < size.y * .25f ? 1 : 0, weight0 = 1 }).ToArray();
+    mesh.bindposes = new[] { Matrix4x4.identity, Matrix4x4.identity };
+    body.sharedMesh = mesh; body.bones = new[] { spine, foot }; body.sharedMaterial = Mat(name.ToLowerInvariant(), "Standard");
     return g;
   }
   static GameObject Piece(string name, Vector3 size, bool standsAlone) {

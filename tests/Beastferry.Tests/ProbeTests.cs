@@ -35,6 +35,9 @@ public class ProbeTests {
       Assert.Contains("RESULT passed=True", File.ReadAllText(Report(phase)));
     }
     Assert.Contains("Saved Moose automatically reconnects to its original boat", File.ReadAllText(Report("load")));
+    (code, _) = Game(root, "-batchmode", "-beastferry-worldtest", "-savedir", saves);
+    Assert.Equal(0, code);
+    Assert.Contains("RESULT passed=True", File.ReadAllText(Path.Combine(root, "BepInEx", "beastferry-worldtest.txt")));
     (code, _) = Game(root, "-batchmode", "-beastferry-selftest");
     Assert.Contains("RESULT passed=", File.ReadAllText(Path.Combine(root, "BepInEx", "beastferry-selftest.txt")));
   }
