@@ -23,6 +23,8 @@ public class PanelTests {
     var screen = world.Do("screen");
     Assert.True(GUIManager.InputBlocked && GUIManager.CustomGUIFront.transform.Find("Beastferry passengers").gameObject.activeSelf);
     Assert.Contains("Mounts 0 / 1\nCompanions 0 / 2\nNearby animals\n[○]\nBjorn · Not following this player\n[Board]", screen);
+    LocalPreferences.Current.scale = .8f; world.Do("wait 0.1");
+    Assert.Equal(.8f, GUIManager.CustomGUIFront.transform.Find("Beastferry passengers").localScale.x, 3);
     world.Do("click Board"); world.Do("wait 1");
     Assert.Contains("Mounts 1 / 1\n[]\nBjorn", world.Do("screen"));
     Assert.Contains("Animal boarded.\n[Board my followers", world.Do("screen"));
@@ -91,6 +93,13 @@ public class PanelTests {
     var walls = ship.GetComponentsInChildren<CageContacts>().Single().GetComponentsInChildren<Collider>();
     Assert.Equal(6, walls.Count(c => c.enabled && !c.isTrigger));
     Assert.Contains("\"visible\":true", File.ReadAllText(PreferencesFile(world)));
+    var cage = ship.GetComponentsInChildren<CageContacts>().Single().transform.parent.GetComponentsInChildren<Renderer>().Where(r => r.enabled).ToArray();
+    world.Player.transform.SetPositionAndRotation(ship.transform.TransformPoint(new Vector3(0, .5f, .5f)), Quaternion.Euler(-30, 0, 0));
+    world.Do("wait 0.5");
+    Assert.True(cage.All(r => r.sharedMaterials.All(m => m.renderQueue == 3000 && m.color.a == .25f)));
+    world.Player.transform.SetPositionAndRotation(new Vector3(0, 31, -4), Quaternion.identity);
+    world.Do("wait 1");
+    Assert.True(cage.All(r => r.sharedMaterials.All(m => m.renderQueue == 2000)));
     world.Do("click Hide cage"); world.Do("wait 1");
     Assert.Empty(ship.GetComponentsInChildren<CageContacts>());
     Assert.Contains("\"visible\":false", File.ReadAllText(PreferencesFile(world)));
