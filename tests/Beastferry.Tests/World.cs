@@ -38,5 +38,6 @@ sealed class World : IDisposable {
     for (int i = 0; i < 500 && Network.Pending(token); i++) Engine.Step();
     return PassengerPanel.Status;
   }
-  public void Dispose() { Engine.Reset(); System.Console.SetOut(console); }
+  /// Ends the game; a test fails when anything the game ran during a frame threw.
+  public void Dispose() { var thrown = string.Join("\n", Engine.Exceptions); Engine.Reset(); System.Console.SetOut(console); Xunit.Assert.Equal("", thrown); }
 }
