@@ -45,7 +45,7 @@ namespace Ellavex.Taming {
     public void RequestOpen(InventoryGui gui) { if (gui && Equipped && Player.m_localPlayer) m_nview.InvokeRPC("Taming_RequestPacks", Player.m_localPlayer.GetPlayerID()); }
     /// The requesting player may open the bags unless another player holds a live lease.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Sender(long player) => player != 0 && (Holder() == 0 || Holder() == player);
+    public bool Sender(long player) { long holder = Holder(); return player != 0 && (holder == 0 || holder == player); }
     internal long Holder() { var z = m_nview.GetZDO(); return ZNet.instance && z.GetLong(Until, 0) > ZNet.instance.GetTime().Ticks ? z.GetLong(Lease, 0) : 0; }
     void Hold(long player) { var z = m_nview.GetZDO(); z.Set(Lease, player); z.Set(Until, player == 0 ? 0 : ZNet.instance.GetTime().Ticks + TimeSpan.FromSeconds(LeaseSeconds).Ticks); }
     void RPC_RequestPacks(long sender, long player) {

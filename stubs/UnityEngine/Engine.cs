@@ -12,7 +12,6 @@ namespace UnityEngine {
     public static float FrameStep = .02f;
     public static int? ExitCode;
     public static readonly List<Exception> Exceptions = new();
-    public static event Action Resetting;
     internal static readonly List<GameObject> objects = new();
     internal static readonly List<MonoBehaviour> behaviours = new();
     internal static readonly List<Coroutine> routines = new();
@@ -26,7 +25,7 @@ namespace UnityEngine {
     sealed class Scope : IDisposable { bool done; public void Dispose() { if (!done) assetScope--; done = true; } }
 
     public static void Step() {
-      Time.now += FrameStep; Time.frameCount++;
+      Time.now += FrameStep;
       var list = Ordered();
       foreach (var b in list) if (Live(b) && !b.started) { b.started = true; Call(b, "Start"); }
       foreach (var b in list) if (Live(b)) Call(b, "FixedUpdate");
@@ -48,7 +47,6 @@ namespace UnityEngine {
     public static void Reset() {
       foreach (var g in objects.ToArray()) if (g && g.transform.parentT == null) Destroy(g);
       EndFrame();
-      Resetting?.Invoke();
       objects.Clear(); behaviours.Clear(); routines.Clear(); invokes.Clear(); doomed.Clear(); Exceptions.Clear(); ExitCode = null;
       Physics.ignored.Clear(); Input.Release();
     }
@@ -125,13 +123,14 @@ namespace UnityEngine {
       if (!o) return;
       if (o is GameObject g) {
         foreach (var t in g.transform.children.ToArray()) DestroyNow(t.go);
-        foreach (var c in g.components.ToArray()) if (c) { if (c.go.InScene) Sleep(c); if (c.awoken) Call(c, "OnDestroy"); c.destroyed = true; }
+        foreach (var c in g.components.ToArray()) if (c) End(c);
         g.transform.parentT?.children.Remove(g.transform); g.destroyed = true; objects.Remove(g);
       } else if (o is Component c) {
         if (c is Transform) { DestroyNow(c.go); return; }
-        if (c.go.InScene) Sleep(c); if (c.awoken) Call(c, "OnDestroy"); c.destroyed = true; c.go.components.Remove(c);
+        End(c); c.go.components.Remove(c);
       } else o.destroyed = true;
     }
+    static void End(Component c) { if (c.go.InScene) Sleep(c); if (c.awoken) Call(c, "OnDestroy"); c.destroyed = true; }
 
     internal static List<T> Live<T>() {
       var list = new List<T>();
@@ -151,7 +150,7 @@ namespace UnityEngine {
       if (parent) { copy.transform.parentT = parent; parent.children.Add(copy.transform); if (stays) { var t = source.transform; copy.transform.position = t.position; copy.transform.rotation = t.rotation; } }
       if (position.HasValue) copy.transform.position = position.Value;
       if (rotation.HasValue) copy.transform.rotation = rotation.Value;
-      objects.AddRange(map.Values.OfType<GameObject>().Where(g => !objects.Contains(g)));
+      objects.AddRange(map.Values.OfType<GameObject>());
       foreach (var b in map.Values.OfType<MonoBehaviour>()) behaviours.Add(b);
       if (copy.InScene) Walk(copy, g => { if (g.InScene) foreach (var c in g.components.ToArray()) if (c) Wake(c); });
       return original is Component ? (T)map[original] : (T)(Object)copy;
@@ -165,7 +164,7 @@ namespace UnityEngine {
         if (!c) continue;
         var d = (Component)shallow.Invoke(c, null);
         d.id = Object.NextId(); d.go = copy; d.awoken = d.enabledCalled = d.started = false; d.doomed = false;
-        if (d is Transform t) { typeof(Transform).GetField("children", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(t, new List<Transform>()); t.parentT = null; }
+        if (d is Transform t) { t.children = new List<Transform>(); t.parentT = null; }
         if (d is ICloneState s) s.CloneState();
         copy.components.Add(d); map[c] = d;
       }

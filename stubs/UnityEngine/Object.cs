@@ -130,7 +130,7 @@ namespace UnityEngine {
     internal Vector3 lp, ls = Vector3.one;
     internal Quaternion lr = Quaternion.identity;
     internal Transform parentT;
-    internal readonly List<Transform> children = new();
+    internal List<Transform> children = new();
     public Vector3 localPosition { get => lp; set => lp = value; }
     public Quaternion localRotation { get => lr; set => lr = value; }
     public Vector3 localScale { get => ls; set => ls = value; }
@@ -186,7 +186,6 @@ namespace UnityEngine {
     public static float unscaledTime => (float)now;
     public static float realtimeSinceStartup => (float)now;
     public static double realtimeSinceStartupAsDouble => now;
-    public static int frameCount { get; internal set; }
   }
 
   public static class Application {

@@ -23,7 +23,7 @@ namespace UnityEngine {
     public bool isTrigger;
     public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     internal bool Active => on && go && go.InScene;
-    public Bounds bounds { get { var b = new Bounds(Corners()[0], Vector3.zero); foreach (var p in Corners()) b.Encapsulate(p); return b; } }
+    public Bounds bounds { get { var corners = Corners(); var b = new Bounds(corners[0], Vector3.zero); foreach (var p in corners) b.Encapsulate(p); return b; } }
     public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance) {
       hit = default;
       if (!Active || !Cast(ray.origin, ray.direction, out float t, out var n) || t > maxDistance) return false;
@@ -32,11 +32,7 @@ namespace UnityEngine {
     internal abstract bool Cast(Vector3 origin, Vector3 direction, out float distance, out Vector3 normal);
     internal abstract Vector3 Closest(Vector3 p);
     internal abstract Vector3[] Corners();
-    internal virtual float Distance(Vector3 a, Vector3 b) {
-      var q = Geometry.OnSegment(a, b, Closest((a + b) * .5f));
-      for (int i = 0; i < 32; i++) { var c = Closest(q); var next = Geometry.OnSegment(a, b, c); if ((next - q).sqrMagnitude < 1e-10f) break; q = next; }
-      return (Closest(q) - q).magnitude;
-    }
+    internal virtual float Distance(Vector3 a, Vector3 b) => Geometry.SegmentTo(a, b, Closest);
     internal static Vector3 Normal(Matrix4x4 worldToLocal, Vector3 local) =>
       new Vector3(worldToLocal.m00 * local.x + worldToLocal.m10 * local.y + worldToLocal.m20 * local.z,
         worldToLocal.m01 * local.x + worldToLocal.m11 * local.y + worldToLocal.m21 * local.z,
@@ -119,11 +115,7 @@ namespace UnityEngine {
     }
     internal override float Distance(Vector3 p, Vector3 q) {
       float best = float.PositiveInfinity;
-      foreach (var (a, b, c) in Triangles()) {
-        var s = Geometry.OnSegment(p, q, (a + b + c) / 3);
-        for (int i = 0; i < 24; i++) { var t = Geometry.OnTriangle(s, a, b, c); var next = Geometry.OnSegment(p, q, t); if ((next - s).sqrMagnitude < 1e-10f) break; s = next; }
-        best = Math.Min(best, (Geometry.OnTriangle(s, a, b, c) - s).magnitude);
-      }
+      foreach (var (a, b, c) in Triangles()) best = Math.Min(best, Geometry.SegmentTo(p, q, x => Geometry.OnTriangle(x, a, b, c)));
       return best;
     }
     internal override Vector3[] Corners() { var list = Triangles().SelectMany(t => new[] { t.Item1, t.Item2, t.Item3 }).ToArray(); return list.Length > 0 ? list : new[] { transform.position }; }
@@ -166,6 +158,12 @@ namespace UnityEngine {
   }
 
   static class Geometry {
+    /// Distance from a segment to a convex shape given by its closest-point function: projects back and forth until the points settle.
+    internal static float SegmentTo(Vector3 a, Vector3 b, Func<Vector3, Vector3> closest) {
+      var q = OnSegment(a, b, closest((a + b) * .5f));
+      for (int i = 0; i < 32; i++) { var next = OnSegment(a, b, closest(q)); if ((next - q).sqrMagnitude < 1e-10f) break; q = next; }
+      return (closest(q) - q).magnitude;
+    }
     internal static Vector3 OnSegment(Vector3 a, Vector3 b, Vector3 p) {
       var d = b - a; float l = d.sqrMagnitude; if (l < 1e-12f) return a;
       return a + d * Mathf.Clamp01(Vector3.Dot(p - a, d) / l);

@@ -200,7 +200,7 @@ public class InventoryGui : MonoBehaviour {
   void OnSelectedItem(ItemDrop.ItemData item) {
     var player = Player.m_localPlayer; if (!m_currentContainer || !player) return;
     var (from, to) = player.GetInventory().GetAllItems().Contains(item) ? (player.GetInventory(), m_currentContainer.GetInventory()) : (m_currentContainer.GetInventory(), player.GetInventory());
-    if (to.AddItem(item.Clone())) from.RemoveItem(item, item.m_stack);
+    from.MoveTo(to, item);
   }
   [MethodImpl(MethodImplOptions.NoInlining)]
   void OnTakeAll() { if (m_currentContainer && Player.m_localPlayer) m_currentContainer.GetComponentInParent<ZNetView>().InvokeRPC("RequestTakeAll", Player.m_localPlayer.GetPlayerID()); }

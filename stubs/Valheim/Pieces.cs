@@ -124,6 +124,8 @@ public class Inventory {
     item.m_stack -= amount; if (item.m_stack <= 0) m_inventory.Remove(item); Changed(); return true;
   }
   public void RemoveAll() { m_inventory.Clear(); Changed(); }
+  /// Moves a whole stack into another inventory; it stays here when the other has no room.
+  internal void MoveTo(Inventory to, ItemDrop.ItemData item) { if (to.AddItem(item.Clone())) RemoveItem(item, item.m_stack); }
   void Changed() => m_onChanged?.Invoke();
   internal void Save(ZPackage p) { p.Write(m_inventory.Count); foreach (var i in m_inventory) { p.Write(Utils.GetPrefabName(i.m_dropPrefab)); p.Write(i.m_stack); p.Write(i.m_quality); p.Write(i.m_gridPos.x); p.Write(i.m_gridPos.y); } }
   internal void Load(ZPackage p) {
@@ -168,13 +170,13 @@ public class Container : MonoBehaviour, Hoverable, Interactable {
   [MethodImpl(MethodImplOptions.NoInlining)]
   void RPC_RequestStack(long uid, long playerID) {
     var p = Player.GetPlayer(playerID); if (!m_nview.IsOwner() || !p) return;
-    foreach (var item in p.GetInventory().GetAllItems().Where(i => m_inventory.CountItems(i.m_shared.m_name) > 0).ToArray()) if (m_inventory.AddItem(item.Clone())) p.GetInventory().RemoveItem(item, item.m_stack);
+    foreach (var item in p.GetInventory().GetAllItems().Where(i => m_inventory.CountItems(i.m_shared.m_name) > 0).ToArray()) p.GetInventory().MoveTo(m_inventory, item);
   }
   /// Moves everything in the container into the player's inventory.
   [MethodImpl(MethodImplOptions.NoInlining)]
   void RPC_RequestTakeAll(long uid, long playerID) {
     var p = Player.GetPlayer(playerID); if (!m_nview.IsOwner() || !p) return;
-    foreach (var item in m_inventory.GetAllItems().ToArray()) if (p.GetInventory().AddItem(item.Clone())) m_inventory.RemoveItem(item, item.m_stack);
+    foreach (var item in m_inventory.GetAllItems().ToArray()) m_inventory.MoveTo(p.GetInventory(), item);
   }
   void Load() {
     var data = m_nview.GetZDO().GetByteArray(ZDOVars.s_items); if (data == null || ReferenceEquals(data, loaded)) return;
