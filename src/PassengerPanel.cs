@@ -233,7 +233,7 @@ namespace Ellavex.Beastferry
             Dictionary<int, ZDOID> seats;
             try { seats = Seats(); }
             catch { statusLabel.text = Text.Get("invalid"); return; }
-            string key = ship.GetComponent<ZNetView>().GetZDO().m_uid + ":" + ship.GetComponent<ZNetView>().GetZDO().GetString("bf_seats_v1") + ":" + preview + ":" + string.Join("|", results) + ":" + string.Join("|", candidates.Where(c => c).Select(c => c.GetZDOID() + ":" + chosen.Contains(c.GetZDOID()) + ":" + (Native.Follow(c) == Player.m_localPlayer.gameObject))) + ":" + string.Join("|", seats.Values.Select(id => { Character animal = Native.Animal(id); return id + ":" + (animal ? animal.GetHealth().ToString("0") + Transport.Bind(animal).CageVisible : ""); }));
+            string key = ship.GetComponent<ZNetView>().GetZDO().m_uid + ":" + ship.GetComponent<ZNetView>().GetZDO().GetString("bf_seats_v1") + ":" + preview + ":" + string.Join("|", results) + ":" + string.Join("|", candidates.Where(c => c).Select(c => c.GetZDOID() + ":" + chosen.Contains(c.GetZDOID()) + ":" + (Native.Follow(c) == Player.m_localPlayer.gameObject))) + ":" + string.Join("|", seats.Values.Select(id => { Character animal = Native.Animal(id); return id + ":" + (animal ? animal.GetHealth().ToString("0") + Transport.Bind(animal).CageVisible + animal.GetComponent<ZNetView>().GetZDO().GetBool("bf_birth_pending_v1") : ""); }));
             if (key == viewKey) return;
             viewKey = key;
             float scrollTop = scroller.verticalNormalizedPosition;

@@ -38,7 +38,7 @@ namespace Ellavex.Beastferry
         private static bool Support(RaycastHit hit, Ship ship)
         {
             // Ignore dynamic bodies, including the boat; terrain and pieces only.
-            return hit.collider && !hit.collider.isTrigger && !hit.collider.GetComponentInParent<Ship>()
+            return hit.collider && !hit.collider.isTrigger && !hit.collider.GetComponentInParent<Ship>() && !hit.collider.GetComponentInParent<MangerFollower>()
                 && !hit.collider.GetComponentInParent<Character>()
                 && (!hit.rigidbody || hit.rigidbody.isKinematic)
                 && (hit.collider.GetComponentInParent<Heightmap>() || hit.collider.GetComponentInParent<Piece>());

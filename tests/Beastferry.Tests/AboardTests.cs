@@ -64,8 +64,11 @@ public class AboardTests {
     ZNetScene.instance.Destroy(partner.gameObject);
     Z(grey).Set(ZDOVars.s_pregnant, 1L); // pregnant long ago: due
     int greydwarfs = Count("Greydwarf") - 1;
+    var stand = world.Player.transform.position; world.Do("go mooring"); world.Do("use mooring");
     world.Do("wait 10");
     Assert.True(Z(grey).GetBool("bf_birth_pending_v1"));
+    Assert.Contains("Greydwarf  · 100 / 100 HP · Birth after landing", world.Do("screen"));
+    world.Player.transform.position = stand;
     ZNetScene.instance.Destroy(ship.gameObject);
     world.Do("wait 10");
     Assert.True(Z(grey).GetBool("bf_birth_pending_v1"));

@@ -49,7 +49,6 @@ public class TransportTests {
   [Fact]
   public void LandingPutsThePassengerOnDryGroundOrRefuses() {
     using var world = new World();
-    Plugin.Manger.Value = false;
     var ship = world.Spawn<Ship>("VikingShip");
     var bear = world.Tamed("Bjorn");
     Native.SetFollow(bear, world.Player.gameObject);
