@@ -63,5 +63,5 @@ internal sealed class WaveDriver : MonoBehaviour
 /// Marks the probes' enlarged floating test dock and keeps that unsupported floor standing while a probe runs.
 internal sealed class DisposableDock : MonoBehaviour
 {
-    void Awake() { WearNTear wear = GetComponent<WearNTear>(); if (wear) wear.m_noSupportWear = true; }
+    void Awake() { WearNTear wear = GetComponent<WearNTear>(); if (wear) wear.m_noSupportWear = false; }
 }

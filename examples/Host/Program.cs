@@ -1,5 +1,5 @@
 // The host's part: BepInEx loads Beastferry inside Valheim, the player starts a world, and each typed line is either
-// one of the few things a player does (spawn, tame, use, go, click, key, wait, screen) or a line for the game's console.
+// one of the few things a player does (spawn, tame, use, go, destroy, click, key, wait, screen) or a line for the game's console.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -44,6 +44,7 @@ public sealed class Session {
       "tame" => "Tamed: " + string.Join(", ", Near(10).Where(c => !c.IsTamed()).Select(c => { c.SetTamed(true); return c.GetHoverName(); })),
       "use" => Use(rest),
       "go" => Go(rest),
+      "destroy" => Destroy(rest),
       "click" => Click(rest),
       "key" => Key(rest),
       "wait" => Wait(float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture)),
@@ -80,6 +81,15 @@ public sealed class Session {
     return "Went to " + target.name;
   }
 
+  /// Breaks the nearest piece of that name as the game does when its health runs out.
+  string Destroy(string name) {
+    var wear = UnityEngine.Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None).Where(w => w.name.StartsWith(name, StringComparison.OrdinalIgnoreCase))
+      .OrderBy(w => Vector3.Distance(w.transform.position, Player.transform.position)).FirstOrDefault();
+    if (!wear) return "No piece called " + name + " here.";
+    wear.ApplyDamage(wear.m_health);
+    return "Destroyed " + wear.name;
+  }
+
   /// Turns the player toward the nearest thing of that name and uses what the player then looks at.
   public string Use(string name) {
     var target = Nearest(name);
@@ -88,7 +98,7 @@ public sealed class Session {
     Player.transform.rotation = Quaternion.LookRotation(target.position - Player.GetEyePoint());
     var hover = Player.GetHoverObject(); Player.transform.rotation = upright;
     var use = hover ? hover.GetComponentInParent<Interactable>() : null;
-    if (use == null) return "Nothing to use there." + (hover ? " (" + hover.name + ")" : "");
+    if (use == null) return hover ? "Nothing to use there. (" + hover.name + ")" : "Nothing in reach.";
     use.Interact(Player, false, false);
     return "Used " + ((Component)use).name;
   }
@@ -143,7 +153,7 @@ public sealed class Session {
     }
     var session = new Session();
     session.Start(root);
-    System.Console.WriteLine("World started. Type a console command (bf_status, help, ...) or: spawn <prefab>, tame, use <name>, go <name>, click <label>, key <key>, wait <seconds>, screen, quit (saves the world).");
+    System.Console.WriteLine("World started. Type a console command (bf_status, help, ...) or: spawn <prefab>, tame, use <name>, go <name>, destroy <name>, click <label>, key <key>, wait <seconds>, screen, quit (saves the world).");
     for (string line; (line = System.Console.ReadLine()) != null && line.Trim() != "quit";) {
       try { System.Console.WriteLine(session.Do(line)); } catch (Exception e) { System.Console.WriteLine(e.Message); }
     }

@@ -221,7 +221,6 @@ namespace UnityEngine {
     public static float Clamp01(float v) => Clamp(v, 0, 1);
     public static float Sin(float v) => (float)Math.Sin(v);
     public static float Cos(float v) => (float)Math.Cos(v);
-    public static float Sqrt(float v) => (float)Math.Sqrt(v);
     public static int CeilToInt(float v) => (int)Math.Ceiling(v);
     public static int FloorToInt(float v) => (int)Math.Floor(v);
   }

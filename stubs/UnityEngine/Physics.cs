@@ -71,15 +71,15 @@ namespace UnityEngine {
     }
     internal override bool Cast(Vector3 origin, Vector3 direction, out float distance, out Vector3 normal) {
       var (a, b, r) = World(); distance = float.PositiveInfinity; normal = default;
+      if ((origin - Geometry.OnSegment(a, b, origin)).sqrMagnitude <= r * r) return false;
       foreach (var end in new[] { a, b }) if (Geometry.Sphere(origin, direction, end, r, out float t) && t < distance) distance = t;
       var axis = b - a; float len = axis.magnitude;
       if (len > 1e-6f) {
         axis /= len; var oc = origin - a;
         var dp = direction - axis * Vector3.Dot(direction, axis); var op = oc - axis * Vector3.Dot(oc, axis);
         float qa = dp.sqrMagnitude, qb = 2 * Vector3.Dot(dp, op), qc = op.sqrMagnitude - r * r;
-        if (qc <= 0) return false;
         float disc = qb * qb - 4 * qa * qc;
-        if (qa > 1e-9f && disc >= 0) {
+        if (qc > 0 && qa > 1e-9f && disc >= 0) {
           float t = (-qb - (float)Math.Sqrt(disc)) / (2 * qa); float along = Vector3.Dot(oc + direction * t, axis);
           if (t >= 0 && along >= 0 && along <= len && t < distance) distance = t;
         }
@@ -124,7 +124,6 @@ namespace UnityEngine {
   public class Rigidbody : Component {
     public bool isKinematic, useGravity = true;
     public Vector3 linearVelocity, angularVelocity;
-    public float mass = 1;
     public RigidbodyConstraints constraints;
     public RigidbodyInterpolation interpolation;
     public Vector3 position { get => transform.position; set => transform.position = value; }

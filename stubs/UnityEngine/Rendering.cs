@@ -24,7 +24,7 @@ namespace UnityEngine {
   public struct CombineInstance { public Mesh mesh; public int subMeshIndex; public Matrix4x4 transform; }
 
   public sealed class Mesh : Object {
-    Vector3[] v = Array.Empty<Vector3>(), n = Array.Empty<Vector3>();
+    Vector3[] v = Array.Empty<Vector3>();
     Vector2[] uvs = Array.Empty<Vector2>();
     List<int[]> subs = new() { Array.Empty<int>() };
     public BoneWeight[] boneWeights = Array.Empty<BoneWeight>();
@@ -34,7 +34,6 @@ namespace UnityEngine {
     public int vertexCount => v.Length;
     public int subMeshCount => subs.Count;
     public Vector3[] vertices { get => (Vector3[])v.Clone(); set { v = (Vector3[])value.Clone(); RecalculateBounds(); } }
-    public Vector3[] normals { get => (Vector3[])n.Clone(); set => n = (Vector3[])value.Clone(); }
     public Vector2[] uv { get => (Vector2[])uvs.Clone(); set => uvs = (Vector2[])value.Clone(); }
     public int[] triangles { get => subs.SelectMany(s => s).ToArray(); set { subs = new() { (int[])value.Clone() }; RecalculateBounds(); } }
     public void SetVertices(List<Vector3> list) => vertices = list.ToArray();
@@ -42,11 +41,8 @@ namespace UnityEngine {
     public void SetTriangles(List<int> list, int submesh) { while (subs.Count <= submesh) subs.Add(Array.Empty<int>()); subs[submesh] = list.ToArray(); RecalculateBounds(); }
     public void SetUVs(int channel, List<Vector2> list) => uvs = list.ToArray();
     public void RecalculateBounds() { if (v.Length == 0) { bounds = default; return; } var b = new Bounds(v[0], Vector3.zero); foreach (var p in v) b.Encapsulate(p); bounds = b; }
-    public void RecalculateNormals() {
-      var sum = new Vector3[v.Length]; var t = triangles;
-      for (int i = 0; i + 2 < t.Length; i += 3) { var f = Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]); sum[t[i]] += f; sum[t[i + 1]] += f; sum[t[i + 2]] += f; }
-      n = sum.Select(x => x.normalized).ToArray();
-    }
+    /// Normals only shade what the renderer draws, and it draws nothing.
+    public void RecalculateNormals() { }
     public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices) {
       var vertices = new List<Vector3>(); var uv = new List<Vector2>(); var parts = new List<int[]>();
       foreach (var c in combine) {
@@ -157,10 +153,11 @@ namespace UnityEngine {
     public void Release() { }
   }
 
-  public class Renderer : Component {
+  public class Renderer : Component, ICloneState {
     bool on = true;
     Material[] materials = Array.Empty<Material>();
-    readonly MaterialPropertyBlock block = new();
+    MaterialPropertyBlock block = new();
+    void ICloneState.CloneState() => block = new();
     public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
     public bool enabled { get => on; set => on = value; }
     public Material sharedMaterial { get => materials.FirstOrDefault(); set => materials = new[] { value }; }

@@ -89,9 +89,10 @@ namespace UnityEngine.UI {
     public bool resizeTextForBestFit;
   }
   public class Selectable : Behaviour { public bool interactable = true; }
-  public class Button : Selectable {
+  public class Button : Selectable, ICloneState {
     public class ButtonClickedEvent : Events.UnityEvent { }
     public ButtonClickedEvent onClick { get; private set; } = new();
+    void ICloneState.CloneState() => onClick = new();
   }
   public class RectMask2D : Behaviour { }
   public class GraphicRaycaster : Behaviour { }
@@ -107,7 +108,7 @@ namespace UnityEngine.UI {
   public abstract class HorizontalOrVerticalLayoutGroup : Behaviour { public float spacing; public bool childControlWidth, childControlHeight, childForceExpandWidth = true, childForceExpandHeight = true; }
   public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
   public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-  public class LayoutElement : Behaviour { public float preferredWidth = -1, preferredHeight = -1, flexibleWidth = -1, flexibleHeight = -1; }
+  public class LayoutElement : Behaviour { public float preferredWidth = -1, preferredHeight = -1, flexibleWidth = -1; }
   public class ContentSizeFitter : Behaviour { public enum FitMode { Unconstrained, MinSize, PreferredSize } public FitMode verticalFit; }
 }
 

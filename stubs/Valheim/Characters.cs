@@ -111,9 +111,9 @@ public class Player : Humanoid {
   public bool IsTeleporting() => false;
   public void SetIntro(bool intro) => m_intro = intro;
   void SetGodMode(bool godMode) => m_godMode = godMode;
-  /// What the player looks at: the nearest collider with a hoverable or interactable along the view, within reach.
+  /// What the player looks at: the nearest collider along the view within reach, the game's interact distance of 5 m.
   public GameObject GetHoverObject() {
-    foreach (var hit in Physics.RaycastAll(GetEyePoint(), transform.forward, 50, -1, QueryTriggerInteraction.Collide).OrderBy(h => h.distance)) {
+    foreach (var hit in Physics.RaycastAll(GetEyePoint(), transform.forward, 5, -1, QueryTriggerInteraction.Collide).OrderBy(h => h.distance)) {
       if (hit.collider.transform.IsChildOf(transform)) continue;
       return hit.collider.gameObject;
     }

@@ -27,10 +27,10 @@ public static class SaveSystem {
 }
 
 public class World {
-  public string m_name, m_seedName;
+  public string m_name;
   public long m_uid;
   public FileHelpers.FileSource m_fileSource;
-  public World(string name, string seed) { m_name = name; m_seedName = seed; m_uid = new System.Random().Next(1, int.MaxValue) * 4096L + new System.Random().Next(4096); }
+  public World(string name, string seed) { m_name = name; m_uid = new System.Random().Next(1, int.MaxValue) * 4096L + new System.Random().Next(4096); }
   /// The world of that name from the save folder, or a new one that is saved there.
   public static World GetCreateWorld(string name, FileHelpers.FileSource source) {
     var world = new World(name, name) { m_fileSource = source }; var file = world.MetaFile;
@@ -113,7 +113,7 @@ public class TextInput : MonoBehaviour { static TextInput instance; bool visible
 
 public class Terminal : MonoBehaviour {
   public delegate void ConsoleEvent(ConsoleEventArgs args);
-  public class ConsoleEventArgs { public string[] Args; public string FullLine; public Terminal Context; }
+  public class ConsoleEventArgs { public string[] Args; public Terminal Context; }
   public class ConsoleCommand {
     public readonly string Command, Description;
     readonly ConsoleEvent action;
@@ -134,7 +134,7 @@ public class Terminal : MonoBehaviour {
   public void TryRunCommand(string text) {
     var words = text.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries); if (words.Length == 0) return;
     AddString(text);
-    if (commands.TryGetValue(words[0].ToLowerInvariant(), out var command)) command.RunAction(new ConsoleEventArgs { Args = words, FullLine = text, Context = this });
+    if (commands.TryGetValue(words[0].ToLowerInvariant(), out var command)) command.RunAction(new ConsoleEventArgs { Args = words, Context = this });
     else AddString("Unknown command: " + words[0]);
   }
 }

@@ -150,8 +150,8 @@ public class ZDO {
 }
 
 public struct SimulationDistance {
-  public int Area, Distant; public bool IncludeEdges;
-  public SimulationDistance(int area, int distant, bool includeEdges) { Area = area; Distant = distant; IncludeEdges = includeEdges; }
+  public int Area, Distant;
+  public SimulationDistance(int area, int distant, bool includeEdges) { Area = area; Distant = distant; }
 }
 
 public class ZDOMan {
@@ -200,7 +200,7 @@ public class ZDOMan {
   internal IEnumerable<ZDO> All => m_objectsByID.Values;
 }
 
-public class ZNetPeer { public long m_uid; public ZDOID m_characterID; public string m_playerName = ""; }
+public class ZNetPeer { public long m_uid; public ZDOID m_characterID; }
 
 public enum OnlineBackendType { Steamworks, PlayFab, CustomSocket }
 
@@ -262,16 +262,16 @@ public class ZRoutedRpc {
   static object[] Copy(object[] parameters) => parameters.Select(p => p is ZPackage z ? new ZPackage(z.GetArray()) : p).ToArray();
 }
 
-public class ZNetView : MonoBehaviour {
+public class ZNetView : MonoBehaviour, ICloneState {
   public const long Everybody = 0;
-  public static bool m_forceDisableInit;
   internal static ZDO m_initZDO;
   public bool m_persistent = true;
   ZDO m_zdo;
-  readonly Dictionary<string, Action<long, object[]>> functions = new();
+  Dictionary<string, Action<long, object[]>> functions = new();
+  void ICloneState.CloneState() => functions = new();
   [MethodImpl(MethodImplOptions.NoInlining)]
   void Awake() {
-    if (m_forceDisableInit || !ZNetScene.instance || ZDOMan.instance == null) return;
+    if (!ZNetScene.instance || ZDOMan.instance == null) return;
     if (m_initZDO != null) { m_zdo = m_initZDO; m_initZDO = null; transform.SetPositionAndRotation(m_zdo.GetPosition(), m_zdo.GetRotation()); }
     else { m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode()); m_zdo.SetRotation(transform.rotation); m_zdo.persistent = m_persistent; }
     m_zdo.Created = true; ZNetScene.instance.AddInstance(m_zdo, this);
@@ -314,7 +314,6 @@ public class ZNetScene : MonoBehaviour {
   public void Destroy(GameObject go) {
     var view = go.GetComponent<ZNetView>();
     if (view && view.IsValid()) {
-      var ship = go.GetComponent<Ship>(); if (ship) ship.OnDestroyed();
       var z = view.GetZDO(); m_instances.Remove(z); view.ResetZDO(); ZDOMan.instance.DestroyZDO(z);
     }
     UnityEngine.Object.Destroy(go);

@@ -18,21 +18,28 @@ public class Piece : MonoBehaviour {
   public void SetCreator(long uid) { m_creator = uid; if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_creator, uid); }
 }
 
-public class WearNTear : MonoBehaviour {
+public class WearNTear : MonoBehaviour, ICloneState {
   public GameObject m_new;
   public bool m_noSupportWear = true, m_noRoofWear = true, m_supports = true;
   public float m_health = 400;
   float m_createTime, nextWear;
+  internal Action m_onDestroyed;
+  void ICloneState.CloneState() => m_onDestroyed = null;
   ZNetView m_nview;
   void Awake() { m_nview = GetComponent<ZNetView>(); m_createTime = Time.time; if (m_nview.IsValid()) m_nview.Register<bool>("RPC_Remove", RPC_Remove); }
   void Update() { if (Time.time >= nextWear) { nextWear = Time.time + 1; UpdateWear(Time.time); } }
-  /// A piece that needs support and stands on nothing solid loses a tenth of its health each second and breaks at zero.
+  /// A piece with support wear (the game's m_noSupportWear) that stands on nothing solid loses a tenth of its health each second.
   [MethodImpl(MethodImplOptions.NoInlining)]
   public void UpdateWear(float time) {
-    if (!m_nview || !m_nview.IsValid() || !m_nview.IsOwner() || m_noSupportWear || time - m_createTime < 2 || HaveSupport()) return;
-    float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - m_health * .1f;
+    if (!m_nview || !m_nview.IsValid() || !m_nview.IsOwner() || !m_noSupportWear || time - m_createTime < 2 || HaveSupport()) return;
+    ApplyDamage(m_health * .1f);
+  }
+  /// The owner takes the damage off the piece's health; at zero the piece is destroyed.
+  public void ApplyDamage(float damage) {
+    if (!m_nview.IsValid() || !m_nview.IsOwner()) return;
+    float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - damage;
     m_nview.GetZDO().Set(ZDOVars.s_health, health);
-    if (health <= 0) RPC_Remove(ZDOMan.GetSessionID(), false);
+    if (health <= 0) Destroy(false);
   }
   bool HaveSupport() {
     var own = GetComponentsInChildren<Collider>().Where(c => c.enabled).ToArray(); if (own.Length == 0) return true;
@@ -40,9 +47,10 @@ public class WearNTear : MonoBehaviour {
     return Physics.RaycastAll(new Vector3(b.center.x, b.min.y + .1f, b.center.z), Vector3.down, .4f, LayerMask.GetMask("Default", "static_solid", "piece", "terrain"), QueryTriggerInteraction.Ignore).Any(h => !h.collider.transform.IsChildOf(transform));
   }
   public float GetHealthPercentage() => m_nview && m_nview.IsValid() ? Mathf.Clamp01(m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) / m_health) : 1;
-  /// Removal: a ship is wrecked first, then the piece and its ZDO are destroyed.
-  void RPC_Remove(long sender, bool blockDrop) {
-    if (!m_nview.IsValid() || !m_nview.IsOwner()) return;
+  void RPC_Remove(long sender, bool blockDrop) { if (m_nview.IsValid() && m_nview.IsOwner()) Destroy(blockDrop); }
+  /// What registered for it (a ship: its wreck) runs first, then the contents drop and the piece and its ZDO are destroyed.
+  void Destroy(bool blockDrop) {
+    m_onDestroyed?.Invoke();
     var container = GetComponentInChildren<Container>();
     if (!blockDrop && container && !GetComponent<Ship>()) container.DropAll();
     ZNetScene.instance.Destroy(gameObject);
@@ -54,7 +62,7 @@ public class Ship : MonoBehaviour {
   Speed m_speed = Speed.Stop;
   ZNetView m_nview; Rigidbody m_body;
   [MethodImpl(MethodImplOptions.NoInlining)]
-  void Awake() { m_nview = GetComponent<ZNetView>(); m_body = GetComponent<Rigidbody>(); }
+  void Awake() { m_nview = GetComponent<ZNetView>(); m_body = GetComponent<Rigidbody>(); var wear = GetComponent<WearNTear>(); if (wear) wear.m_onDestroyed += OnDestroyed; }
   /// A free boat rides the sea surface; a kinematic one stays where it is put.
   void FixedUpdate() { if (m_body && !m_body.isKinematic && m_nview && m_nview.IsOwner()) { var p = transform.position; p.y = Floating.GetLiquidLevel(p); transform.position = p; } }
   [MethodImpl(MethodImplOptions.NoInlining)]

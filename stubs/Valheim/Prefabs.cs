@@ -79,15 +79,15 @@ static class Prefabs {
   static GameObject Piece(string name, Vector3 size, bool standsAlone) {
     var g = Root(name, typeof(ZNetView), typeof(Piece), typeof(WearNTear)); g.layer = LayerMask.NameToLayer("piece");
     var box = g.AddComponent<BoxCollider>(); box.size = size; box.center = Vector3.up * size.y * .5f;
-    var wear = g.GetComponent<WearNTear>(); wear.m_noSupportWear = standsAlone;
+    var wear = g.GetComponent<WearNTear>(); wear.m_noSupportWear = !standsAlone;
     wear.m_new = new GameObject("New"); wear.m_new.transform.SetParent(g.transform, false);
     return g;
   }
   /// A hull of colliders on the vehicle layer: a deck whose top is at deck height, low gunwales, a drawn deck and a chest.
   static void Boat(string name, Vector3 deck, float gunwale) {
     var g = Root(name, typeof(Rigidbody), typeof(ZNetView), typeof(Piece), typeof(WearNTear), typeof(Ship)); g.layer = LayerMask.NameToLayer("vehicle");
-    g.GetComponent<Rigidbody>().mass = 1000; g.GetComponent<Piece>().m_name = name;
-    var wear = g.GetComponent<WearNTear>(); wear.m_new = new GameObject("ship"); wear.m_new.transform.SetParent(g.transform, false);
+    g.GetComponent<Piece>().m_name = name;
+    var wear = g.GetComponent<WearNTear>(); wear.m_noSupportWear = false; wear.m_new = new GameObject("ship"); wear.m_new.transform.SetParent(g.transform, false);
     Shape(wear.m_new.transform, "hull", new Vector3(deck.x, .2f, deck.z), Vector3.up * (deck.y - .1f), Mat("wood"));
     void Box(string part, Vector3 center, Vector3 size) { var b = new GameObject(part) { layer = g.layer }; b.transform.SetParent(wear.m_new.transform, false); var c = b.AddComponent<BoxCollider>(); c.center = center; c.size = size; }
     Box("Deck", new Vector3(0, deck.y * .5f, 0), new Vector3(deck.x, deck.y, deck.z));

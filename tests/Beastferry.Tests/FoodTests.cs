@@ -13,6 +13,7 @@ public class FoodTests {
     var ship = world.Spawn<Ship>("VikingShip");
     foreach (var animal in animals) { world.Do("wait 0.1"); Assert.Equal("Animal boarded.", world.Send(ship, animal, ActionKind.Board)); }
     world.Do("wait 2");
+    world.Do("go mooring");
     Assert.Equal("Used Beastferry passenger mooring", world.Do("use mooring"));
     world.Do("wait 0.5");
     return ship;
@@ -40,7 +41,7 @@ public class FoodTests {
   public void EachBoatGetsOneTroughLinkedBothWaysOnItsDeck() {
     using var world = new World();
     var ship = world.Spawn<Ship>("VikingShip");
-    world.Do("wait 12"); // boat ticks and, without the sea-wear gate, enough wear to break an unsupported piece
+    world.Do("wait 12"); // boat ticks, and time for support wear to break an unsupported piece that has it
     var troughs = Object.FindObjectsByType<MangerFollower>(FindObjectsSortMode.None);
     Assert.Single(troughs);
     var trough = troughs[0].GetComponent<Container>();

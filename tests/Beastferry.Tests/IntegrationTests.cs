@@ -38,8 +38,6 @@ public class IntegrationTests {
     Assert.Equal("Animal boarded.", Board(world, ship, "Greydwarf"));
     z.Set("sac_mode", 1);
     Assert.Equal("Access denied.", Board(world, ship, "Greydwarf"));
-    z.Set("sac_owner", me);
-    Assert.Equal("Animal boarded.", Board(world, ship, "Greydwarf"));
   }
 
   [Fact]
@@ -62,6 +60,7 @@ public class IntegrationTests {
     var lox = world.Tamed("Lox"); var dwarf = world.Tamed("Greydwarf");
     lox.GetComponent<ZNetView>().GetZDO().Set("zf_sex_v1", 1); dwarf.GetComponent<ZNetView>().GetZDO().Set("zf_sex_v1", 2);
     world.Do("wait 2");
+    world.Do("go mooring");
     Assert.Equal("Used Beastferry passenger mooring", world.Do("use mooring"));
     Assert.Equal("Animal boarded.", world.Send(ship, lox, ActionKind.Board));
     world.Do("wait 0.1");

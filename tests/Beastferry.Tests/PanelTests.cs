@@ -19,7 +19,7 @@ public class PanelTests {
   public void MooringOpensThePanelWhichBoardsClosesAndMoves() {
     using var world = Moored(out var ship);
     world.Tamed("Bjorn");
-    world.Do("use mooring");
+    world.Do("go mooring"); world.Do("use mooring");
     var screen = world.Do("screen");
     Assert.True(GUIManager.InputBlocked && GUIManager.CustomGUIFront.transform.Find("Beastferry passengers").gameObject.activeSelf);
     Assert.Contains("Mounts 0 / 1\nCompanions 0 / 2\nNearby animals\n[○]\nBjorn · Not following this player\n[Board]", screen);
@@ -51,7 +51,7 @@ public class PanelTests {
     world.Player.transform.position = new Vector3(0, 31, -4);
     ship.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, 77L);
     Plugin.OwnerOnly.Value = true;
-    world.Do("use mooring");
+    world.Do("go mooring"); world.Do("use mooring");
     Assert.Equal("Access denied.", PassengerPanel.Status);
     Assert.False(GUIManager.InputBlocked);
   }
@@ -59,9 +59,9 @@ public class PanelTests {
   [Fact]
   public void PreviewGivesAReasonPerAnimalThenBoardsTheFollowersOneByOne() {
     using var world = Moored(out _);
-    foreach (var prefab in new[] { "Bjorn", "Lox", "Greydwarf" }) world.Do("use " + world.Tamed(prefab).name);
+    foreach (var prefab in new[] { "Bjorn", "Lox", "Greydwarf" }) { var name = world.Tamed(prefab).name; world.Do("go " + name); world.Do("use " + name); }
     world.Tamed("Greydwarf");
-    world.Do("use mooring"); world.Do("wait 1");
+    world.Do("go mooring"); world.Do("use mooring"); world.Do("wait 1");
     world.Do("click Board my followers"); world.Do("wait 1");
     var screen = world.Do("screen");
     foreach (var line in new[] { "✓ Bjorn", "Lox: Mount capacity reached.", "✓ Greydwarf", "Greydwarf: Not following this player" }) Assert.Contains(line, screen);
@@ -76,7 +76,7 @@ public class PanelTests {
   public void LandAllLandsEveryPassenger() {
     using var world = Moored(out var ship);
     foreach (var prefab in new[] { "Bjorn", "Greydwarf" }) world.Send(ship, world.Tamed(prefab), ActionKind.Board);
-    world.Do("use mooring");
+    world.Do("go mooring"); world.Do("use mooring");
     world.Do("wait 1"); world.Do("click Land all"); world.Do("wait 2");
     Assert.Contains("Bjorn: Animal landed.\nGreydwarf: Animal landed.", world.Do("screen"));
     Assert.Empty(State.Occupants(ship.GetComponent<ZNetView>().GetZDO()));
@@ -87,7 +87,7 @@ public class PanelTests {
     using var world = Moored(out var ship);
     var bear = world.Tamed("Bjorn");
     world.Send(ship, bear, ActionKind.Board);
-    world.Do("use mooring"); world.Do("wait 1");
+    world.Do("go mooring"); world.Do("use mooring"); world.Do("wait 1");
     Assert.Empty(ship.GetComponentsInChildren<CageContacts>());
     world.Do("click Show cage"); world.Do("wait 1");
     var walls = ship.GetComponentsInChildren<CageContacts>().Single().GetComponentsInChildren<Collider>();

@@ -57,7 +57,7 @@ public class RescueTests {
     var grey = world.Tamed("Greydwarf");
     world.Send(ship, grey, ActionKind.Board);
     world.Do("wait 2");
-    world.Do("use mooring");
+    world.Do("go mooring"); world.Do("use mooring");
     Assert.Contains("Companions 1 / 2", world.Do("screen"));
     Assert.Equal("Clicked Rescue", world.Do("click Rescue"));
     Assert.Contains(Safe, PassengerPanel.Status);
@@ -88,7 +88,7 @@ public class RescueTests {
     var trough = Food.Manger(ship);
     trough.GetInventory().AddItem("DeerMeat", 3, 1, 0, 0, "");
     var boat = Z(ship);
-    ship.GetComponent<ZNetView>().InvokeRPC(ZNetView.Everybody, "RPC_Remove", false);
+    world.Do("destroy VikingShip");
     world.Do("wait 1");
     Assert.False(ship);
     Assert.Empty(State.Occupants(boat));
