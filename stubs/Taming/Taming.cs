@@ -1,17 +1,22 @@
 // Stand-in for Taming (Ellavex.Taming), a companion mod of Beastferry's author: saddlebags on saddled mounts, opened as
 // a real container in the inventory screen under a lease kept in the animal's ZDO; the animals' sex (zf_sex_v1 in the
-// ZDO: 1 male, 2 female); the map's markers of tamed mounts.
+// ZDO: 1 male, 2 female, given at birth) and the body it gives them, kept with the Asksvin's coat when a juvenile
+// grows up; the map's markers of tamed mounts.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using BepInEx;
+using HarmonyLib;
 using UnityEngine;
 
 namespace Ellavex.Taming {
-  [BepInPlugin("Ellavex.Taming", "Taming", "1.0.0")]
+  [BepInPlugin("Ellavex.Taming", "Taming", "0.1.35")]
   public class TamingPlugin : BaseUnityPlugin {
-    float nextMap;
+    float nextMap; readonly Harmony harmony = new("Ellavex.Taming");
+    void Awake() => harmony.PatchAll(typeof(TamingPlugin).Assembly);
+    void OnDestroy() => harmony.UnpatchAll(harmony.Id);
     void Update() { if (Time.time < nextMap) return; nextMap = Time.time + 1; MountMarkers.Refresh(); }
   }
 
@@ -74,6 +79,42 @@ namespace Ellavex.Taming {
     public static AnimalSex Read(Component animal) {
       var view = animal ? animal.GetComponentInParent<ZNetView>() : null;
       return (view && view.IsValid() ? view.GetZDO().GetInt("zf_sex_v1", 0) : 0) switch { 1 => AnimalSex.Male, 2 => AnimalSex.Female, _ => AnimalSex.Unknown };
+    }
+  }
+
+  /// An animal's body as its sex makes it: males a tenth larger than their kind, females as their kind.
+  public class SexBody : MonoBehaviour {
+    public static SexBody Bind(Character animal) { if (!animal) return null; var body = animal.GetComponent<SexBody>(); return body ? body : animal.gameObject.AddComponent<SexBody>(); }
+    public void Refresh() {
+      var kind = ZNetScene.instance ? ZNetScene.instance.GetPrefab(Utils.GetPrefabName(gameObject)) : null;
+      if (kind) transform.localScale = kind.transform.localScale * (AnimalSexState.Read(this) == AnimalSex.Male ? 1.1f : 1);
+    }
+  }
+
+  /// A breeding animal comes into the world male or female (by its identity's parity) and its body follows.
+  [HarmonyPatch(typeof(Character), "Awake")]
+  static class Born {
+    static void Postfix(Character __instance) {
+      var view = __instance.GetComponent<ZNetView>();
+      if (!view || !view.IsValid() || !view.IsOwner() || AnimalSexState.Mode(__instance) != SexMode.Binary || view.GetZDO().GetInt("zf_sex_v1", 0) != 0) return;
+      view.GetZDO().Set("zf_sex_v1", 1 + (int)(view.GetZDO().m_uid.ID % 2)); SexBody.Bind(__instance).Refresh();
+    }
+  }
+
+  /// The adult that replaces a juvenile keeps its sex and coat, and its body follows them.
+  [HarmonyPatch(typeof(Growup), "GrowUpdate")]
+  static class GrownTraits {
+    static readonly string[] Traits = { "zf_sex_v1", "zf_asksvin_coat_v1" };
+    static void Prefix(Growup __instance, out (int[] traits, int known) __state) {
+      var view = __instance.GetComponent<ZNetView>();
+      __state = (view && view.IsValid() ? Traits.Select(t => view.GetZDO().GetInt(t, 0)).ToArray() : null, Character.GetAllCharacters().Count);
+    }
+    static void Postfix((int[] traits, int known) __state) {
+      if (__state.traits == null) return;
+      foreach (var adult in Character.GetAllCharacters().Skip(__state.known).Where(c => c && c.GetComponent<ZNetView>().IsValid()).ToArray()) {
+        for (int i = 0; i < Traits.Length; i++) if (__state.traits[i] != 0) adult.GetComponent<ZNetView>().GetZDO().Set(Traits[i], __state.traits[i]);
+        SexBody.Bind(adult).Refresh();
+      }
     }
   }
 
