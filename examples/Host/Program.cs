@@ -116,7 +116,7 @@ public sealed class Session {
 
   static IEnumerable<GameObject> Windows() => new[] { GUIManager.CustomGUIFront, InventoryGui.IsVisible() ? InventoryGui.instance.gameObject : null }.Where(g => g && g.activeInHierarchy);
   public IEnumerable<UnityEngine.UI.Button> Buttons() => Windows().SelectMany(w => w.GetComponentsInChildren<UnityEngine.UI.Button>());
-  static string Label(UnityEngine.UI.Button b) => b.GetComponentInChildren<UnityEngine.UI.Text>()?.text ?? "";
+  static string Label(UnityEngine.UI.Button b) => b.GetComponentInChildren<UnityEngine.UI.Text>()?.text is { Length: > 0 } text ? text : b.GetComponentInChildren<UnityEngine.UI.RawImage>()?.name ?? "";
 
   /// What the player sees: the open windows' texts and buttons, the open container and the last message in the middle of the screen.
   public string Screen() {
@@ -133,16 +133,24 @@ public sealed class Session {
     return string.Join("\n", lines);
   }
 
+  /// The companion mods' stand-ins that `-companions NAME[,NAME]` installs beside Beastferry.
+  static readonly Dictionary<string, Type> Companions = new(StringComparer.OrdinalIgnoreCase) {
+    ["SimpleAccessControl"] = typeof(SimpleAccessControl.SimpleAccessControlPlugin), ["VikingSeafarer"] = typeof(VikingSeafarer.VikingSeafarerPlugin), ["Taming"] = typeof(Ellavex.Taming.TamingPlugin) };
+
   /// In batch mode the game takes no input: frames run until something quits it (at most ten simulated minutes).
   public static int Main(string[] args) {
-    var root = args.SkipWhile(a => a != "-root").Skip(1).FirstOrDefault() ?? Path.Combine(Path.GetTempPath(), "beastferry-host");
+    string Arg(string name) => args.SkipWhile(a => a != name).Skip(1).FirstOrDefault();
+    var root = Arg("-root") ?? Path.Combine(Path.GetTempPath(), "beastferry-host");
+    var names = (Arg("-companions") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+    if (names.FirstOrDefault(n => !Companions.ContainsKey(n)) is { } unknown) { System.Console.Error.WriteLine("No companion " + unknown + "; known: " + string.Join(", ", Companions.Keys)); return 1; }
+    var companions = names.Select(n => Companions[n]).ToArray();
     if (Application.isBatchMode) {
-      Boot(root);
+      Boot(root, companions);
       for (int frame = 0; Engine.ExitCode == null && frame < 30000; frame++) Engine.Step();
       return Engine.ExitCode ?? 1;
     }
     var session = new Session();
-    session.Start(root);
+    session.Start(root, companions: companions);
     System.Console.WriteLine("World started. Type a console command (bf_status, help, ...) or: spawn <prefab>, tame, use <name>, go <name>, click <label>, key <key>, wait <seconds>, screen, quit (saves the world).");
     for (string line; (line = System.Console.ReadLine()) != null && line.Trim() != "quit";) {
       try { System.Console.WriteLine(session.Do(line)); } catch (Exception e) { System.Console.WriteLine(e.Message); }

@@ -26,7 +26,7 @@ public class PanelTests {
     LocalPreferences.Current.scale = .8f; world.Do("wait 0.1");
     Assert.Equal(.8f, GUIManager.CustomGUIFront.transform.Find("Beastferry passengers").localScale.x, 3);
     world.Do("click Board"); world.Do("wait 1");
-    Assert.Contains("Mounts 1 / 1\n[]\nBjorn", world.Do("screen"));
+    Assert.Contains("Mounts 1 / 1\n[Portrait]\nBjorn", world.Do("screen"));
     Assert.Contains("Animal boarded.\n[Board my followers", world.Do("screen"));
     var title = GUIManager.CustomGUIFront.GetComponentInChildren<PanelDrag>();
     var window = (RectTransform)title.transform.parent;
@@ -67,8 +67,8 @@ public class PanelTests {
     foreach (var line in new[] { "✓ Bjorn", "Lox: Mount capacity reached.", "✓ Greydwarf", "Greydwarf: Not following this player" }) Assert.Contains(line, screen);
     world.Do("click Confirm selection"); world.Do("wait 2");
     screen = world.Do("screen");
-    Assert.Contains("Mounts 1 / 1\n[]\nBjorn", screen);
-    Assert.Contains("Companions 1 / 2\n[]\nGreydwarf", screen);
+    Assert.Contains("Mounts 1 / 1\n[Portrait]\nBjorn", screen);
+    Assert.Contains("Companions 1 / 2\n[Portrait]\nGreydwarf", screen);
     Assert.Contains("Bjorn: Animal boarded.\nGreydwarf: Animal boarded.", screen);
   }
 
