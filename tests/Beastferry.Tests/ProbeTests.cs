@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace Beastferry.Tests;
@@ -35,10 +36,17 @@ public class ProbeTests {
       Assert.Contains("RESULT passed=True", File.ReadAllText(Report(phase)));
     }
     Assert.Contains("Saved Moose automatically reconnects to its original boat", File.ReadAllText(Report("load")));
-    (code, _) = Game(root, "-batchmode", "-beastferry-worldtest", "-savedir", saves);
+    (code, _) = Game(root, "-batchmode", "-beastferry-worldtest", "-companions", "Taming", "-savedir", saves);
     Assert.Equal(0, code);
-    Assert.Contains("RESULT passed=True", File.ReadAllText(Path.Combine(root, "BepInEx", "beastferry-worldtest.txt")));
+    var world = File.ReadAllText(Path.Combine(root, "BepInEx", "beastferry-worldtest.txt"));
+    Assert.Contains("PASS VikingShip Moose_calf clear-dock landing restores native movement: landed", world);
+    Assert.Contains("RESULT passed=True", world);
     (code, _) = Game(root, "-batchmode", "-beastferry-selftest");
-    Assert.Contains("RESULT passed=", File.ReadAllText(Path.Combine(root, "BepInEx", "beastferry-selftest.txt")));
+    Assert.Equal(2, code);
+    var report = File.ReadAllLines(Path.Combine(root, "BepInEx", "beastferry-selftest.txt"));
+    var checks = report.Where(l => l.StartsWith("PASS ") || l.StartsWith("FAIL ")).ToArray();
+    Assert.Equal("FAIL Rendered UI background obscures a bright cyan scene in actual Unity framebuffer", checks[^1]);
+    Assert.All(checks[..^1], l => Assert.StartsWith("PASS ", l));
+    Assert.StartsWith("RESULT passed=False assertions=" + checks.Length + " ", report[^1]);
   }
 }
