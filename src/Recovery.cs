@@ -62,7 +62,7 @@ internal static class RemoteAuthority
   else{var peer=ZNet.instance.GetPeer(sender);z=peer==null?null:ZDOMan.instance.GetZDO(peer.m_characterID);if(z==null||z.GetOwner()!=sender||z.GetLong(ZDOVars.s_playerID,0L)!=player||!Alive(z))return false;}
   return z!=null&&State.Finite(z.GetPosition());
  }
- internal static string[] Resources(ZDOID boat,ZDOID animal){var record=State.Read(ZDOMan.instance.GetZDO(animal));return new[]{"a:"+animal,"b:"+boat,"b:"+(record?.Boat??boat)}.Distinct().ToArray();}
+ internal static string[] Resources(ZDOID boat,ZDOID animal){var record=State.Read(ZDOMan.instance.GetZDO(animal));return new[]{"a:"+animal,"b:"+boat,"b:"+(record?.Boat??boat)}.Where(r=>r!="b:"+ZDOID.None).Distinct().ToArray();}
  internal static string Admit(long sender,long player,ZDOID boatId,ZDOID animalId,ActionKind action)
  {
   if(!Actor(sender,player,out var actor)) return "denied";

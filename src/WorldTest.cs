@@ -84,7 +84,7 @@ internal static class WorldTest {
     Player player = Player.m_localPlayer;
 
     Plugin.RequireAnchor.Value = false;
-    LocalPreferences.Current.fade = false;
+    LocalPreferences.Select(player.GetPlayerID()); LocalPreferences.Current.fade = false;
     Check(!LocalPreferences.Current.showCages, "New player defaults hide cages");
     if (Valkyrie.m_instance) Valkyrie.m_instance.DropPlayer(true);
     player.SetIntro(false);

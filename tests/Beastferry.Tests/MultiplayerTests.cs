@@ -52,6 +52,10 @@ public class MultiplayerTests {
     Assert.True(net.IsClient);
     Assert.Throws<InvalidOperationException>(() => State.Write(z, () => z.Set("bf_probe", 1)));
     Assert.Equal(0, z.GetInt("bf_probe"));
+    // A second animal's rescue, asked while the first one's grant is still out, holds only its own animal.
+    net.Turn(false); var first = world.Tamed("Greydwarf"); var second = world.Tamed("Greydwarf");
+    net.Turn(true); Network.Send(null, first, ActionKind.Rescue); net.Turn(false);
+    Assert.Equal(Text.Get("rescued"), net.Ask(null, second, ActionKind.Rescue));
   }
 
   [Fact]

@@ -12,6 +12,7 @@ public class ProbeTests {
     start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
     foreach (var arg in args) start.ArgumentList.Add(arg);
     start.ArgumentList.Add("-root"); start.ArgumentList.Add(root);
+    start.Environment["XDG_DATA_HOME"] = Directory.CreateDirectory(Path.Combine(root, "data")).FullName;
     using var game = Process.Start(start);
     game.StandardInput.Close();
     var output = game.StandardOutput.ReadToEndAsync(); var errors = game.StandardError.ReadToEnd();
@@ -41,6 +42,8 @@ public class ProbeTests {
     var world = File.ReadAllText(Path.Combine(root, "BepInEx", "beastferry-worldtest.txt"));
     Assert.Contains("PASS VikingShip Moose_calf clear-dock landing restores native movement: landed", world);
     Assert.Contains("RESULT passed=True", world);
+    var preferences = Directory.GetFiles(Path.Combine(root, "data", "Ellavex", "Beastferry", "players"));
+    Assert.All(preferences, f => Assert.Contains("\"fade\":false", File.ReadAllText(f)));
     (code, _) = Game(root, "-batchmode", "-beastferry-selftest");
     Assert.Equal(2, code);
     var report = File.ReadAllLines(Path.Combine(root, "BepInEx", "beastferry-selftest.txt"));

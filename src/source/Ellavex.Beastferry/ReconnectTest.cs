@@ -130,7 +130,7 @@ static IEnumerator Run()
  Check(!Chainloader.PluginInfos.ContainsKey("Ellavex.VikingSeafarer"), "Real Taming integration runs without VikingSeafarer installed");
  Plugin.RequireAnchor.Value = true;
  Plugin.AutoFeed.Value = false;
- LocalPreferences.Current.fade = false;
+ LocalPreferences.Select(actor.GetPlayerID()); LocalPreferences.Current.fade = false;
 
  if (phase == "save")
  {
