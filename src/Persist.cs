@@ -39,7 +39,7 @@ internal static class PersistentLinks
     internal static void Tick() { if (!ZNet.instance || !ZNet.instance.IsServer()) return; if (manager != ZDOMan.instance) Restore(); }
     internal static void Restore()
     {
-        if (restoring || !ZNet.instance || !ZNet.instance.IsServer() || ZDOMan.instance == null || Plugin.Profiles == null) return;
+        if (restoring || !ZNet.instance || !ZNet.instance.IsServer() || ZDOMan.instance == null) return;
         restoring = true;
         try
         {
@@ -99,7 +99,7 @@ internal static class PersistentLinks
     static Dictionary<int, ZDOID> Seats(ZDO z) { try { return State.Occupants(z); } catch { return new(); } }
     static bool BerthMatches(ZDO boat, ZDO animal, PassengerRecord r)
     {
-        BoatProfile b = Plugin.Profiles.boats.FirstOrDefault(p => p.prefab.GetStableHashCode() == boat.GetPrefab());
+        BoatProfile b = Plugin.Profiles?.boats.FirstOrDefault(p => p.prefab.GetStableHashCode() == boat.GetPrefab());
         if (b == null || r.Slot >= b.slots.Length || b.slots[r.Slot].category != r.Category.ToString()) return false;
         Vector3 expected = boat.GetPosition() + boat.GetRotation() * r.Position;
         Vector3 d = animal.GetPosition() - expected;

@@ -25,11 +25,15 @@ public class LoadTests {
     string root;
     using (var first = new World()) {
       root = first.Root;
+      Assert.Equal("Animal boarded.", first.Send(first.Spawn<Ship>("VikingShip"), first.Tamed("Bjorn"), ActionKind.Board));
       File.WriteAllLines(first.ConfigFile, File.ReadAllLines(first.ConfigFile).Select(l => l.StartsWith("Profiles JSON") ? "Profiles JSON = {\"schema\":1,\"boats\":[" : l));
+      UnityEngine.Application.Quit();
     }
     using var world = new World(root: root);
     Assert.Null(Plugin.Profiles);
     Assert.Contains("Invalid profiles; new boarding disabled, existing passengers preserved: ", world.Log);
+    world.Do("wait 12");
+    Assert.True(State.Aboard(Character.GetAllCharacters().Single(c => c.name.StartsWith("Bjorn"))));
     var ship = world.Spawn<Ship>("VikingShip");
     Assert.Equal("Unknown or incompatible transport profile.", world.Send(ship, world.Tamed("Greydwarf"), ActionKind.Board));
   }
