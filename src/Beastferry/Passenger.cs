@@ -31,7 +31,7 @@ namespace Ellavex.Beastferry
         private Quaternion nativeVisualRotation,appliedVisualRotation;
         private PawContact pawContact;
         private Vector3 cageVolume,cagePosition,displayCenter,groundPresentationOffset;
-        private GameObject decoration;
+        internal GameObject decoration;
         private float nextRescue,nextSync,nextDecoration,missingBoatSince=-1;
         private string raw="";
         private ZDOID decorBoat;

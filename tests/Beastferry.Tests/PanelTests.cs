@@ -85,7 +85,7 @@ public class PanelTests {
   [Fact]
   public void CageIsShownAndHiddenPerAnimalAndNeverAroundThePlayer() {
     using var world = Moored(out var ship);
-    var bear = world.Tamed("Bjorn");
+    var bear = world.Tamed("Bjorn"); bear.transform.Find("Visual").localPosition = Vector3.forward * .5f; // a body ahead of its root
     world.Send(ship, bear, ActionKind.Board);
     world.Do("go mooring"); world.Do("use mooring"); world.Do("wait 1");
     Assert.Empty(ship.GetComponentsInChildren<CageContacts>());
@@ -96,7 +96,7 @@ public class PanelTests {
     var cage = ship.GetComponentsInChildren<CageContacts>().Single().transform.parent.GetComponentsInChildren<Renderer>().Where(r => r.enabled).ToArray();
     world.Player.transform.SetPositionAndRotation(ship.transform.TransformPoint(new Vector3(0, .5f, .5f)), Quaternion.Euler(-30, 0, 0));
     world.Do("wait 0.5");
-    Assert.True(cage.All(r => r.sharedMaterials.All(m => m.renderQueue == 3000 && m.color.a == .25f)));
+    Assert.True(cage.Concat(bear.GetComponentsInChildren<Renderer>()).All(r => r.sharedMaterials.All(m => m.renderQueue == 3000 && m.color.a == .25f)));
     world.Player.transform.SetPositionAndRotation(new Vector3(0, 31, -4), Quaternion.identity);
     world.Do("wait 1");
     Assert.True(cage.All(r => r.sharedMaterials.All(m => m.renderQueue == 2000)));

@@ -63,7 +63,7 @@ internal sealed class CameraFade:MonoBehaviour{
   if(target&&entries.Count==0){
    List<Renderer> renderers=new List<Renderer>(visible);
    Ship boat=GetComponentInParent<Ship>();
-   if(boat)foreach(Passenger other in Transport.Passengers)if(other&&other.Record?.Boat==boat.GetComponent<ZNetView>().GetZDO().m_uid&&Vector3.Distance(other.transform.position,transform.position)<.2f)
+   if(boat)foreach(Passenger other in Transport.Passengers)if(other&&other.Record?.Boat==boat.GetComponent<ZNetView>().GetZDO().m_uid&&other.decoration==gameObject)
     renderers.AddRange(other.GetComponentsInChildren<Renderer>());
    foreach(Renderer renderer in renderers.Distinct()){
     Entry entry=new Entry{Renderer=renderer,Original=renderer.sharedMaterials};
