@@ -42,8 +42,8 @@ public class ProbeTests {
     var world = File.ReadAllText(Path.Combine(root, "BepInEx", "beastferry-worldtest.txt"));
     Assert.Contains("PASS VikingShip Moose_calf clear-dock landing restores native movement: landed", world);
     Assert.Contains("RESULT passed=True", world);
-    var preferences = Directory.GetFiles(Path.Combine(root, "data", "Ellavex", "Beastferry", "players"));
-    Assert.All(preferences, f => Assert.Contains("\"fade\":false", File.ReadAllText(f)));
+    var preferences = Directory.GetFiles(Path.Combine(root, "data", "Ellavex", "Beastferry", "players")).Single();
+    Assert.Contains("\"fade\":false", File.ReadAllText(preferences));
     (code, _) = Game(root, "-batchmode", "-beastferry-selftest");
     Assert.Equal(2, code);
     var report = File.ReadAllLines(Path.Combine(root, "BepInEx", "beastferry-selftest.txt"));
