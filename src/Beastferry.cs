@@ -140,7 +140,7 @@ internal static class SpeciesTransportTest
                 check(contact.Samples > 0, label + " native foot/hoof vertices used for deck contact");
                 Vector3 scale = Native.Presentation(animal).localScale;
                 float factor = passenger.PresentationFactor;
-                Vector3 volume = z.GetVec3("bf_cage_volume_v1", Vector3.zero);
+                Vector3 volume = z.GetVec3(State.CageVolume, Vector3.zero);
                 // Native pathfinding cannot be asserted while the boat is
                 // moving. Move only the rendered creature here to measure
                 // native paw-to-deck contact through the actual waves.
@@ -151,7 +151,7 @@ internal static class SpeciesTransportTest
                 float start = Time.realtimeSinceStartup;
                 while (Time.realtimeSinceStartup - start < (juvenile ? 6 : 22))
                 {
-                    check(animal.transform.localScale == biological && Native.Presentation(animal).localScale == scale && z.GetVec3("bf_cage_volume_v1", Vector3.zero) == volume,
+                    check(animal.transform.localScale == biological && Native.Presentation(animal).localScale == scale && z.GetVec3(State.CageVolume, Vector3.zero) == volume,
                         label + " fixed biological, display and cage scale during waves: root=" + animal.transform.localScale + " reference=" + biological);
                     yield return new WaitForSecondsRealtime(0.5f);
                 }
@@ -192,9 +192,9 @@ internal static class SpeciesTransportTest
                     z = animal.GetComponent<ZNetView>().GetZDO();
                     check(grown != previous && Utils.GetPrefabName(animal.gameObject) == species && !animal.GetComponent<Growup>(), label + " actual native GrowUpdate replaces juvenile in the same berth");
                     check(z.GetInt("zf_sex_v1") == sex && z.GetInt("zf_asksvin_coat_v1") == coat && State.Read(z)?.Boat == ship.GetComponent<ZNetView>().GetZDO().m_uid, label + " native growth retains Taming traits and stable boat association");
-                    check(z.GetInt("bf_layout_revision") == 9 && z.GetVec3("bf_cage_volume_v1", Vector3.zero).sqrMagnitude > 0f, label + " grown rig gets a new fixed fit after Taming initializes its size");
+                    check(z.GetInt(State.LayoutRevision) == 9 && z.GetVec3(State.CageVolume, Vector3.zero).sqrMagnitude > 0f, label + " grown rig gets a new fixed fit after Taming initializes its size");
                     Vector3 grownSize = Vector3.Scale(Native.VisualBounds(animal).size, animal.transform.lossyScale);
-                    Vector3 fitted = z.GetVec3("bf_cage_volume_v1", Vector3.zero);
+                    Vector3 fitted = z.GetVec3(State.CageVolume, Vector3.zero);
                     check(grownSize.x <= fitted.x + .01f && grownSize.y <= fitted.y + .01f && grownSize.z <= fitted.z + .01f,
                         label + " grown native mesh fits its refitted berth: size=" + grownSize + " cage=" + fitted + " factor=" + Transport.Bind(animal).PresentationFactor);
                     biological = animal.transform.localScale;

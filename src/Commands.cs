@@ -14,7 +14,7 @@ try{var text=File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath,"Beastferry"
 catch(System.Exception error){_.Context.AddString(Text.Get("profile")+" "+error.Message);}
 });
 new Terminal.ConsoleCommand("bf_status",Text.T("État du transport, lecture seule.","Read-only transport status."),_=>{
-_.Context.AddString("Beastferry 0.1.12 · "+Text.T("Passagers chargés : ","Loaded passengers: ")+Transport.Passengers.Count);
+_.Context.AddString("Beastferry "+Plugin.BuildVersion+" · "+Text.T("Passagers chargés : ","Loaded passengers: ")+Transport.Passengers.Count);
 if(!Player.m_localPlayer||!Plugin.Ready)return;
 foreach(var creature in Character.GetAllCharacters().Where(c=>c&&!c.IsPlayer()&&c.IsTamed()&&Recovery.Stuck(c)&&UnityEngine.Vector3.Distance(c.transform.position,Player.m_localPlayer.transform.position)<=Plugin.RescueRange.Value)){var zdo=creature.GetComponent<ZNetView>().GetZDO();var record=State.Read(zdo);var body=Native.Body(creature);_.Context.AddString(creature.GetZDOID()+" "+creature.GetHoverName()+" aboard="+State.Aboard(creature)+" boat="+record?.Boat+" owner="+zdo.GetOwner()+" gravity="+(body&&body.useGravity)+" sleeping="+creature.GetComponent<BaseAI>()?.IsSleeping());} });
 new Terminal.ConsoleCommand("bf_rescue",Text.T("bf_rescue [UID] : libérer un animal bloqué proche (sans UID : le plus proche).","bf_rescue [UID]: release a nearby stuck animal (no UID: nearest)."),args=>{

@@ -46,7 +46,7 @@ internal static class Food
         ZNetView view = ship.GetComponent<ZNetView>();
         ZDO source = view.GetZDO();
         ZDOID id = source.GetZDOID(MangerId);
-        ZDO trough = PersistentLinks.Trough(source.GetString("bf_boat_trough_guid_v1", ""));
+        ZDO trough = PersistentLinks.Trough(source.GetString(PersistentLinks.BoatTrough, ""));
         if (trough != null) { if (id != trough.m_uid) State.Write(source, () => source.Set(MangerId, trough.m_uid)); return; }
         if (id != ZDOID.None)
         {
@@ -54,7 +54,7 @@ internal static class Food
             State.Write(source, () =>
             {
                 source.Set(MangerId, ZDOID.None);
-                source.Set("bf_boat_trough_guid_v1", "");
+                source.Set(PersistentLinks.BoatTrough, "");
             });
         }
         if (!template || Native.BoatProfile(ship) == null) return;

@@ -24,7 +24,7 @@ internal sealed class BoatLayout:MonoBehaviour{
   ZDO z=Ship.GetComponent<ZNetView>().GetZDO();
   if((ZNet.instance.IsServer()&&!RemoteAuthority.Leased(z.m_uid))||RemoteAuthority.CanWrite(z)){
    Transport.Clean(State.Occupants(z),z);
-   if(z.GetBool("bf_gangway_v1",false))State.Write(z,()=>z.Set("bf_gangway_v1",false));
+   if(z.GetBool(State.Gangway,false))State.Write(z,()=>z.Set(State.Gangway,false));
    if(Plugin.Manger.Value)Food.EnsureManger(Ship);
    Food.Auto(Ship);
   }

@@ -42,7 +42,7 @@ internal sealed class MangerFollower : MonoBehaviour
     void Awake() => view = GetComponent<ZNetView>();
     void Start()
     {
-        if (view && view.IsValid() && view.GetZDO().GetZDOID("bf_manger_boat_v1") == ZDOID.None)
+        if (view && view.IsValid() && view.GetZDO().GetZDOID(Food.Association) == ZDOID.None)
             Salvage();
     }
 
@@ -80,7 +80,7 @@ internal sealed class MangerFollower : MonoBehaviour
     void LateUpdate()
     {
         if (!view || !view.IsValid() || !ZNet.instance) return;
-        ZDOID boatID = view.GetZDO().GetZDOID("bf_manger_boat_v1");
+        ZDOID boatID = view.GetZDO().GetZDOID(Food.Association);
         if (boatID == ZDOID.None)
         {
             ApplyVisibility(true);
@@ -125,7 +125,7 @@ internal static class MangerSeaWear
         MangerFollower m = __instance.GetComponent<MangerFollower>();
         if (!m) return true;
         ZNetView view = __instance.GetComponent<ZNetView>();
-        return !view || !view.IsValid() || view.GetZDO().GetZDOID("bf_manger_boat_v1") == ZDOID.None;
+        return !view || !view.IsValid() || view.GetZDO().GetZDOID(Food.Association) == ZDOID.None;
     }
 }
 
@@ -142,9 +142,9 @@ internal static class MangerPermission
         MangerFollower m = __instance.GetComponent<MangerFollower>();
         if (!m) return true;
         ZNetView view = __instance.GetComponent<ZNetView>();
-        Ship boat = Native.Boat(view.GetZDO().GetZDOID("bf_manger_boat_v1"));
+        Ship boat = Native.Boat(view.GetZDO().GetZDOID(Food.Association));
         Player player = Player.GetPlayer(playerID);
-        if (view.GetZDO().GetZDOID("bf_manger_boat_v1") == ZDOID.None) return true;
+        if (view.GetZDO().GetZDOID(Food.Association) == ZDOID.None) return true;
         bool allowed = boat && player && player.GetComponent<ZNetView>().GetZDO().GetOwner() == uid &&
                        !player.IsDead() && Vector3.Distance(player.transform.position, __instance.transform.position) < 10f &&
                        Integrations.BoatAccess(boat, playerID, true);
@@ -169,9 +169,9 @@ internal static class MangerGuiPermission
         Container c = Native.Current.Invoke(__instance);
         if (!c || !c.GetComponent<MangerFollower>()) return true;
         ZNetView view = c.GetComponent<ZNetView>();
-        Ship boat = view && view.IsValid() ? Native.Boat(view.GetZDO().GetZDOID("bf_manger_boat_v1")) : null;
+        Ship boat = view && view.IsValid() ? Native.Boat(view.GetZDO().GetZDOID(Food.Association)) : null;
         Player p = Player.m_localPlayer;
-        if (view && view.IsValid() && view.GetZDO().GetZDOID("bf_manger_boat_v1") == ZDOID.None) return true;
+        if (view && view.IsValid() && view.GetZDO().GetZDOID(Food.Association) == ZDOID.None) return true;
         if (boat && p && Integrations.BoatAccess(boat, p.GetPlayerID(), true) && Vector3.Distance(p.transform.position, c.transform.position) < 10f) return true;
         AccessTools.Method(typeof(InventoryGui), "CloseContainer").Invoke(__instance, Array.Empty<object>());
         return false;

@@ -247,7 +247,7 @@ namespace Ellavex.Beastferry
 
         internal static bool OwnsHash(int hash)
         {
-            return new[] { Request, Response, "Beastferry_FoodGrant_v1", "Beastferry_FoodAck_v1", "Beastferry_FoodStatus_v1", "Beastferry_Execute_v1", "Beastferry_Executed_v1" }
+            return new[] { Request, Response, Food.GrantRpc, Food.AckRpc, "Beastferry_FoodStatus_v1", RemoteAuthority.GrantRpc, RemoteAuthority.AckRpc }
                 .Any(n => n.GetStableHashCode() == hash);
         }
 

@@ -49,7 +49,7 @@ namespace Ellavex.Beastferry
         internal void Refresh()
         {
             if(!started||!view||!view.IsValid())return;
-            string serialized=view.GetZDO().GetString("bf_passenger_v1","");
+            string serialized=view.GetZDO().GetString(State.Key,"");
             if(raw==serialized&&held)return;
             Record=State.Read(view.GetZDO()); raw=serialized;
             if(serialized.Length == 0) { ReleaseLocal(); return; }
@@ -78,11 +78,11 @@ namespace Ellavex.Beastferry
             Ship ship=Native.Boat(Record.Boat);if(!ship)return;
             if(Time.realtimeSinceStartup>=nextCollision){nextCollision=Time.realtimeSinceStartup+1;IgnorePhysicalContacts(ship);}
             GroundPose();
-            if(visual){if((visual.localScale-appliedVisual).sqrMagnitude>1e-9f){nativeVisual=visual.localScale;factor=1;}if((visual.localPosition-appliedVisualPosition).sqrMagnitude>1e-9f)nativeVisualPosition=visual.localPosition;factor=Mathf.Clamp(view.GetZDO().GetFloat("bf_presentation_scale_v1",Record.MinimumScale),Record.MinimumScale,1);appliedVisual=nativeVisual*factor;visual.localScale=appliedVisual;footY=Native.GroundOffset(Animal);
+            if(visual){if((visual.localScale-appliedVisual).sqrMagnitude>1e-9f){nativeVisual=visual.localScale;factor=1;}if((visual.localPosition-appliedVisualPosition).sqrMagnitude>1e-9f)nativeVisualPosition=visual.localPosition;factor=Mathf.Clamp(view.GetZDO().GetFloat(State.Scale,Record.MinimumScale),Record.MinimumScale,1);appliedVisual=nativeVisual*factor;visual.localScale=appliedVisual;footY=Native.GroundOffset(Animal);
             Vector3 baseWorld=visual.parent.InverseTransformPoint(transform.TransformPoint(Vector3.up*(footY/Mathf.Max(.001f,Mathf.Abs(transform.lossyScale.y)))));
             appliedVisualPosition=baseWorld+(nativeVisualPosition-baseWorld)*factor;visual.localPosition=appliedVisualPosition;float renderedFootY=pawContact?.SoleY()??0;groundPresentationOffset=visual.parent.InverseTransformVector(transform.up*(footY-renderedFootY*Mathf.Abs(transform.lossyScale.y)));
-            cageVolume=view.GetZDO().GetVec3("bf_cage_volume_v1",Record.Volume);
-            displayCenter=view.GetZDO().GetVec3("bf_cage_center_v1",Vector3.zero);
+            cageVolume=view.GetZDO().GetVec3(State.CageVolume,Record.Volume);
+            displayCenter=view.GetZDO().GetVec3(State.CageCenter,Vector3.zero);
             cagePosition=Record.Position+Quaternion.Euler(0,Record.Yaw,0)*displayCenter;
             appliedVisualPosition += groundPresentationOffset;
             visual.localPosition=appliedVisualPosition;
@@ -176,7 +176,7 @@ namespace Ellavex.Beastferry
             if(RemoteAuthority.Leased(z.m_uid))return;
             if(record!=null)
             {
-                if(z.GetInt("bf_layout_revision",0)<8||(record.Profile=="Greydwarf"&&z.GetInt("bf_layout_revision",0)<9))
+                if(z.GetInt(State.LayoutRevision,0)<8||(record.Profile=="Greydwarf"&&z.GetInt(State.LayoutRevision,0)<9))
                 {
                     Ship revisionShip=Native.Boat(record.Boat);BoatProfile revisionBoat=revisionShip?Native.BoatProfile(revisionShip):null;
                     if(revisionShip&&revisionBoat!=null&&record.Slot>=0&&record.Slot<revisionBoat.slots.Length)
@@ -185,7 +185,7 @@ namespace Ellavex.Beastferry
                         Vector3 refreshed=State.Vec(TransportRules.BerthVolume(revisionBoat,slot,record.Profile));
                         record.Position=Deck.Surface(revisionShip,State.Vec(slot.position));record.Volume=refreshed;
                         GroundPose();
-                        State.Set(z,record);State.SetPresentation(z,record,Animal);State.Write(z,()=>z.Set("bf_layout_revision",9));
+                        State.Set(z,record);State.SetPresentation(z,record,Animal);State.Write(z,()=>z.Set(State.LayoutRevision,9));
                     }
                 }
                 if(!Integrations.InventoryBusy(Animal)&&!Food.Busy(Animal)&&z.GetOwner()!=ZDOMan.GetSessionID())z.SetOwner(ZDOMan.GetSessionID());
@@ -198,7 +198,7 @@ namespace Ellavex.Beastferry
                     else if(currentOccupant!=z.m_uid&&!conflictReported){conflictReported=true;Plugin.Instance.Logger.LogWarning("Conflicting persistent seat; passenger retained: "+z.m_uid);}
                 }
             }
-            if(z.GetBool("bf_rescue_v1",false))Rescue();
+            if(z.GetBool(State.Rescue,false))Rescue();
         }
         internal void Rescue()
         {

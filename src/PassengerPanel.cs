@@ -233,7 +233,7 @@ namespace Ellavex.Beastferry
             Dictionary<int, ZDOID> seats;
             try { seats = Seats(); }
             catch { statusLabel.text = Text.Get("invalid"); return; }
-            string key = ship.GetComponent<ZNetView>().GetZDO().m_uid + ":" + ship.GetComponent<ZNetView>().GetZDO().GetString("bf_seats_v1") + ":" + preview + ":" + string.Join("|", results) + ":" + string.Join("|", candidates.Where(c => c).Select(c => c.GetZDOID() + ":" + chosen.Contains(c.GetZDOID()) + ":" + (Native.Follow(c) == Player.m_localPlayer.gameObject))) + ":" + string.Join("|", seats.Values.Select(id => { Character animal = Native.Animal(id); return id + ":" + (animal ? animal.GetHealth().ToString("0") + Transport.Bind(animal).CageVisible + animal.GetComponent<ZNetView>().GetZDO().GetBool("bf_birth_pending_v1") : ""); }));
+            string key = ship.GetComponent<ZNetView>().GetZDO().m_uid + ":" + ship.GetComponent<ZNetView>().GetZDO().GetString(State.Seats) + ":" + preview + ":" + string.Join("|", results) + ":" + string.Join("|", candidates.Where(c => c).Select(c => c.GetZDOID() + ":" + chosen.Contains(c.GetZDOID()) + ":" + (Native.Follow(c) == Player.m_localPlayer.gameObject))) + ":" + string.Join("|", seats.Values.Select(id => { Character animal = Native.Animal(id); return id + ":" + (animal ? animal.GetHealth().ToString("0") + Transport.Bind(animal).CageVisible + animal.GetComponent<ZNetView>().GetZDO().GetBool(State.Birth) : ""); }));
             if (key == viewKey) return;
             viewKey = key;
             float scrollTop = scroller.verticalNormalizedPosition;
@@ -274,7 +274,7 @@ namespace Ellavex.Beastferry
                 var layout = portraitButton.GetComponent<LayoutElement>(); layout.flexibleWidth = 0; layout.preferredWidth = 80;
                 if (texture) { var image = new GameObject("Portrait", typeof(RectTransform), typeof(RawImage)); image.transform.SetParent(portraitButton.transform, false); Place(image.GetComponent<RectTransform>(), Vector2.zero, Vector2.one, new Vector2(4, 4), new Vector2(-4, -4)); image.GetComponent<RawImage>().texture = texture; image.GetComponent<RawImage>().raycastTarget = false; }
                 string sex = Integrations.Sex(animal, out Color sexColor);
-                Label(row.transform, animal.GetHoverName() + " " + sex + "\n" + string.Format("{0:0} / {1:0} HP", animal.GetHealth(), animal.GetMaxHealth()) + (animal.GetComponent<ZNetView>().GetZDO().GetBool("bf_birth_pending_v1") ? "\n" + Text.T("Naissance au débarquement", "Birth after landing") : ""), 80, sexColor).GetComponent<LayoutElement>().flexibleWidth = 1;
+                Label(row.transform, animal.GetHoverName() + " " + sex + "\n" + string.Format("{0:0} / {1:0} HP", animal.GetHealth(), animal.GetMaxHealth()) + (animal.GetComponent<ZNetView>().GetZDO().GetBool(State.Birth) ? "\n" + Text.T("Naissance au débarquement", "Birth after landing") : ""), 80, sexColor).GetComponent<LayoutElement>().flexibleWidth = 1;
                 var passenger = Transport.Bind(animal);
                 var firstRow = Row(content);
                 Button(firstRow.transform, Text.T("Débarquer", "Land"), () => Send(animal, ActionKind.Land), allowed);

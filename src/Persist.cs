@@ -32,8 +32,8 @@ internal static class PersistentLinks
     {
         string key = trough.GetString(TroughKey); if (!GuidKey(key)) key = Guid.NewGuid().ToString("N");
         string owner = BoatIdentity(boat);
-        State.Write(trough, () => { trough.Set(TroughKey, key); trough.Set(TroughBoat, owner); trough.Set("bf_manger_boat_v1", boat.m_uid); });
-        State.Write(boat, () => { boat.Set(BoatTrough, key); boat.Set("bf_manger_id_v1", trough.m_uid); });
+        State.Write(trough, () => { trough.Set(TroughKey, key); trough.Set(TroughBoat, owner); trough.Set(Food.Association, boat.m_uid); });
+        State.Write(boat, () => { boat.Set(BoatTrough, key); boat.Set(Food.MangerId, trough.m_uid); });
         troughs[key] = trough;
     }
     internal static void Tick() { if (!ZNet.instance || !ZNet.instance.IsServer()) return; if (manager != ZDOMan.instance) Restore(); }
@@ -50,7 +50,7 @@ internal static class PersistentLinks
             foreach (ZDO boat in ships) BoatIdentity(boat);
             var seats = ships.ToDictionary(z => z.m_uid, _ => new Dictionary<int, ZDOID>());
             int restored = 0, relinkedTroughs = 0, unresolved = 0;
-            foreach (ZDO z in objects.Where(z => z.GetString("bf_passenger_v1").Length > 0))
+            foreach (ZDO z in objects.Where(z => z.GetString(State.Key).Length > 0))
             {
                 PassengerRecord record = State.Read(z); if (record == null) continue;
                 string saved = z.GetString(AnimalBoat); ZDO boat = Boat(saved);
@@ -62,7 +62,7 @@ internal static class PersistentLinks
                 if (boat == null)
                 {
                     unresolved++;
-                    if (GuidKey(saved)) State.Write(z, () => { z.Set("bf_passenger_v1", ""); z.Set(AnimalBoat, ""); z.Set("bf_rescue_v1", true); z.Set("bf_birth_pending_v1", z.GetLong(ZDOVars.s_pregnant) != 0); });
+                    if (GuidKey(saved)) State.Write(z, () => { z.Set(State.Key, ""); z.Set(AnimalBoat, ""); z.Set(State.Rescue, true); z.Set(State.Birth, z.GetLong(ZDOVars.s_pregnant) != 0); });
                     continue;
                 }
                 Dictionary<int, ZDOID> seat = seats[boat.m_uid];
@@ -71,7 +71,7 @@ internal static class PersistentLinks
                 seat[record.Slot] = z.m_uid; restored++;
             }
             foreach (ZDO boat in ships) State.WriteSeats(boat, seats[boat.m_uid]);
-            ZDO[] tubs = objects.Where(z => z.GetPrefab() == "Beastferry_Manger".GetStableHashCode()).ToArray();
+            ZDO[] tubs = objects.Where(z => z.GetPrefab() == Food.Prefab.GetStableHashCode()).ToArray();
             foreach (ZDO tub in tubs)
             {
                 string key = tub.GetString(TroughKey);
@@ -83,12 +83,12 @@ internal static class PersistentLinks
                 ZDO[] candidates = tubs.Where(z => z.GetString(TroughBoat) == identity).ToArray();
                 if (candidates.Length == 0)
                     candidates = tubs.Where(z => !GuidKey(z.GetString(TroughBoat)) && !GuidKey(z.GetString(TroughKey)) &&
-                        z.GetZDOID("bf_manger_boat_v1") != ZDOID.None && NearTrough(boat, z) && ships.Count(b => NearTrough(b, z)) == 1).ToArray();
+                        z.GetZDOID(Food.Association) != ZDOID.None && NearTrough(boat, z) && ships.Count(b => NearTrough(b, z)) == 1).ToArray();
                 ZDO preferred = Trough(boat.GetString(BoatTrough));
                 if (preferred == null || !candidates.Contains(preferred))
                     preferred = candidates.OrderByDescending(z => z.GetByteArray(ZDOVars.s_items)?.Length ?? 0).ThenBy(z => z.m_uid.ToString()).FirstOrDefault();
                 if (preferred != null) { AttachTrough(preferred, boat); relinkedTroughs++; }
-                else State.Write(boat, () => { boat.Set("bf_manger_id_v1", ZDOID.None); boat.Set(BoatTrough, ""); });
+                else State.Write(boat, () => { boat.Set(Food.MangerId, ZDOID.None); boat.Set(BoatTrough, ""); });
                 foreach (ZDO other in candidates.Where(z => z != preferred)) DetachTrough(other);
             }
             foreach (ZDO z in tubs) if (Boat(z.GetString(TroughBoat)) == null) DetachTrough(z);
@@ -113,7 +113,7 @@ internal static class PersistentLinks
         Vector3 expected = ash ? new Vector3(0f, 2f, -1f) : longship ? new Vector3(0f, 0.7f, 2f) : new Vector3(0f, 0.4f, -1f);
         return Mathf.Abs(local.x - expected.x) < .45f && Mathf.Abs(local.z - expected.z) < .45f && Mathf.Abs(local.y - expected.y) < 1.5f;
     }
-    internal static void DetachTrough(ZDO z) => State.Write(z, () => { z.Set(TroughBoat, ""); z.Set("bf_manger_boat_v1", ZDOID.None); });
+    internal static void DetachTrough(ZDO z) => State.Write(z, () => { z.Set(TroughBoat, ""); z.Set(Food.Association, ZDOID.None); });
     internal static void Clear() { manager = null; boats.Clear(); troughs.Clear(); }
 }
 

@@ -85,7 +85,7 @@ static IEnumerator Guarded()
   }
   yield return current;
  }
- lines.Add("BUILD version=0.1.12 MVID=" +
+ lines.Add("BUILD version=" + Plugin.BuildVersion + " MVID=" +
   typeof(Plugin).Assembly.ManifestModule.ModuleVersionId);
  lines.Add("RESULT passed=" + passed + " assertions=" + checks +
   " phase=" + phase + " nativeDiskReload=true multiplayerTested=false");
@@ -171,17 +171,17 @@ static IEnumerator Run()
   var shipZdo = ship.GetComponent<ZNetView>().GetZDO();
   var stockZdo = stock.GetComponent<ZNetView>().GetZDO();
   Vector3 scale = animal.transform.localScale;
-  entries.Add(new Entry { boat = shipZdo.GetString("bf_boat_guid_v1", ""), trough = stockZdo.GetString("bf_trough_guid_v1", ""), oldBoat = shipZdo.m_uid.ToString(), oldAnimal = animalZdo.m_uid.ToString(), oldTrough = stockZdo.m_uid.ToString(), origin = new[] { origin.x, origin.y, origin.z }, legacy = entries.Count == 1, species = species, sex = animalZdo.GetInt("zf_sex_v1", 0), coat = animalZdo.GetInt("zf_asksvin_coat_v1", 0), level = animal.GetLevel(), scale = new[] { scale.x, scale.y, scale.z } });
-  Check(animalZdo.GetString("bf_animal_boat_guid_v1", "") == shipZdo.GetString("bf_boat_guid_v1", ""), prefab + " persistent boat identity prepared");
+  entries.Add(new Entry { boat = shipZdo.GetString(PersistentLinks.BoatKey, ""), trough = stockZdo.GetString(PersistentLinks.TroughKey, ""), oldBoat = shipZdo.m_uid.ToString(), oldAnimal = animalZdo.m_uid.ToString(), oldTrough = stockZdo.m_uid.ToString(), origin = new[] { origin.x, origin.y, origin.z }, legacy = entries.Count == 1, species = species, sex = animalZdo.GetInt("zf_sex_v1", 0), coat = animalZdo.GetInt("zf_asksvin_coat_v1", 0), level = animal.GetLevel(), scale = new[] { scale.x, scale.y, scale.z } });
+  Check(animalZdo.GetString(PersistentLinks.AnimalBoat, "") == shipZdo.GetString(PersistentLinks.BoatKey, ""), prefab + " persistent boat identity prepared");
   Check(stock.GetInventory().CountItems("$item_deer_meat") == 3, prefab + " three actual food units prepared");
   }
   data.entries = entries.ToArray();
   var orphanOwner = Native.Boat(PersistentLinks.Boat(data.entries[1].boat).m_uid);
-  var duplicateOwner = UnityEngine.Object.Instantiate(Jotunn.Managers.PrefabManager.Instance.GetPrefab("Beastferry_Manger"), orphanOwner.transform.TransformPoint(Food.Position(orphanOwner)), orphanOwner.transform.rotation);
-  duplicateOwner.GetComponent<ZNetView>().GetZDO().Set("bf_manger_boat_v1", orphanOwner.GetComponent<ZNetView>().GetZDO().m_uid);
-  var orphan = UnityEngine.Object.Instantiate(Jotunn.Managers.PrefabManager.Instance.GetPrefab("Beastferry_Manger"), new Vector3(35, 130, 0), Quaternion.identity);
+  var duplicateOwner = UnityEngine.Object.Instantiate(Jotunn.Managers.PrefabManager.Instance.GetPrefab(Food.Prefab), orphanOwner.transform.TransformPoint(Food.Position(orphanOwner)), orphanOwner.transform.rotation);
+  duplicateOwner.GetComponent<ZNetView>().GetZDO().Set(Food.Association, orphanOwner.GetComponent<ZNetView>().GetZDO().m_uid);
+  var orphan = UnityEngine.Object.Instantiate(Jotunn.Managers.PrefabManager.Instance.GetPrefab(Food.Prefab), new Vector3(35, 130, 0), Quaternion.identity);
   data.orphan = Guid.NewGuid().ToString("N");
-  orphan.GetComponent<ZNetView>().GetZDO().Set("bf_trough_guid_v1", data.orphan);
+  orphan.GetComponent<ZNetView>().GetZDO().Set(PersistentLinks.TroughKey, data.orphan);
   orphan.GetComponent<Container>().GetInventory().AddItem("Carrot", 3, 1, 0, 0, "", false, false);
   using (FileStream write = File.Create(state)) new DataContractJsonSerializer(typeof(Snapshot)).WriteObject(write, data);
   Check(File.ReadAllText(state).Contains("oldAnimal"), "Snapshot includes identities and both boat records");
@@ -189,8 +189,8 @@ static IEnumerator Run()
   foreach (Entry entry in data.entries.Where(e => e.legacy))
   {
   ZDO boat = PersistentLinks.Boat(entry.boat), box = PersistentLinks.Trough(entry.trough), animal = PersistentLinks.All().Single(z => State.Read(z)?.Boat == boat.m_uid);
-  boat.Set("bf_boat_guid_v1", ""); boat.Set("bf_boat_trough_guid_v1", "");
-  animal.Set("bf_animal_boat_guid_v1", ""); box.Set("bf_trough_guid_v1", ""); box.Set("bf_trough_boat_guid_v1", "");
+  boat.Set(PersistentLinks.BoatKey, ""); boat.Set(PersistentLinks.BoatTrough, "");
+  animal.Set(PersistentLinks.AnimalBoat, ""); box.Set(PersistentLinks.TroughKey, ""); box.Set(PersistentLinks.TroughBoat, "");
   }
   Check(File.Exists(state), "Probe snapshot saved; normal Application.Quit saves the native world to disk");
  }
@@ -219,13 +219,13 @@ static IEnumerator Run()
   var seats = State.Occupants(boat); Check(seats.Count == 1, "Canonical seat index rebuilt after native renumbering (legacy=" + entry.legacy + ")");
   ZDO animalZdo = ZDOMan.instance.GetZDO(seats.Values.Single()); Character animal = Native.Animal(animalZdo.m_uid);
   PassengerRecord record = State.Read(animalZdo);
-  Check(animalZdo.m_uid.ToString() != entry.oldAnimal && record.Boat == boat.m_uid && animalZdo.GetString("bf_animal_boat_guid_v1", "") == boat.GetString("bf_boat_guid_v1", ""), "Saved " + entry.species + " automatically reconnects to its original boat");
+  Check(animalZdo.m_uid.ToString() != entry.oldAnimal && record.Boat == boat.m_uid && animalZdo.GetString(PersistentLinks.AnimalBoat, "") == boat.GetString(PersistentLinks.BoatKey, ""), "Saved " + entry.species + " automatically reconnects to its original boat");
   yield return new WaitForSecondsRealtime(2);
   Check(Utils.GetPrefabName(animal.gameObject) == entry.species && animalZdo.GetInt("zf_sex_v1", 0) == entry.sex && animalZdo.GetInt("zf_asksvin_coat_v1", 0) == entry.coat && animal.GetLevel() == entry.level && animalZdo.GetString(ZDOVars.s_tamedName) == "Reconnect QA " + entry.species && animalZdo.GetBool(ZDOVars.s_haveSaddleHash), entry.species + " native identity, name, saddle, stars and Taming traits survive actual disk reload");
   Check(Vector3.Distance(animal.transform.localScale, State.Vec(entry.scale)) < 0.00001f, entry.species + " original biological size restored without stacking sex scale");
   Container box = Food.Manger(ship);
   Check(box && box.GetInventory().CountItems("$item_deer_meat") == 3, "Original trough and three food units restored");
-  Check(PersistentLinks.All().Count(z => z.GetPrefab() == "Beastferry_Manger".GetStableHashCode()) == 4, "No new trough beyond the four saved containers");
+  Check(PersistentLinks.All().Count(z => z.GetPrefab() == Food.Prefab.GetStableHashCode()) == 4, "No new trough beyond the four saved containers");
   Vector3 priorShip = ship.transform.position; ship.transform.position += new Vector3(0, 0.5f, 0.2f);
   ship.transform.rotation = Quaternion.Euler(5, 0, 4);
   yield return new WaitForSecondsRealtime(1);
@@ -236,11 +236,11 @@ static IEnumerator Run()
   ship.transform.rotation = Quaternion.identity;
   }
   yield return new WaitForSecondsRealtime(12);
-  Check(PersistentLinks.All().Count(z => z.GetPrefab() == "Beastferry_Manger".GetStableHashCode()) == 4, "No delayed duplicate creation after twelve seconds");
+  Check(PersistentLinks.All().Count(z => z.GetPrefab() == Food.Prefab.GetStableHashCode()) == 4, "No delayed duplicate creation after twelve seconds");
   MangerFollower[] followers = UnityEngine.Object.FindObjectsByType<MangerFollower>(FindObjectsSortMode.None);
-  MangerFollower[] orphans = followers.Where(t => t.GetComponent<ZNetView>().GetZDO().GetZDOID("bf_manger_boat_v1") == ZDOID.None).ToArray();
+  MangerFollower[] orphans = followers.Where(t => t.GetComponent<ZNetView>().GetZDO().GetZDOID(Food.Association) == ZDOID.None).ToArray();
   Check(orphans.Length == 2 && orphans.All(t => t.transform.position.y < 120), "Saved legacy duplicate and airborne orphan settle onto support without manual destruction");
-  MangerFollower recovered = followers.Single(t => t.GetComponent<ZNetView>().GetZDO().GetString("bf_trough_guid_v1", "") == data.orphan);
+  MangerFollower recovered = followers.Single(t => t.GetComponent<ZNetView>().GetZDO().GetString(PersistentLinks.TroughKey, "") == data.orphan);
   Check(recovered.GetComponent<Container>().GetInventory().CountItems("$item_carrot") == 3, "Recovered orphan retains its three real carrots");
  }
 }

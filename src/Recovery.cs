@@ -23,7 +23,7 @@ internal static class Recovery
   if(!dry)p=actor.transform.position+actor.transform.forward*3f+Vector3.up;
   if(!Integrations.Ward(actor.GetPlayerID(),p))return"denied";
   z.SetOwner(ZDOMan.GetSessionID());
-  State.Write(z,()=>{z.Set("bf_passenger_v1","");z.Set("bf_animal_boat_guid_v1","");z.Set("bf_rescue_v1",false);z.Set("bf_birth_pending_v1",z.GetLong(ZDOVars.s_pregnant,0L)!=0L);z.Set("bf_presentation_scale_v1",1f);z.Set("bf_cage_volume_v1",Vector3.zero);z.Set("bf_cage_center_v1",Vector3.zero);z.Set("bf_layout_revision",0);});
+  State.Write(z,()=>{z.Set(State.Key,"");z.Set(PersistentLinks.AnimalBoat,"");z.Set(State.Rescue,false);z.Set(State.Birth,z.GetLong(ZDOVars.s_pregnant,0L)!=0L);z.Set(State.Scale,1f);z.Set(State.CageVolume,Vector3.zero);z.Set(State.CageCenter,Vector3.zero);z.Set(State.LayoutRevision,0);});
   foreach(var known in Transport.Boats.ToArray())if(known&&known.Ship)RemoveSeat(known.Ship.GetComponent<ZNetView>().GetZDO(),z.m_uid);
   if(record!=null){var old=ZDOMan.instance.GetZDO(record.Boat);if(old!=null)RemoveSeat(old,z.m_uid);}
   Transport.Bind(c).ReleaseLocal();Native.RestorePhysics(c);
@@ -40,7 +40,7 @@ internal static class Recovery
  {
   try{var seats=State.Occupants(boat);var slots=seats.Where(s=>s.Value==animal).Select(s=>s.Key).ToArray();if(slots.Length==0)return;foreach(var slot in slots)seats.Remove(slot);State.WriteSeats(boat,seats);}catch(Exception exception){Plugin.Instance.Logger.LogWarning($"Recovery retained unreadable boat index {boat.m_uid}: {exception.Message}");}
  }
- internal static bool Stuck(Character c){var view=c.GetComponent<ZNetView>();var body=Native.Body(c);return view&&view.IsValid()&&(State.Aboard(c)||view.GetZDO().GetBool("bf_rescue_v1",false)||(body&&body.isKinematic&&!body.useGravity));}
+ internal static bool Stuck(Character c){var view=c.GetComponent<ZNetView>();var body=Native.Body(c);return view&&view.IsValid()&&(State.Aboard(c)||view.GetZDO().GetBool(State.Rescue,false)||(body&&body.isKinematic&&!body.useGravity));}
 }
 
 internal static class RemoteAuthority
@@ -54,7 +54,7 @@ internal static class RemoteAuthority
  internal static bool Inflight(long peer,string token)=>leases.ContainsKey(peer+":"+token);
  internal static bool Alive(ZDO z){var prefab=ZNetScene.instance.GetPrefab(z.GetPrefab());var c=prefab?prefab.GetComponent<Character>():null;if(!c)return false;var health=z.GetFloat(ZDOVars.s_health,z.GetFloat(ZDOVars.s_maxHealth,c.m_health));return Profiles.Finite(health)&&health>0f;}
  internal static bool CanWrite(ZDO z)=>current!=null&&current.Allowed.Contains(z.m_uid)&&z.IsOwner();
- internal static void Created(ZDO z){if(current!=null&&z.IsOwner()&&z.GetPrefab()=="Beastferry_Manger".GetStableHashCode())current.Allowed.Add(z.m_uid);}
+ internal static void Created(ZDO z){if(current!=null&&z.IsOwner()&&z.GetPrefab()==Food.Prefab.GetStableHashCode())current.Allowed.Add(z.m_uid);}
  internal static bool Actor(long sender,long player,out ZDO z)
  {
   z=null;if(!ZNet.instance||ZDOMan.instance==null||sender==0||player==0)return false;
@@ -76,7 +76,7 @@ internal static class RemoteAuthority
   if(!Integrations.RecordAccess(animal,player,false)||boat!=null&&!Integrations.RecordAccess(boat,player,true))return "denied";
   if(action!=ActionKind.Rescue&&boat!=null&&Vector3.Distance(actor.GetPosition(),boat.GetPosition())>Plugin.BoardRange.Value+45f)return "range";
   if(action!=ActionKind.Rescue&&boat!=null&&Plugin.RequireAnchor.Value&&Integrations.AnchorRequired&&!boat.GetBool("VS_anchored",false))return "anchor";
-  var feed=animal.GetString("bf_feed_token_v1","");if(feed.Length>0&&animal.GetLong("bf_feed_until_v1",0L)>ZNet.instance.GetTime().Ticks)return "busy";
+  var feed=animal.GetString(Food.Token,"");if(feed.Length>0&&animal.GetLong(Food.Until,0L)>ZNet.instance.GetTime().Ticks)return "busy";
   return "";
  }
  internal static string Begin(long sender,long player,string token,ZDOID boat,ZDOID animal,ActionKind action,string[] resources)
@@ -87,7 +87,7 @@ internal static class RemoteAuthority
   var grant=new Grant{Peer=sender,Player=player,Token=token,Boat=boat,Animal=animal,Action=action,Until=Time.realtimeSinceStartup+12f,Resources=resources};
   grant.Allowed.Add(animal);if(boat!=ZDOID.None&&ZDOMan.instance.GetZDO(boat)!=null)grant.Allowed.Add(boat);
   var targetBoat=ZDOMan.instance.GetZDO(boat);
-  if(action==ActionKind.Manger&&targetBoat!=null){grant.Stock=targetBoat.GetZDOID("bf_manger_id_v1");var stock=ZDOMan.instance.GetZDO(grant.Stock);if(stock==null)return"missing";if(stock.GetInt(ZDOVars.s_inUse,0)!=0)return"busy";grant.Allowed.Add(grant.Stock);}
+  if(action==ActionKind.Manger&&targetBoat!=null){grant.Stock=targetBoat.GetZDOID(Food.MangerId);var stock=ZDOMan.instance.GetZDO(grant.Stock);if(stock==null)return"missing";if(stock.GetInt(ZDOVars.s_inUse,0)!=0)return"busy";grant.Allowed.Add(grant.Stock);}
   leases[sender+":"+token]=grant;foreach(var id in grant.Allowed){var z=ZDOMan.instance.GetZDO(id);z.SetOwner(sender);ZDOMan.instance.ForceSendZDO(sender,id);}
   var p=new ZPackage();p.Write(ZNet.instance.GetWorldUID());p.Write(token);p.Write(player);p.Write(boat);p.Write(animal);p.Write(grant.Stock);p.Write((int)action);rpc.InvokeRoutedRPC(sender,GrantRpc,p);
   Plugin.Instance.Logger.LogInfo($"Transport delegated action={action} boat={boat} animal={animal} peer={sender}");return "delegated";
@@ -146,7 +146,7 @@ internal static class RemoteAuthority
     finally{current=null;}
    }
    foreach(var id in grant.Allowed)ZDOMan.instance.ForceSendZDO(ZNet.instance.GetServerPeer().m_uid,id);
-   var ack=new ZPackage();ack.Write(grant.Token);ack.Write(result);ack.Write(ZDOMan.instance.GetZDO(grant.Animal)?.GetString("bf_passenger_v1","")??"");ack.Write(ZDOMan.instance.GetZDO(grant.Boat)?.GetString("bf_seats_v1","")??"");
+   var ack=new ZPackage();ack.Write(grant.Token);ack.Write(result);ack.Write(ZDOMan.instance.GetZDO(grant.Animal)?.GetString(State.Key,"")??"");ack.Write(ZDOMan.instance.GetZDO(grant.Boat)?.GetString(State.Seats,"")??"");
    rpc.InvokeRoutedRPC(ZNet.instance.GetServerPeer().m_uid,AckRpc,ack);
   }
   foreach(var pair in leases.ToArray())
@@ -155,8 +155,8 @@ internal static class RemoteAuthority
    if(!expired)
    {
     if(grant.Result.Length==0)continue;
-    if(ZDOMan.instance.GetZDO(grant.Animal)?.GetString("bf_passenger_v1","")!=grant.AnimalState)continue;
-    if(grant.Boat!=ZDOID.None&&ZDOMan.instance.GetZDO(grant.Boat)?.GetString("bf_seats_v1","")!=grant.Seats)continue;
+    if(ZDOMan.instance.GetZDO(grant.Animal)?.GetString(State.Key,"")!=grant.AnimalState)continue;
+    if(grant.Boat!=ZDOID.None&&ZDOMan.instance.GetZDO(grant.Boat)?.GetString(State.Seats,"")!=grant.Seats)continue;
    }
    leases.Remove(pair.Key);var result=expired?"timeout":grant.Result;
    Plugin.Instance.Logger.LogInfo($"Transport action={grant.Action} boat={grant.Boat} animal={grant.Animal} result={result} delegated=True");

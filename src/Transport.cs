@@ -12,13 +12,13 @@ internal static class Transport {
   if(!ReferenceEquals(manager,ZDOMan.instance)){if(manager!=null)manager.m_onZDODestroyed-=Destroyed;manager=ZDOMan.instance;if(manager!=null)manager.m_onZDODestroyed+=Destroyed;}
   if(!Plugin.Ready||Plugin.Ending||Time.realtimeSinceStartup<next)return;next=Time.realtimeSinceStartup+1;
   PersistentLinks.Tick();
-  foreach(Character c in Character.GetAllCharacters()) if(c&&!c.IsPlayer()&&c.GetComponent<ZNetView>()&&c.GetComponent<ZNetView>().IsValid()&&(State.Aboard(c)||c.GetComponent<ZNetView>().GetZDO().GetBool("bf_rescue_v1",false)))Bind(c);
+  foreach(Character c in Character.GetAllCharacters()) if(c&&!c.IsPlayer()&&c.GetComponent<ZNetView>()&&c.GetComponent<ZNetView>().IsValid()&&(State.Aboard(c)||c.GetComponent<ZNetView>().GetZDO().GetBool(State.Rescue,false)))Bind(c);
   if(Time.realtimeSinceStartup>=nextBoats){nextBoats=Time.realtimeSinceStartup+5;
    foreach(Ship s in UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None))if(s&&s.GetComponent<ZNetView>()&&s.GetComponent<ZNetView>().IsValid()&&Native.BoatProfile(s)!=null)Bind(s);
   }
   foreach(BoatLayout l in Boats.ToArray()) if(l)l.Tick();else Boats.Remove(l);
   if(ZNet.instance.IsServer()){foreach(Passenger p in Passengers.ToArray())if(p)p.AuthorityTick();}
-  else foreach(Passenger p in Passengers.ToArray()){if(!p)continue;ZNetView v=p.GetComponent<ZNetView>();if(v&&v.IsValid()&&v.IsOwner()&&v.GetZDO().GetBool("bf_rescue_v1",false))p.Rescue();}
+  else foreach(Passenger p in Passengers.ToArray()){if(!p)continue;ZNetView v=p.GetComponent<ZNetView>();if(v&&v.IsValid()&&v.IsOwner()&&v.GetZDO().GetBool(State.Rescue,false))p.Rescue();}
  }
  internal static Passenger Bind(Character c){Passenger p=c.GetComponent<Passenger>();if(!p)p=c.gameObject.AddComponent<Passenger>();Passengers.Add(p);return p;}
  internal static BoatLayout Bind(Ship s){BoatLayout l=s.GetComponent<BoatLayout>();if(!l)l=s.gameObject.AddComponent<BoatLayout>();Boats.Add(l);return l;}
@@ -63,7 +63,7 @@ internal static class Transport {
   try{
    State.Set(animal,record);PersistentLinks.AttachAnimal(animal,boatZdo);State.SetPresentation(animal,record,c);animal.SetOwner(ZDOMan.GetSessionID());
    occupants.Add(slot,animal.m_uid);State.WriteSeats(boatZdo,occupants);
-   State.Write(animal,()=>{animal.Set("bf_rescue_v1",false);animal.Set("bf_layout_revision",9);});
+   State.Write(animal,()=>{animal.Set(State.Rescue,false);animal.Set(State.LayoutRevision,9);});
    Bind(c).Refresh();Bind(ship).Tick();return "boarded";
   }catch{State.Set(animal,null);animal.SetOwner(record.PreviousOwner);occupants.Remove(slot);State.WriteSeats(boatZdo,occupants);Bind(c).Refresh();throw;}
  }
@@ -76,7 +76,7 @@ internal static class Transport {
   if(!Integrations.BoatAccess(ship,actor.GetPlayerID(),true)||!Integrations.AnimalAccess(c,actor.GetPlayerID()))return "denied";
   if(!Landing.Valid(ship,c,destination,actor.GetPlayerID(),out reason))return reason;
   Passenger passenger=Bind(c);passenger.ReleaseLocal();
-  State.Write(animal,()=>{animal.SetPosition(destination-Vector3.up*Native.GroundOffset(c));animal.Set("bf_passenger_v1","");animal.Set("bf_animal_boat_guid_v1","");animal.Set("bf_birth_pending_v1",false);});
+  State.Write(animal,()=>{animal.SetPosition(destination-Vector3.up*Native.GroundOffset(c));animal.Set(State.Key,"");animal.Set(PersistentLinks.AnimalBoat,"");animal.Set(State.Birth,false);});
   c.transform.SetPositionAndRotation(destination-Vector3.up*Native.GroundOffset(c),Quaternion.Euler(0,ship.transform.eulerAngles.y,0));
   Rigidbody body=Native.Body(c);if(body){body.position=c.transform.position;body.linearVelocity=Vector3.zero;body.angularVelocity=Vector3.zero;}
   Dictionary<int,ZDOID> occupants=State.Occupants(boatZdo);
@@ -104,7 +104,7 @@ internal static class Transport {
   foreach(ZDOID id in animals){
    ZDO z=ZDOMan.instance.GetZDO(id);PassengerRecord record=State.Read(z);
    if(z==null||record?.Boat!=boatId)continue;
-   State.Write(z,()=>{z.Set("bf_passenger_v1","");z.Set("bf_animal_boat_guid_v1","");z.Set("bf_birth_pending_v1",z.GetLong(ZDOVars.s_pregnant,0)!=0);z.Set("bf_rescue_v1",true);});
+   State.Write(z,()=>{z.Set(State.Key,"");z.Set(PersistentLinks.AnimalBoat,"");z.Set(State.Birth,z.GetLong(ZDOVars.s_pregnant,0)!=0);z.Set(State.Rescue,true);});
    Character character=Native.Animal(id);if(character){Passenger passenger=Bind(character);passenger.ReleaseLocal();passenger.Rescue();}
   }
   ZDO boat=ZDOMan.instance.GetZDO(boatId);if(boat!=null)State.WriteSeats(boat,new Dictionary<int,ZDOID>());Food.DetachBoat(boatId);

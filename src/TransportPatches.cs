@@ -193,12 +193,12 @@ namespace Ellavex.Beastferry
       if (!State.Aboard(__instance))
       {
         var owner = __instance.GetComponent<ZNetView>();
-        if (owner && owner.IsValid() && owner.GetZDO().GetBool("bf_birth_pending_v1"))
+        if (owner && owner.IsValid() && owner.GetZDO().GetBool(State.Birth))
         {
           if (owner.GetZDO().GetLong(ZDOVars.s_pregnant, 0L) != 0L &&
               !Landing.SafeBirth(__instance.GetComponent<Character>()))
             return false;
-          if (owner.IsOwner()) owner.GetZDO().Set("bf_birth_pending_v1", false);
+          if (owner.IsOwner()) owner.GetZDO().Set(State.Birth, false);
         }
         return true;
       }
@@ -207,8 +207,8 @@ namespace Ellavex.Beastferry
       {
         var due = (bool)AccessTools.Method(typeof(Procreation), "IsDue")
           .Invoke(__instance, Array.Empty<object>());
-        if (due != view.GetZDO().GetBool("bf_birth_pending_v1"))
-          view.GetZDO().Set("bf_birth_pending_v1", due);
+        if (due != view.GetZDO().GetBool(State.Birth))
+          view.GetZDO().Set(State.Birth, due);
       }
       return false;
     }
@@ -282,7 +282,7 @@ namespace Ellavex.Beastferry
         adult.GetZDO().Set(ZDOVars.s_tamedNameAuthor, old.GetZDO().GetString(ZDOVars.s_tamedNameAuthor, ""));
       });
       State.Set(adult.GetZDO(), record);
-      State.Write(adult.GetZDO(), () => adult.GetZDO().Set("bf_layout_revision", 0));
+      State.Write(adult.GetZDO(), () => adult.GetZDO().Set(State.LayoutRevision, 0));
       var boat = ZDOMan.instance.GetZDO(record.Boat);
       if (boat != null) PersistentLinks.AttachAnimal(adult.GetZDO(), boat);
       var seats = ZDOMan.instance.GetZDO(record.Boat);

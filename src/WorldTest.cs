@@ -216,13 +216,13 @@ internal static class WorldTest {
     // not detached.
     ZDO reducedGreydwarfZ = mate.GetComponent<ZNetView>().GetZDO();
     State.Write(reducedGreydwarfZ, delegate {
-      reducedGreydwarfZ.Set("bf_layout_revision", 8);
-      reducedGreydwarfZ.Set("bf_presentation_scale_v1", .4f);
+      reducedGreydwarfZ.Set(State.LayoutRevision, 8);
+      reducedGreydwarfZ.Set(State.Scale, .4f);
     });
     yield return new WaitForSecondsRealtime(1.5f);
     reducedGreydwarf.AuthorityTick();
     yield return new WaitForSecondsRealtime(.5f);
-    Check(reducedGreydwarfZ.GetInt("bf_layout_revision", 0) == 9
+    Check(reducedGreydwarfZ.GetInt(State.LayoutRevision, 0) == 9
         && reducedGreydwarf.PresentationFactor >= greydwarfMinimum,
         ship + " previously reduced Greydwarf refits once without detaching: factor="
         + reducedGreydwarf.PresentationFactor);
@@ -365,7 +365,7 @@ internal static class WorldTest {
     // while the vessel heaves, pitches and rolls.
     Vector3 visualScale = Native.Presentation(animal).localScale;
     Vector3 cageVolume = animal.GetComponent<ZNetView>().GetZDO()
-        .GetVec3("bf_cage_volume_v1", Vector3.zero);
+        .GetVec3(State.CageVolume, Vector3.zero);
     CageContacts cageContacts = vessel.GetComponentsInChildren<CageContacts>().FirstOrDefault();
     Transform cageVisual = cageContacts.transform.parent;
     Check(!cageVisual.GetComponent<Rigidbody>()
@@ -432,7 +432,7 @@ internal static class WorldTest {
     while (Time.realtimeSinceStartup - waveStarted < 65f) {
       Vector3 visual = Native.Presentation(animal).localScale - visualScale;
       if (visual.sqrMagnitude > 1e-9f ||
-          animal.GetComponent<ZNetView>().GetZDO().GetVec3("bf_cage_volume_v1", Vector3.zero)
+          animal.GetComponent<ZNetView>().GetZDO().GetVec3(State.CageVolume, Vector3.zero)
           != cageVolume) throw new InvalidOperationException(
           "Passenger or cage dimensions changed during waves");
       container.UpdateWear(Time.time);
@@ -476,7 +476,7 @@ internal static class WorldTest {
     UnityEngine.Object.Destroy(vesselObject);
     yield return new WaitForSecondsRealtime(3f);
     Check(State.Aboard(animal) && manger.GetComponent<ZNetView>().GetZDO()
-        .GetZDOID("bf_manger_boat_v1") == vesselZ.m_uid, ship +
+        .GetZDOID(Food.Association) == vesselZ.m_uid, ship +
         " late/unloaded persistent boat retains animal and trough associations");
     vesselZ.Created = false;
     vesselObject = (GameObject)AccessTools.Method(typeof(ZNetScene), "CreateObject")
@@ -537,7 +537,7 @@ internal static class WorldTest {
         ship + " native ship destruction releases bear and gravity");
     Check(!Native.Boat(oldShipId), ship + " native ship object removed");
     Check(manger && manger.GetComponent<ZNetView>().GetZDO()
-        .GetZDOID("bf_manger_boat_v1") == ZDOID.None, ship +
+        .GetZDOID(Food.Association) == ZDOID.None, ship +
         " wreck preserves detached manger inventory");
     Check(manger && manger.transform.position.y < dock.y + .3f && stock.CountItems("$item_deer_meat")
         == 3, ship + " detached static manger settles onto support with food retained");
@@ -551,22 +551,22 @@ internal static class WorldTest {
     // Restore the old record for a boat that no longer exists, then rebind it
     // and orphan the trough as well.
     State.Set(animal.GetComponent<ZNetView>().GetZDO(), record);
-    animal.GetComponent<ZNetView>().GetZDO().Set("bf_rescue_v1", false);
+    animal.GetComponent<ZNetView>().GetZDO().Set(State.Rescue, false);
     UnityEngine.Object.Destroy(Transport.Bind(animal));
     yield return null;
     Transport.Bind(animal);
     ZNetView mangerView = manger.GetComponent<ZNetView>();
-    mangerView.GetZDO().Set("bf_manger_boat_v1", oldShipId);
+    mangerView.GetZDO().Set(Food.Association, oldShipId);
     manger.transform.position += Vector3.up * 8f;
     yield return new WaitForSecondsRealtime(12f);
     Check(!State.Aboard(animal) && !riderBody.isKinematic &&
         riderBody.useGravity, ship + " reloaded orphan passenger with missing boat clears canonical record and restores physics");
-    Check(mangerView.GetZDO().GetZDOID("bf_manger_boat_v1") == ZDOID.None &&
+    Check(mangerView.GetZDO().GetZDOID(Food.Association) == ZDOID.None &&
       manger.transform.position.y < dock.y + .3f &&
       stock.CountItems("$item_deer_meat") == 3, ship +
         " old orphan manger settles after missing-boat detection without losing stock");
     ZDO oldFormat = animal.GetComponent<ZNetView>().GetZDO();
-    oldFormat.Set("bf_passenger_v1", "invalid-legacy-record");
+    oldFormat.Set(State.Key, "invalid-legacy-record");
     Transport.Bind(animal).Refresh();
     animal.transform.position = player.transform.position + Vector3.up * 8f;
     riderBody.position = animal.transform.position;
@@ -574,7 +574,7 @@ internal static class WorldTest {
     Check(recovered == "rescued" && !State.Aboard(animal) &&
         riderBody.useGravity && !riderBody.isKinematic &&
         Vector3.Distance(animal.transform.position, player.transform.position) < Plugin.ShoreRange.Value, ship + " explicit recovery frees an airborne animal with malformed state and no boat: " + recovered);
-    oldFormat.Set("bf_rescue_v1", true); riderBody.isKinematic = true; riderBody.useGravity = false;
+    oldFormat.Set(State.Rescue, true); riderBody.isKinematic = true; riderBody.useGravity = false;
     animal.GetComponent<MonsterAI>().m_sleeping = true;
     oldFormat.Set(ZDOVars.s_sleeping, true);
     yield return new WaitForSecondsRealtime(.2f);
@@ -582,17 +582,17 @@ internal static class WorldTest {
     // network request and authority ticks.
     rescue.onClick.Invoke();
     yield return new WaitForSecondsRealtime(.4f);
-    Check(!oldFormat.GetBool("bf_rescue_v1", false) && !oldFormat.GetBool(ZDOVars.s_sleeping) &&
+    Check(!oldFormat.GetBool(State.Rescue, false) && !oldFormat.GetBool(ZDOVars.s_sleeping) &&
         !animal.GetComponent<MonsterAI>().IsSleeping() && !riderBody.isKinematic &&
         riderBody.useGravity, ship + " boatless routed rescue clears legacy sleeping/held physics");
 
     // Release must not move the animal while a food transaction lease is live.
-    oldFormat.Set("bf_feed_until_v1", ZNet.instance.GetTime().Ticks + 20_000_000L);
+    oldFormat.Set(Food.Until, ZNet.instance.GetTime().Ticks + 20_000_000L);
     Vector3 feedingPosition = oldFormat.GetPosition();
     Check(Recovery.Release(animal, player) == "busy" &&
         oldFormat.GetPosition() == feedingPosition,
         ship + " rescue respects a live food transaction lease");
-    oldFormat.Set("bf_feed_until_v1", 0L);
+    oldFormat.Set(Food.Until, 0L);
 
     // Reset for the alternate vessel.
     ZNetScene.instance.Destroy(animalObject);
@@ -601,7 +601,7 @@ internal static class WorldTest {
     }
     IEnumerator species = SpeciesTransportTest.Run(dock, player, lines, Check);
     while (species.MoveNext()) yield return species.Current;
-    lines.Add("BUILD version=0.1.12 MVID="
+    lines.Add("BUILD version=" + Plugin.BuildVersion + " MVID="
         + typeof(Plugin).Assembly.ManifestModule.ModuleVersionId);
   }
 
