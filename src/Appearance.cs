@@ -12,19 +12,19 @@ namespace Ellavex.Beastferry
 
         internal static Bounds BodyBounds(GameObject root)
         {
-            var ash = root.GetComponent<WearNTear>();
-            var body = (ash && ash.m_new ? ash.m_new : root).GetComponentsInChildren<MeshFilter>(true)
+            var wear = root.GetComponent<WearNTear>();
+            var body = (wear && wear.m_new ? wear.m_new : root).GetComponentsInChildren<MeshFilter>(true)
                 .First(f => f.name == "woodchest" && f.sharedMesh);
             var b = body.sharedMesh.bounds;
-            var M = root.transform.worldToLocalMatrix * body.transform.localToWorldMatrix;
+            var matrix = root.transform.worldToLocalMatrix * body.transform.localToWorldMatrix;
             var result = new Bounds();
-            var initialized = true;
+            var first = true;
             foreach (var x in new[] { b.min.x, b.max.x })
                 foreach (var y in new[] { b.min.y, b.max.y })
                     foreach (var z in new[] { b.min.z, b.max.z })
                     {
-                        var point = M.MultiplyPoint3x4(new Vector3(x, y, z));
-                        if (initialized) { result = new Bounds(point, Vector3.zero); initialized = false; }
+                        var point = matrix.MultiplyPoint3x4(new Vector3(x, y, z));
+                        if (first) { result = new Bounds(point, Vector3.zero); first = false; }
                         else result.Encapsulate(point);
                     }
             return result;
@@ -58,18 +58,18 @@ namespace Ellavex.Beastferry
             var display = Decoration.Root(transform, "Beastferry food display", Vector3.zero, Quaternion.identity);
             var generated = display.AddComponent<GeneratedResources>();
             var materials = new Dictionary<Material, Material>();
-            var fallback = new[] { "Carrot", "Turnip", "RawMeat", "FishRaw" };
+            var foods = new[] { "Carrot", "Turnip", "RawMeat", "FishRaw" };
             for (var index = 0; index < DisplayCount; index++)
             {
                 var layer = index / 32;
                 var column = index % 8;
                 var row = index / 8 % 4;
-                var foodName = fallback[(column + row * 3 + layer) % fallback.Length];
-                var (name, local) = (foodName, new Vector3(
+                var foodName = foods[(column + row * 3 + layer) % foods.Length];
+                var local = new Vector3(
                     bounds.center.x + (column / 7f - .5f) * (width - .18f),
                     surface - .15f + layer * .11f,
-                    bounds.center.z + (row / 3f - .5f) * (depth - .18f)));
-                var prefab = Jotunn.Managers.PrefabManager.Instance.GetPrefab(name);
+                    bounds.center.z + (row / 3f - .5f) * (depth - .18f));
+                var prefab = Jotunn.Managers.PrefabManager.Instance.GetPrefab(foodName);
                 if (!prefab)
                     continue;
                 var filters = prefab.GetComponentsInChildren<MeshFilter>(true)
@@ -79,19 +79,19 @@ namespace Ellavex.Beastferry
                 var shader = filters.SelectMany(f => f.GetComponent<MeshRenderer>().sharedMaterials)
                     .Select(m => m.shader).FirstOrDefault(s =>
                         s && s.name == "Standard" && s.isSupported);
-                var actual = Decoration.Root(display.transform, "Beastferry decorative " + name + " " + index, local, Quaternion.Euler(0f, (index * 137) % 360, 0f));
+                var actual = Decoration.Root(display.transform, "Beastferry decorative " + foodName + " " + index, local, Quaternion.Euler(0f, (index * 137) % 360, 0f));
                 var combined = new Bounds();
-                var initialized = true;
+                var first = true;
                 foreach (var filter in filters)
                 {
-                    var P = prefab.transform.worldToLocalMatrix * filter.transform.localToWorldMatrix;
+                    var matrix = prefab.transform.worldToLocalMatrix * filter.transform.localToWorldMatrix;
                     var r = filter.sharedMesh.bounds;
                     foreach (var x in new[] { r.min.x, r.max.x })
                         foreach (var y in new[] { r.min.y, r.max.y })
                             foreach (var z in new[] { r.min.z, r.max.z })
                             {
-                                var point = P.MultiplyPoint3x4(new Vector3(x, y, z));
-                                if (initialized) { combined = new Bounds(point, Vector3.zero); initialized = false; }
+                                var point = matrix.MultiplyPoint3x4(new Vector3(x, y, z));
+                                if (first) { combined = new Bounds(point, Vector3.zero); first = false; }
                                 else combined.Encapsulate(point);
                             }
                     var copy = Decoration.Root(actual.transform, "food mesh",

@@ -18,13 +18,13 @@ namespace Ellavex.Beastferry {
       czdo.Created = true; czdo.SetPrefab("Player".GetStableHashCode()); czdo.SetOwner(peer.m_uid); czdo.Set(ZDOVars.s_playerID, 982732L); czdo.Set(ZDOVars.s_health, 100f);
       peer.m_characterID = czdo.m_uid;
       var peers = (List<ZNetPeer>)AccessTools.Field(typeof(ZNet), "m_peers").GetValue(ZNet.instance); peers.Add(peer);
-      var m = AccessTools.Field(typeof(ZNet), "m_isServer"); var old = m.GetValue(null);
+      var isServer = AccessTools.Field(typeof(ZNet), "m_isServer"); var old = isServer.GetValue(null);
       var grants = AccessTools.Field(typeof(RemoteAuthority), "current");
       object grant = Activator.CreateInstance(typeof(RemoteAuthority).GetNestedType("Grant", BindingFlags.NonPublic), true);
       var allowed = (HashSet<ZDOID>)AccessTools.Field(grant.GetType(), "Allowed").GetValue(grant);
       var vzdo = boat.GetComponent<ZNetView>().GetZDO();
       var azdo = animal.GetComponent<ZNetView>().GetZDO();
-      var wzdo = (ZDO)null;
+      ZDO wzdo = null;
       try {
         Pass(!Player.GetPlayer(982732L), "remote identity has no instantiated Player");
         ZDO actorZdo;
@@ -45,7 +45,7 @@ namespace Ellavex.Beastferry {
         czdo.SetPosition(actor.transform.position + Vector3.right * 100f);
         Pass(RemoteAuthority.Admit(peer.m_uid, 982732L, vzdo.m_uid, azdo.m_uid, ActionKind.Board) == "range", "remote range gate retained");
         czdo.SetPosition(actor.transform.position);
-        m.SetValue(null, false); bool refused = false;
+        isServer.SetValue(null, false); bool refused = false;
         try { State.Write(azdo, () => azdo.Set("bf_scope_probe", 1)); } catch (InvalidOperationException) { refused = true; }
         Pass(refused && azdo.GetInt("bf_scope_probe", 0) == 0, "client cannot write without a server execution scope");
         allowed.Add(vzdo.m_uid); allowed.Add(azdo.m_uid); grants.SetValue(null, grant);
@@ -53,13 +53,13 @@ namespace Ellavex.Beastferry {
         var result = RemoteAuthority.Execute(boat, animal, actor, ActionKind.Board);
         Pass(result == "boarded", "real boarding commit executes in client role: " + result);
         Pass(State.Aboard(animal) && State.Read(azdo)?.Boat == vzdo.m_uid, "client-role commit retains canonical boat/passenger association");
-        grants.SetValue(null, null); m.SetValue(null, true);
+        grants.SetValue(null, null); isServer.SetValue(null, true);
         var original = vzdo.GetPosition();
         try {
           vzdo.SetPosition(original + new Vector3(200f, 0f, 0f));
           Pass(RemoteAuthority.Admit(peer.m_uid, 982732L, vzdo.m_uid, azdo.m_uid, ActionKind.Rescue) == "", "nearby stuck animal can be rescued when its saved boat is far away");
         } finally { vzdo.SetPosition(original); }
-      } finally { grants.SetValue(null, null); m.SetValue(null, old); peers.Remove(peer); czdo.SetOwner(ZDOMan.GetSessionID()); czdo.Created = false; ZDOMan.instance.DestroyZDO(czdo); if (wzdo != null) { wzdo.Set(ZDOVars.s_enabled, false); wzdo.Created = false; ZDOMan.instance.DestroyZDO(wzdo); } }
+      } finally { grants.SetValue(null, null); isServer.SetValue(null, old); peers.Remove(peer); czdo.SetOwner(ZDOMan.GetSessionID()); czdo.Created = false; ZDOMan.instance.DestroyZDO(czdo); if (wzdo != null) { wzdo.Set(ZDOVars.s_enabled, false); wzdo.Created = false; ZDOMan.instance.DestroyZDO(wzdo); } }
       return checks;
     }
   }

@@ -25,18 +25,18 @@ namespace Ellavex.Beastferry
             accessInstalled = Chainloader.PluginInfos.TryGetValue("ellavex.simpleaccesscontrol", out PluginInfo sac);
             if (sac != null)
             {
-                Type t = ((BepInEx.BaseUnityPlugin)sac.Instance).GetType().Assembly.GetType("SimpleAccessControl.AccessPolicy");
+                Type t = sac.Instance.GetType().Assembly.GetType("SimpleAccessControl.AccessPolicy");
                 access = AccessTools.Method(t, "Evaluate", new[] { typeof(Piece), typeof(ZDO), typeof(long), typeof(string).MakeByRefType() });
             }
             anchorInstalled = Chainloader.PluginInfos.TryGetValue("Ellavex.VikingSeafarer", out PluginInfo vs);
             if (vs != null)
             {
-                anchorEnabled = AccessTools.Field(((BepInEx.BaseUnityPlugin)vs.Instance).GetType(), "Anchoring")?.GetValue(null);
+                anchorEnabled = AccessTools.Field(vs.Instance.GetType(), "Anchoring")?.GetValue(null);
                 anchorValue = anchorEnabled?.GetType().GetProperty("Value");
             }
             if (Chainloader.PluginInfos.TryGetValue("Ellavex.Taming", out PluginInfo taming))
             {
-                Assembly a = ((BepInEx.BaseUnityPlugin)taming.Instance).GetType().Assembly;
+                Assembly a = taming.Instance.GetType().Assembly;
                 packBind = AccessTools.Method(a.GetType("Ellavex.Taming.MountPacks"), "Bind", new[] { typeof(Character) });
                 packOpen = AccessTools.Method(a.GetType("Ellavex.Taming.MountPackStorage"), "RequestOpen", new[] { typeof(InventoryGui) });
                 sexRead = AccessTools.Method(a.GetType("Ellavex.Taming.AnimalSexState"), "Read", new[] { typeof(Component) });
@@ -84,12 +84,12 @@ namespace Ellavex.Beastferry
                 bool on = (bool)anchorValue.GetValue(anchorEnabled);
                 if (on && !ship.GetComponent<ZNetView>().GetZDO().GetBool("VS_anchored", false)) return "anchor";
             }
-            Rigidbody ground = ship.GetComponent<Rigidbody>();
-            if (!ground) return "profile";
-            Vector3 linear = ground.linearVelocity;
+            Rigidbody body = ship.GetComponent<Rigidbody>();
+            if (!body) return "profile";
+            Vector3 linear = body.linearVelocity;
             linear.y = 0f;
             Ship.Speed cruise = (Ship.Speed)AccessTools.Field(typeof(Ship), "m_speed").GetValue(ship);
-            return cruise == Ship.Speed.Stop && linear.magnitude <= Plugin.MaxSpeed.Value && ground.angularVelocity.magnitude <= Plugin.MaxAngular.Value ? "" : "moving";
+            return cruise == Ship.Speed.Stop && linear.magnitude <= Plugin.MaxSpeed.Value && body.angularVelocity.magnitude <= Plugin.MaxAngular.Value ? "" : "moving";
         }
 
         internal static bool AnchorRequired => anchorInstalled && anchorValue != null && (bool)anchorValue.GetValue(anchorEnabled);
@@ -167,7 +167,7 @@ namespace Ellavex.Beastferry
         internal static void Patch(Harmony harmony)
         {
             if (!Chainloader.PluginInfos.TryGetValue("Ellavex.Taming", out PluginInfo taming)) return;
-            Assembly a = ((BepInEx.BaseUnityPlugin)taming.Instance).GetType().Assembly;
+            Assembly a = taming.Instance.GetType().Assembly;
             Type runtime = a.GetType("Ellavex.Taming.MountPackStorage");
             PackLease = AccessTools.Field(runtime, "Lease")?.GetRawConstantValue() as string ?? "";
             PackUntil = AccessTools.Field(runtime, "Until")?.GetRawConstantValue() as string ?? "";

@@ -15,14 +15,14 @@ namespace Ellavex.Beastferry
             Player disembarker = Player.GetPlayer(player);
             int admitted = 0;
             foreach (Vector3 center in disembarker ? ship ? new[] { disembarker.transform.position, ship.transform.position } : new[] { disembarker.transform.position } : ship ? new[] { ship.transform.position } : Array.Empty<Vector3>())
-                for (float height = 0; height <= Plugin.ShoreRange.Value; height++)
+                for (float distance = 0; distance <= Plugin.ShoreRange.Value; distance++)
                 {
                     // Widen rings with distance.
-                    int samples = height == 0 ? 1 : Mathf.Clamp(Mathf.CeilToInt(height * 2f), 12, 48);
+                    int samples = distance == 0 ? 1 : Mathf.Clamp(Mathf.CeilToInt(distance * 2f), 12, 48);
                     for (int s = 0; s < samples && admitted++ < 2000; s++)
                     {
                         float angle = s * Mathf.PI * 2f / samples;
-                        Vector3 ray = center + new Vector3(Mathf.Cos(angle) * height, 25, Mathf.Sin(angle) * height);
+                        Vector3 ray = center + new Vector3(Mathf.Cos(angle) * distance, 25, Mathf.Sin(angle) * distance);
                         foreach (RaycastHit hit in Physics.RaycastAll(ray, Vector3.down, 60, mask, QueryTriggerInteraction.Ignore).OrderBy(h => h.distance))
                             if (Support(hit, ship) && Vector3.Angle(hit.normal, Vector3.up) <= Plugin.MaxSlope.Value)
                             {

@@ -87,8 +87,7 @@ namespace Ellavex.Beastferry
                 var animal = p.ReadZDOID();
                 var rawAction = (ActionKind)p.ReadInt();
                 var sent = p.ReadLong();
-                var now = ZNet.instance.GetTime();
-                var skew = now.Ticks - sent;
+                var skew = ZNet.instance.GetTime().Ticks - sent;
                 if (skew < -30000000 || skew > 300000000)
                     return;
                 if (p.GetPos() != p.Size() || !Guid.TryParseExact(token, "N", out _) || !Enum.IsDefined(typeof(ActionKind), rawAction))
@@ -99,27 +98,27 @@ namespace Ellavex.Beastferry
                     return;
                 }
                 id = sender + ":" + token;
-                var now2 = Time.realtimeSinceStartupAsDouble;
+                var now = Time.realtimeSinceStartupAsDouble;
                 action = rawAction;
                 boatId = boat;
                 animalId = animal;
-                if (ledger.Recall(id, now2, out result))
+                if (ledger.Recall(id, now, out result))
                     return;
                 if (RemoteAuthority.Inflight(sender, token))
                 {
                     delegated = true;
                     return;
                 }
-                if (lastRequest.TryGetValue(sender, out var last) && now2 - last < .08)
+                if (lastRequest.TryGetValue(sender, out var last) && now - last < .08)
                 {
                     result = "busy";
                     return;
                 }
-                lastRequest[sender] = now2;
+                lastRequest[sender] = now;
                 if (sender != ZDOMan.GetSessionID())
                 {
                     resources = RemoteAuthority.Resources(boat, animal);
-                    if (!ledger.Acquire(resources, now2, 15.0))
+                    if (!ledger.Acquire(resources, now, 15.0))
                     {
                         result = "busy";
                         return;
@@ -144,7 +143,7 @@ namespace Ellavex.Beastferry
                         result = "missing";
                         return;
                     }
-                    if (!ledger.Acquire(resources = new[] { "a:" + animal }, now2, 10.0))
+                    if (!ledger.Acquire(resources = new[] { "a:" + animal }, now, 10.0))
                     {
                         result = "busy";
                         return;
@@ -169,7 +168,7 @@ namespace Ellavex.Beastferry
                     return;
                 }
                 resources = animal == ZDOID.None ? new[] { "b:" + boat } : new[] { "b:" + boat, "a:" + animal };
-                if (!ledger.Acquire(resources, now2, 10.0))
+                if (!ledger.Acquire(resources, now, 10.0))
                 {
                     result = "busy";
                     return;

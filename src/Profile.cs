@@ -50,8 +50,8 @@ namespace Ellavex.Beastferry {
       return new float[]{2f, 2.1f, 2.5f};
     }
     public static void UpgradeLegacyBerths(Profiles profiles) {
-      var troll = profiles.creatures.FirstOrDefault(c => c.prefab == "Greydwarf");
-      if (troll != null && troll.minimumScale == .4f && troll.maxNormalRadius == 1.4f && troll.cage.SequenceEqual(new float[] {1.3f, 1.5f, 1.8f})) troll.minimumScale = .35f;
+      var greydwarf = profiles.creatures.FirstOrDefault(c => c.prefab == "Greydwarf");
+      if (greydwarf != null && greydwarf.minimumScale == .4f && greydwarf.maxNormalRadius == 1.4f && greydwarf.cage.SequenceEqual(new float[] {1.3f, 1.5f, 1.8f})) greydwarf.minimumScale = .35f;
       var viking = profiles.boats.FirstOrDefault(b => Named(b, "VikingShip"));
       if (viking != null) foreach (var s in viking.slots) {
         if (s.category == "Mount" && s.position.SequenceEqual(new float[] { 0, 1.1f, 3 })) s.position = new float[] {0, .7f, -2.6f};

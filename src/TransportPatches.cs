@@ -135,7 +135,7 @@ namespace Ellavex.Beastferry
       if (!State.Aboard(__instance.GetCharacter())) return true;
       __result = false;
       if (Player.m_localPlayer)
-        ((Character)Player.m_localPlayer).Message(MessageHud.MessageType.Center, Text.Get("aboard"));
+        Player.m_localPlayer.Message(MessageHud.MessageType.Center, Text.Get("aboard"));
       return false;
     }
   }
@@ -285,14 +285,13 @@ namespace Ellavex.Beastferry
       State.Write(adult.GetZDO(), () => adult.GetZDO().Set(State.LayoutRevision, 0));
       var boat = ZDOMan.instance.GetZDO(record.Boat);
       if (boat != null) PersistentLinks.AttachAnimal(adult.GetZDO(), boat);
-      var seats = ZDOMan.instance.GetZDO(record.Boat);
-      if (seats != null)
+      if (boat != null)
       {
-        var map = State.Occupants(seats);
+        var map = State.Occupants(boat);
         if (map.TryGetValue(record.Slot, out var id) && id == old.GetZDO().m_uid)
         {
           map[record.Slot] = adult.GetZDO().m_uid;
-          State.WriteSeats(seats, map);
+          State.WriteSeats(boat, map);
         }
       }
       State.Set(old.GetZDO(), null);

@@ -376,14 +376,14 @@ internal static class WorldTest {
     List<Vector3> contactVertices = new List<Vector3>();
     paws.SoleY();
     Native.VisualBounds(animal, contactMesh, contactVertices, true);
-    System.Diagnostics.Stopwatch unshared = System.Diagnostics.Stopwatch.StartNew();
+    System.Diagnostics.Stopwatch timer = System.Diagnostics.Stopwatch.StartNew();
     for (int i = 0; i < 150; ++i) Native.VisualBounds(animal, contactMesh, contactVertices, true);
-    unshared.Stop();
-    double previousMilliseconds = unshared.Elapsed.TotalMilliseconds / 150d;
-    unshared.Restart();
+    timer.Stop();
+    double previousMilliseconds = timer.Elapsed.TotalMilliseconds / 150d;
+    timer.Restart();
     for (int i = 0; i < 150; ++i) paws.SoleY();
-    unshared.Stop();
-    double cachedMilliseconds = unshared.Elapsed.TotalMilliseconds / 150d;
+    timer.Stop();
+    double cachedMilliseconds = timer.Elapsed.TotalMilliseconds / 150d;
     WorldTest.lines.Add("CONTACT CPU " + ship + " previousMs=" + previousMilliseconds
         + " cachedMs=" + cachedMilliseconds + " selectedVertices="
         + paws.Samples);
