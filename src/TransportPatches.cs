@@ -284,9 +284,9 @@ namespace Ellavex.Beastferry
       State.Set(adult.GetZDO(), record);
       State.Write(adult.GetZDO(), () => adult.GetZDO().Set(State.LayoutRevision, 0));
       var boat = ZDOMan.instance.GetZDO(record.Boat);
-      if (boat != null) PersistentLinks.AttachAnimal(adult.GetZDO(), boat);
       if (boat != null)
       {
+        PersistentLinks.AttachAnimal(adult.GetZDO(), boat);
         var map = State.Occupants(boat);
         if (map.TryGetValue(record.Slot, out var id) && id == old.GetZDO().m_uid)
         {
