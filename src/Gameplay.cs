@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
-#pragma warning disable CS0109
-#pragma warning disable IDE0044
 namespace Ellavex.Beastferry {
 internal sealed class BoatLayout:MonoBehaviour{
  internal Ship Ship;
