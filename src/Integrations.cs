@@ -62,7 +62,7 @@ namespace Ellavex.Beastferry
             if (z == null) return false;
             if (!accessInstalled) return !manipulate || !Plugin.OwnerOnly.Value || piece && piece.GetCreator() == player;
             if (access == null || !piece) return false;
-            try { return (bool)access.Invoke(null, new object[] { piece, z, player, "" }); } catch { return false; }
+            try { return (bool)access.Invoke(null, new object[] { piece, z, player, "" }); } catch (Exception ex) { Plugin.Instance.Logger.LogWarning("Access adapter failed: " + (ex.InnerException ?? ex).Message); return false; }
         }
 
         internal static bool AnimalAccess(Character c, long player)
@@ -72,7 +72,7 @@ namespace Ellavex.Beastferry
             ZNetView z = c.GetComponent<ZNetView>();
             if (!(z && z.IsValid() && z.GetZDO().GetInt("sac_mode", 0) != 0)) return true;
             if (!p || access == null) return false;
-            try { return (bool)access.Invoke(null, new object[] { p, z.GetZDO(), player, "" }); } catch { return false; }
+            try { return (bool)access.Invoke(null, new object[] { p, z.GetZDO(), player, "" }); } catch (Exception ex) { Plugin.Instance.Logger.LogWarning("Access adapter failed: " + (ex.InnerException ?? ex).Message); return false; }
         }
 
         internal static string Stationary(Ship ship)
@@ -105,7 +105,7 @@ namespace Ellavex.Beastferry
             long owner = z.GetLong("sac_owner", 0), creator = z.GetLong(ZDOVars.s_creator, 0);
             if (owner == 0) owner = creator;
             if (owner != 0 && owner == player) return true;
-            try { return (bool)access.Invoke(null, new object[] { p, z, player, "" }); } catch { return false; }
+            try { return (bool)access.Invoke(null, new object[] { p, z, player, "" }); } catch (Exception ex) { Plugin.Instance.Logger.LogWarning("Access adapter failed: " + (ex.InnerException ?? ex).Message); return false; }
         }
 
         internal static bool WardRecords(long player, Vector3 point)
